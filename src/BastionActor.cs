@@ -51,7 +51,7 @@ namespace GaaraMod {
         static readonly Dictionary<HealthComponent, HurtBox> hitBuf = new Dictionary<HealthComponent, HurtBox>();
         static readonly List<CharacterBody> tmp = new List<CharacterBody>();
 
-        public bool Ending => ending || collapseAt >= 0f;
+        public bool Ending => ending || collapseAt >= 0f || Age >= life;
         /// <summary>
         /// This is the same clock startTime was taken from at Spawn, falling back to Time.fixedTime
         /// outside a run.

@@ -61,6 +61,7 @@ namespace GaaraMod
             Instance = this;
             Log = Logger;
             Tuning.Bind(Config);
+            if (Tuning.Verbose.Value) Combat.Trace = Log.LogInfo;
             Media.Load();
             Snd.Init();
             Inputs.Install();

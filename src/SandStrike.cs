@@ -320,7 +320,7 @@ namespace GaaraMod
                     // actually is.
                     p.clip.SampleAnimation(p.rig, Mathf.Max(0f, age) / 30f);
                     var rp = p.bones.Length > 1 ? p.bones[1].position : p.rig.transform.position;
-                    Grains.Converge(rp, 1.1f * Mathf.Clamp(scale, 0.8f, 1.6f), 16);
+                    Grains.Converge(rp, 1.1f * Mathf.Clamp(scale, 0.8f, 1.6f), 16, .16f);
                     SandVfx.Puff(rp, Mathf.Clamp(scale, 0.8f, 1.8f) * 0.6f, Vector3.up, 0, 5);
                 }
                 if (!p.shown) continue;
