@@ -47,17 +47,17 @@ namespace UnityEngine
         }
         public static void DontDestroyOnLoad(Object o) { }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
+        public static T Instantiate<T>(T original) where T : Object => (T)InstantiateCore(original, null, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)InstantiateCore(original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)InstantiateCore(original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            var o = Instantiate((Object)original, parent, false, position, rotation);
+            var o = InstantiateCore(original, parent, false, position, rotation);
             return (T)o;
         }
-        public static Object Instantiate(Object original) => Instantiate(original, null, false);
-        static Object Instantiate(Object original, Transform parent, bool stays, Vector3? pos = null, Quaternion? rot = null)
+        public static Object Instantiate(Object original) => InstantiateCore(original, null, false);
+        static Object InstantiateCore(Object original, Transform parent, bool stays, Vector3? pos = null, Quaternion? rot = null)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject src = original as GameObject ?? (original as Component)?.gameObject;
