@@ -311,15 +311,17 @@ namespace RoR2
 
     public partial class InputBankTest : MonoBehaviour
     {
-        /// <summary>One button: the host pushes its state once per frame.</summary>
+        /// <summary>One button: the host pushes its state once per frame; a new press stays unclaimed until a fixed step takes it.</summary>
         public partial struct ButtonState
         {
-            public bool down, wasDown, hasPressBeenClaimed;
+            public bool down, wasDown;
+            bool pending;
+            public bool hasPressBeenClaimed { get => !pending; set => pending = !value; }
             public bool justPressed => down && !wasDown;
             public bool justReleased => !down && wasDown;
             public void PushState(bool newState)
             {
-                if (newState && !down) hasPressBeenClaimed = false;
+                if (newState && !down) pending = true;
                 wasDown = down;
                 down = newState;
             }

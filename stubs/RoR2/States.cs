@@ -270,10 +270,10 @@ namespace EntityStates
             if (motor) motor.moveDirection = ib.moveVector;
             if (characterDirection) characterDirection.moveVector = ib.moveVector;
             var body = characterBody;
-            if (ib.sprint.down && !ib.sprint.hasPressBeenClaimed) { ib.sprint.hasPressBeenClaimed = true; sprintInputReceived = true; }
+            if (ib.sprint.down) sprintInputReceived = true;
             if (!ib.sprint.down || ib.moveVector.sqrMagnitude < 0.01f) sprintInputReceived = false;
             if (body) body.isSprinting = sprintInputReceived;
-            if (ib.jump.down && !ib.jump.hasPressBeenClaimed) { ib.jump.hasPressBeenClaimed = true; jumpInputReceived = true; }
+            if (!ib.jump.hasPressBeenClaimed) { ib.jump.hasPressBeenClaimed = true; jumpInputReceived = true; }
             var l = skillLocator;
             if (l)
             {
@@ -286,10 +286,12 @@ namespace EntityStates
             ProcessJump();
         }
 
+        /// <summary>A held button keeps trying; a must-press skill takes only a new press. A tap shorter than a step still gets one try.</summary>
         void HandleSkill(RoR2.GenericSkill slot, ref RoR2.InputBankTest.ButtonState button)
         {
-            if (!slot || !button.down || (slot.mustKeyPress && button.hasPressBeenClaimed)) return;
-            if (slot.ExecuteIfReady()) button.hasPressBeenClaimed = true;
+            bool fresh = !button.hasPressBeenClaimed;
+            if (slot && (fresh || (button.down && !slot.mustKeyPress)) && slot.ExecuteIfReady()) fresh = false;
+            if (!button.down || !fresh) button.hasPressBeenClaimed = true;
         }
 
         /// <summary>A received jump press jumps while jumps are left: vertical speed becomes the jump power.</summary>
