@@ -48,7 +48,7 @@ namespace RoR2
         {
             var m = go.AddComponent<EntityStateMachine>();
             m.customName = name;
-            m.initialStateType = m.mainStateType = new SerializableEntityStateType(main);
+            m.mainStateType = new SerializableEntityStateType(main);
             return m;
         }
 

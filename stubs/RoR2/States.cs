@@ -14,8 +14,8 @@ namespace RoR2
     public partial class EntityStateMachine : MonoBehaviour
     {
         public string customName;
-        public SerializableEntityStateType initialStateType = new SerializableEntityStateType(typeof(Idle));
-        public SerializableEntityStateType mainStateType = new SerializableEntityStateType(typeof(Idle));
+        /// <summary>The first state; when unset the machine starts in its main state.</summary>
+        public SerializableEntityStateType initialStateType, mainStateType;
         public EntityState state { get; private set; }
         public EntityState nextState { get; private set; }
 
@@ -44,7 +44,7 @@ namespace RoR2
             var old = state;
             state = null;
             old?.OnExit();
-            if (nextState == newState || old != null) nextState = nextState == newState ? null : nextState;
+            if (nextState == newState) nextState = null;
             state = newState;
             newState.OnEnter();
         }
