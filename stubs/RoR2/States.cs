@@ -259,7 +259,6 @@ namespace EntityStates
     public partial class GenericCharacterMain : BaseCharacterMain
     {
         public bool jumpInputReceived;
-        bool sprintInputReceived;
 
         public override void FixedUpdate()
         {
@@ -270,9 +269,8 @@ namespace EntityStates
             if (motor) motor.moveDirection = ib.moveVector;
             if (characterDirection) characterDirection.moveVector = ib.moveVector;
             var body = characterBody;
-            if (ib.sprint.down) sprintInputReceived = true;
-            if (!ib.sprint.down || ib.moveVector.sqrMagnitude < 0.01f) sprintInputReceived = false;
-            if (body) body.isSprinting = sprintInputReceived;
+            // Sprinting lasts while sprint is held and the body moves; a skill that cancels it ends it for this step.
+            if (body) body.isSprinting = ib.sprint.down && ib.moveVector.sqrMagnitude >= 0.01f;
             if (!ib.jump.hasPressBeenClaimed) { ib.jump.hasPressBeenClaimed = true; jumpInputReceived = true; }
             var l = skillLocator;
             if (l)
@@ -282,7 +280,6 @@ namespace EntityStates
                 HandleSkill(l.utility, ref ib.skill3);
                 HandleSkill(l.special, ref ib.skill4);
             }
-            if (body && !body.isSprinting) sprintInputReceived = false;
             ProcessJump();
         }
 
