@@ -1,14 +1,87 @@
 // Stand-in for Unity's UI, input and event types: plain holders.
+using System;
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
-    public enum KeyCode { None = 0, Alpha1 = 49, Alpha2 = 50, C = 99, X = 120 }
+    /// <summary>The keys of a standard keyboard, numbered as Unity numbers them (Rewired's key codes share the numbering).</summary>
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Delete = 127,
+        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4,
+    }
 }
+
 namespace UnityEngine.UI
 {
-    public partial class Graphic : Behaviour { }
-    public partial class Image : Graphic { }
+    [RequireComponent(typeof(RectTransform))]
+    public partial class Graphic : Behaviour
+    {
+        [SerializeField] Color tint = Color.white;
+        [SerializeField] Material mat;
+        [SerializeField] bool raycast = true;
+        public Color color { get => tint; set => tint = value; }
+        public Material material { get => mat; set => mat = value; }
+        public bool raycastTarget { get => raycast; set => raycast = value; }
+        public RectTransform rectTransform => transform as RectTransform;
+    }
+
+    public partial class Image : Graphic
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        [SerializeField] Sprite sp;
+        [SerializeField] Type kind;
+        [SerializeField] FillMethod method = FillMethod.Radial360;
+        [SerializeField] float amount = 1f;
+        [SerializeField] int origin;
+        [SerializeField] bool clockwise = true, aspect;
+        public Sprite sprite { get => sp; set => sp = value; }
+        public Type type { get => kind; set => kind = value; }
+        public FillMethod fillMethod { get => method; set => method = value; }
+        /// <summary>Clamped to 0..1 as Unity does.</summary>
+        public float fillAmount { get => amount; set => amount = Mathf.Clamp01(value); }
+        public int fillOrigin { get => origin; set => origin = value; }
+        public bool fillClockwise { get => clockwise; set => clockwise = value; }
+        public bool preserveAspect { get => aspect; set => aspect = value; }
+    }
+
+    public partial class RawImage : Graphic
+    {
+        [SerializeField] Texture tex;
+        [SerializeField] Rect uv = new Rect(0, 0, 1, 1);
+        public Texture texture { get => tex; set => tex = value; }
+        public Rect uvRect { get => uv; set => uv = value; }
+    }
 }
+
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    /// <summary>A list of listeners called in the order they were added.</summary>
+    public partial class UnityEvent
+    {
+        readonly List<UnityAction> calls = new List<UnityAction>();
+        public void AddListener(UnityAction a) => calls.Add(a);
+        public void RemoveListener(UnityAction a) => calls.Remove(a);
+        public void RemoveAllListeners() => calls.Clear();
+        public void Invoke() { foreach (var c in calls.ToArray()) c(); }
+    }
+    public partial class UnityEvent<T0>
+    {
+        readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> a) => calls.Add(a);
+        public void RemoveListener(UnityAction<T0> a) => calls.Remove(a);
+        public void RemoveAllListeners() => calls.Clear();
+        public void Invoke(T0 arg) { foreach (var c in calls.ToArray()) c(arg); }
+    }
 }

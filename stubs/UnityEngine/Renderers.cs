@@ -1,0 +1,150 @@
+// Stand-in for Unity's renderer components, lights, cameras and gradients: they keep what is set on them; nothing is drawn.
+using System;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public partial class Renderer : Component
+    {
+        [SerializeField] bool on = true;
+        [SerializeField] Material[] mats = new Material[0];
+        [SerializeField] ShadowCastingMode castMode = ShadowCastingMode.On;
+        [SerializeField] bool receive = true;
+        [SerializeField] Bounds? boundsOverride;
+        [SerializeField] int order;
+        MaterialPropertyBlock block;
+        bool ownMaterials;
+        public bool enabled { get => on; set => on = value; }
+        public bool isVisible => on && gameObject.activeInHierarchy;
+        public ShadowCastingMode shadowCastingMode { get => castMode; set => castMode = value; }
+        public bool receiveShadows { get => receive; set => receive = value; }
+        public int sortingOrder { get => order; set => order = value; }
+        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; } }
+        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? new Material[0]).Clone(); }
+        /// <summary>As in Unity, reading <c>material(s)</c> gives this renderer its own copies of the shared materials.</summary>
+        public Material[] materials
+        {
+            get
+            {
+                if (!ownMaterials) { mats = mats.Select(m => m ? new Material(m) { name = m.name + " (Instance)" } : m).ToArray(); ownMaterials = true; }
+                return (Material[])mats.Clone();
+            }
+            set { sharedMaterials = value; ownMaterials = true; }
+        }
+        public Material material { get => materials.FirstOrDefault(); set { sharedMaterial = value; ownMaterials = true; } }
+        public void SetPropertyBlock(MaterialPropertyBlock b)
+        {
+            if (b == null) { block = null; return; }
+            block = block ?? new MaterialPropertyBlock();
+            block.props.CopyFrom(b.props);
+        }
+        public void GetPropertyBlock(MaterialPropertyBlock into) { into.Clear(); if (block != null) into.props.CopyFrom(block.props); }
+        public bool HasPropertyBlock() => block != null;
+
+        /// <summary>The bounds in the space of <see cref="BoundsSpace"/>: set explicitly, or what the renderer holds.</summary>
+        public Bounds localBounds { get => boundsOverride ?? OwnBounds(); set => boundsOverride = value; }
+        internal virtual Bounds OwnBounds() => new Bounds();
+        internal virtual Transform BoundsSpace => transform;
+        /// <summary>World-space box around <see cref="localBounds"/> transformed by its space.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                var lb = localBounds; var m = BoundsSpace.localToWorldMatrix;
+                var w = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    w.Encapsulate(m.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))));
+                return w;
+            }
+        }
+    }
+
+    public partial class MeshRenderer : Renderer
+    {
+        internal override Bounds OwnBounds() { var f = GetComponent<MeshFilter>(); return f && f.sharedMesh ? f.sharedMesh.bounds : new Bounds(); }
+    }
+
+    public partial class SkinnedMeshRenderer : Renderer
+    {
+        [SerializeField] Mesh meshRef;
+        [SerializeField] Transform[] boneRefs = new Transform[0];
+        [SerializeField] Transform root;
+        public Mesh sharedMesh { get => meshRef; set => meshRef = value; }
+        public Transform[] bones { get => (Transform[])boneRefs.Clone(); set => boneRefs = (Transform[])(value ?? new Transform[0]).Clone(); }
+        public Transform rootBone { get => root; set => root = value; }
+        public bool updateWhenOffscreen { get; set; }
+        internal override Bounds OwnBounds() => meshRef ? meshRef.bounds : new Bounds();
+        internal override Transform BoundsSpace => root ? root : transform;
+    }
+
+    public partial class TrailRenderer : Renderer
+    {
+        [SerializeField] public float time = 5f, startWidth = 1f, endWidth = 1f, minVertexDistance = 0.1f;
+        [SerializeField] public Color startColor = Color.white, endColor = Color.white;
+        [SerializeField] public bool emitting = true, autodestruct;
+        public void Clear() { }
+    }
+
+    public partial class LineRenderer : Renderer { }
+
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
+    public partial class Light : Behaviour
+    {
+        [SerializeField] public LightType type = LightType.Point;
+        [SerializeField] public Color color = Color.white;
+        [SerializeField] public float intensity = 1f, range = 10f, spotAngle = 30f;
+        [SerializeField] public LightShadows shadows;
+    }
+
+    public partial class Camera : Behaviour
+    {
+        [SerializeField] public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
+        /// <summary>The first enabled camera on an active object tagged "MainCamera", or null.</summary>
+        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
+    }
+
+    [Serializable]
+    public partial struct GradientColorKey
+    {
+        public Color color; public float time;
+        public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
+    }
+    [Serializable]
+    public partial struct GradientAlphaKey
+    {
+        public float alpha, time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+    [Serializable]
+    public partial class Gradient
+    {
+        public GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        public GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+        public void SetKeys(GradientColorKey[] colors, GradientAlphaKey[] alphas)
+        {
+            colorKeys = colors.OrderBy(k => k.time).ToArray();
+            alphaKeys = alphas.OrderBy(k => k.time).ToArray();
+        }
+        /// <summary>Blends linearly between the keys around <paramref name="t"/>, colour and alpha apart.</summary>
+        public Color Evaluate(float t)
+        {
+            var c = Blend(colorKeys.Select(k => (k.time, (Vector4)k.color)).ToArray(), t);
+            var a = Blend(alphaKeys.Select(k => (k.time, new Vector4(k.alpha, 0, 0, 0))).ToArray(), t);
+            return new Color(c.x, c.y, c.z, a.x);
+        }
+        static Vector4 Blend((float t, Vector4 v)[] keys, float t)
+        {
+            if (keys.Length == 0) return Vector4.one;
+            if (t <= keys[0].t) return keys[0].v;
+            for (int i = 1; i < keys.Length; i++)
+                if (t <= keys[i].t)
+                {
+                    float s = (t - keys[i - 1].t) / Mathf.Max(1e-6f, keys[i].t - keys[i - 1].t);
+                    return keys[i - 1].v * (1f - s) + keys[i].v * s;
+                }
+            return keys[keys.Length - 1].v;
+        }
+    }
+}
