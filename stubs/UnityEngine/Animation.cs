@@ -129,6 +129,7 @@ namespace UnityEngine
         [Serializable]
         internal class Binding { public string path, property; public Type type; public AnimationCurve curve; }
         [SerializeField] internal List<Binding> bindings = new List<Binding>();
+        ILookup<string, Binding> byPath;   // the transform bindings grouped by path, made on first sample
         public bool legacy { get; set; }
         public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
@@ -140,10 +141,11 @@ namespace UnityEngine
         /// <summary>Binds <paramref name="curve"/> to a property of the object at <paramref name="relativePath"/>; a null curve removes the binding.</summary>
         public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
         {
+            byPath = null;
             bindings.RemoveAll(b => b.path == relativePath && b.type == type && b.property == propertyName);
             if (curve != null) bindings.Add(new Binding { path = relativePath, type = type, property = propertyName, curve = curve });
         }
-        public void ClearCurves() => bindings.Clear();
+        public void ClearCurves() { bindings.Clear(); byPath = null; }
 
         /// <summary>Flips the sign of rotation keys whose quaternion points away from the previous key, so blends take the short way.</summary>
         public void EnsureQuaternionContinuity()
@@ -175,7 +177,8 @@ namespace UnityEngine
         /// <summary>Evaluates every transform curve at <paramref name="time"/> and writes the values to the transforms found by path under <paramref name="go"/>.</summary>
         public void SampleAnimation(GameObject go, float time)
         {
-            foreach (var g in bindings.Where(b => typeof(Transform).IsAssignableFrom(b.type)).GroupBy(b => b.path))
+            byPath = byPath ?? bindings.Where(b => typeof(Transform).IsAssignableFrom(b.type)).ToLookup(b => b.path);
+            foreach (var g in byPath)
             {
                 var t = string.IsNullOrEmpty(g.Key) ? go.transform : go.transform.Find(g.Key);
                 if (t == null) continue;

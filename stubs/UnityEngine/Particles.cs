@@ -131,7 +131,7 @@ namespace UnityEngine
             public MinMaxCurve bounce { get => m.G(new MinMaxCurve(1f)); set => m.S(value); }
             public MinMaxCurve dampen { get => m.G(new MinMaxCurve(0f)); set => m.S(value); }
             public MinMaxCurve lifetimeLoss { get => m.G(new MinMaxCurve(0f)); set => m.S(value); }
-            public LayerMask collidesWith { get => m.G(default(LayerMask)); set => m.S(value); }
+            public LayerMask collidesWith { get => m.G((LayerMask)(-1)); set => m.S(value); }
         }
         public struct TextureSheetAnimationModule
         {
