@@ -32,19 +32,12 @@ namespace UnityEngine
         }
         public AnimationState this[string name] => States().FirstOrDefault(s => s.name == name);
         public IEnumerator GetEnumerator() => States().ToArray().GetEnumerator();
-        public int GetClipCount() => names.Count;
         public void AddClip(AnimationClip clip, string newName)
         {
             if (clip == null) throw new NullReferenceException("AddClip: clip is null");
             int i = names.IndexOf(newName);
             if (i >= 0) { clips[i] = clip; States()[i].clip = clip; return; }
             names.Add(newName); clips.Add(clip);
-        }
-        public void RemoveClip(string name)
-        {
-            int i = names.IndexOf(name);
-            if (i < 0) return;
-            States(); names.RemoveAt(i); clips.RemoveAt(i); states.RemoveAt(i);
         }
         public AnimationClip GetClip(string name) { int i = names.IndexOf(name); return i >= 0 ? clips[i] : null; }
         public bool isPlaying => States().Any(s => s.enabled);
@@ -73,7 +66,6 @@ namespace UnityEngine
         }
         public void Stop() { foreach (var s in States()) s.Stop(); }
         public void Stop(string name) => this[name]?.Stop();
-        public void Rewind() { foreach (var s in States()) s.time = 0f; }
 
         /// <summary>Applies the strongest enabled state to the rig at its current time.</summary>
         public void Sample()
@@ -133,8 +125,6 @@ namespace UnityEngine
         public bool legacy { get; set; }
         public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
-        public Bounds localBounds { get; set; }
-        public bool empty => bindings.Count == 0;
         /// <summary>The time of the last key over all curves.</summary>
         public float length => bindings.Select(b => b.curve.length > 0 ? b.curve[b.curve.length - 1].time : 0f).DefaultIfEmpty(0f).Max();
 
@@ -145,7 +135,6 @@ namespace UnityEngine
             bindings.RemoveAll(b => b.path == relativePath && b.type == type && b.property == propertyName);
             if (curve != null) bindings.Add(new Binding { path = relativePath, type = type, property = propertyName, curve = curve });
         }
-        public void ClearCurves() { bindings.Clear(); byPath = null; }
 
         /// <summary>Flips the sign of rotation keys whose quaternion points away from the previous key, so blends take the short way.</summary>
         public void EnsureQuaternionContinuity()
@@ -256,8 +245,6 @@ namespace UnityEngine
             list.Insert(i, key); ks = list.ToArray();
             return i;
         }
-        public int MoveKey(int index, Keyframe key) { RemoveKey(index); return AddKey(key); }
-        public void RemoveKey(int index) => ks = ks.Where((k, i) => i != index).ToArray();
 
         /// <summary>Cubic Hermite between the keys around <paramref name="time"/> using their tangents; an infinite tangent holds the left value.</summary>
         public float Evaluate(float time)
@@ -284,31 +271,12 @@ namespace UnityEngine
         }
     }
 
-    public partial class RuntimeAnimatorController : Object
-    {
-        public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
-    }
+    public partial class RuntimeAnimatorController : Object { }
 
-    /// <summary>The Mecanim animator: keeps its controller, parameters and the last state asked for.</summary>
+    /// <summary>The Mecanim animator: only its controller is kept.</summary>
     public partial class Animator : Behaviour
     {
         [SerializeField] RuntimeAnimatorController controller;
-        [SerializeField] Bag parameters = new Bag();
-        [SerializeField] public float speed = 1f;
-        [SerializeField] public bool applyRootMotion;
-        [SerializeField] public AnimatorCullingMode cullingMode;
         public RuntimeAnimatorController runtimeAnimatorController { get => controller; set => controller = value; }
-        public string currentState { get; private set; }
-        public void SetFloat(string name, float v) => parameters.Set(name, v);
-        public float GetFloat(string name) => parameters.Get(name, 0f);
-        public void SetBool(string name, bool v) => parameters.Set(name, v);
-        public bool GetBool(string name) => parameters.Get(name, false);
-        public void SetInteger(string name, int v) => parameters.Set(name, v);
-        public int GetInteger(string name) => parameters.Get(name, 0);
-        public void SetTrigger(string name) => parameters.Set(name, true);
-        public void ResetTrigger(string name) => parameters.Set(name, false);
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => currentState = stateName;
-        public void CrossFadeInFixedTime(string stateName, float duration, int layer = -1) => currentState = stateName;
     }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
 }

@@ -17,7 +17,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public IndexFormat indexFormat { get; set; }
         public bool isDynamic { get; private set; }
-        public bool isReadable => true;
         public void MarkDynamic() => isDynamic = true;
 
         public int vertexCount => verts.Length;
@@ -25,7 +24,6 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Color[] colors { get => (Color[])cols.Clone(); set => cols = (Color[])(value ?? new Color[0]).Clone(); }
         public Vector2[] uv { get => GetUV(0); set => uvs[0] = (Vector2[])value?.Clone(); }
-        public Vector2[] uv2 { get => GetUV(1); set => uvs[1] = (Vector2[])value?.Clone(); }
         Vector2[] GetUV(int ch) => (Vector2[])(uvs[ch] ?? new Vector2[0]).Clone();
         public BoneWeight[] boneWeights { get => (BoneWeight[])weights.Clone(); set => weights = (BoneWeight[])(value ?? new BoneWeight[0]).Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])binds.Clone(); set => binds = (Matrix4x4[])(value ?? new Matrix4x4[0]).Clone(); }
@@ -42,7 +40,6 @@ namespace UnityEngine
             set { subMeshes = new List<int[]> { Check(value) }; RecalculateBounds(); }
         }
         public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds = true)
         {
             subMeshCount = Math.Max(subMeshCount, submesh + 1);
@@ -59,17 +56,7 @@ namespace UnityEngine
             return tris;
         }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetVertices(Vector3[] v) => vertices = v;
-        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
-        public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetUVs(int channel, List<Vector2> u) => uvs[channel] = u.ToArray();
-        public void SetUVs(int channel, Vector2[] u) => uvs[channel] = (Vector2[])u.Clone();
-        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(verts); }
-        public void Clear()
-        {
-            verts = new Vector3[0]; norms = new Vector3[0]; cols = new Color[0]; uvs = new Vector2[8][];
-            weights = new BoneWeight[0]; subMeshes = new List<int[]> { new int[0] }; bounds = default;
-        }
 
         public void RecalculateBounds()
         {

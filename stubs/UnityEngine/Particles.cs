@@ -52,15 +52,12 @@ namespace UnityEngine
             public MinMaxCurve gravityModifier { get => m.G(new MinMaxCurve(0f)); set => m.S(value); }
             public int maxParticles { get => m.G(1000); set => m.S(value); }
             public ParticleSystemSimulationSpace simulationSpace { get => m.G(ParticleSystemSimulationSpace.Local); set => m.S(value); }
-            public float simulationSpeed { get => m.G(1f); set => m.S(value); }
-            public ParticleSystemScalingMode scalingMode { get => m.G(ParticleSystemScalingMode.Local); set => m.S(value); }
         }
         public struct EmissionModule
         {
             internal Module m;
             public bool enabled { get => m.G(true); set => m.S(value); }
             public MinMaxCurve rateOverTime { get => m.G(new MinMaxCurve(10f)); set => m.S(value); }
-            public MinMaxCurve rateOverDistance { get => m.G(new MinMaxCurve(0f)); set => m.S(value); }
         }
         public struct ShapeModule
         {
@@ -70,10 +67,7 @@ namespace UnityEngine
             public float radius { get => m.G(1f); set => m.S(value); }
             public float radiusThickness { get => m.G(1f); set => m.S(value); }
             public float angle { get => m.G(25f); set => m.S(value); }
-            public float arc { get => m.G(360f); set => m.S(value); }
-            public Vector3 position { get => m.G(Vector3.zero); set => m.S(value); }
             public Vector3 rotation { get => m.G(Vector3.zero); set => m.S(value); }
-            public Vector3 scale { get => m.G(Vector3.one); set => m.S(value); }
         }
         public struct SizeOverLifetimeModule
         {
@@ -209,14 +203,8 @@ namespace UnityEngine
         public bool isPlaying { get { Step(); return (playing ?? main.playOnAwake) && gameObject.activeInHierarchy; } }
         public bool isEmitting => isPlaying && (emitting ?? true);
         public bool isStopped => !isPlaying && particleCount == 0;
-        public bool isPaused => false;
         public int particleCount { get { Step(); return deaths.Count; } }
         public float time => isPlaying ? Time.time - playedAt : 0f;
-        public bool IsAlive(bool withChildren = true)
-        {
-            foreach (var p in Family(withChildren)) if (p.isPlaying || p.particleCount > 0) return true;
-            return false;
-        }
 
         IEnumerable<ParticleSystem> Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play() => Play(true);
@@ -278,12 +266,11 @@ namespace UnityEngine
         [SerializeField] public ParticleSystemRenderMode renderMode = ParticleSystemRenderMode.Billboard;
         [SerializeField] public ParticleSystemRenderSpace alignment = ParticleSystemRenderSpace.View;
         [SerializeField] public Mesh mesh;
-        [SerializeField] public float lengthScale = 2f, velocityScale, sortingFudge, minParticleSize, maxParticleSize = 0.5f;
+        [SerializeField] public float lengthScale = 2f, velocityScale, sortingFudge;
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12 }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }

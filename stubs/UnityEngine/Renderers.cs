@@ -10,16 +10,11 @@ namespace UnityEngine
         [SerializeField] bool on = true;
         [SerializeField] Material[] mats = new Material[0];
         [SerializeField] ShadowCastingMode castMode = ShadowCastingMode.On;
-        [SerializeField] bool receive = true;
         [SerializeField] Bounds? boundsOverride;
-        [SerializeField] int order;
         MaterialPropertyBlock block;
         bool ownMaterials;
         public bool enabled { get => on; set => on = value; }
-        public bool isVisible => on && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get => castMode; set => castMode = value; }
-        public bool receiveShadows { get => receive; set => receive = value; }
-        public int sortingOrder { get => order; set => order = value; }
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? new Material[0]).Clone(); }
         /// <summary>As in Unity, reading <c>material(s)</c> gives this renderer its own copies of the shared materials.</summary>
@@ -40,7 +35,6 @@ namespace UnityEngine
             block.props.CopyFrom(b.props);
         }
         public void GetPropertyBlock(MaterialPropertyBlock into) { into.Clear(); if (block != null) into.props.CopyFrom(block.props); }
-        public bool HasPropertyBlock() => block != null;
 
         /// <summary>The bounds in the space of <see cref="BoundsSpace"/>: set explicitly, or what the renderer holds.</summary>
         public Bounds localBounds { get => boundsOverride ?? OwnBounds(); set => boundsOverride = value; }
@@ -82,7 +76,7 @@ namespace UnityEngine
     {
         [SerializeField] public float time = 5f, startWidth = 1f, endWidth = 1f, minVertexDistance = 0.1f;
         [SerializeField] public Color startColor = Color.white, endColor = Color.white;
-        [SerializeField] public bool emitting = true, autodestruct;
+        [SerializeField] public bool emitting = true;
         public void Clear() { }
     }
 
@@ -94,13 +88,12 @@ namespace UnityEngine
     {
         [SerializeField] public LightType type = LightType.Point;
         [SerializeField] public Color color = Color.white;
-        [SerializeField] public float intensity = 1f, range = 10f, spotAngle = 30f;
+        [SerializeField] public float intensity = 1f, range = 10f;
         [SerializeField] public LightShadows shadows;
     }
 
     public partial class Camera : Behaviour
     {
-        [SerializeField] public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
         /// <summary>The first enabled camera on an active object tagged "MainCamera", or null.</summary>
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
     }

@@ -27,14 +27,12 @@ namespace UnityEngine
         public virtual int height { get => h; set => h = value; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
     }
 
     public partial class Texture2D : Texture
     {
         bool mipChain;
         Color[][] levels;
-        byte[] encoded;
         public TextureFormat format { get; private set; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -57,8 +55,6 @@ namespace UnityEngine
             levels[miplevel] = (Color[])colors.Clone();
         }
         public void SetPixels32(Color32[] colors, int miplevel = 0) => SetPixels(colors.Select(c => (Color)c).ToArray(), miplevel);
-        public Color GetPixel(int x, int y) => levels[0][Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < w && y < h) levels[0][y * w + x] = c; }
         /// <summary>With updateMipmaps each level is rebuilt from the one above by 2x2 averaging.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
@@ -75,16 +71,14 @@ namespace UnityEngine
                     }
             }
         }
-        /// <summary>Keeps the encoded bytes and takes the size from a PNG header; the pixels are not decoded.</summary>
+        /// <summary>Takes the size from a PNG header; the pixels are not decoded and stay clear.</summary>
         public bool LoadImage(byte[] data)
         {
             if (data == null || data.Length < 24 || data[0] != 0x89 || data[1] != 'P' || data[2] != 'N' || data[3] != 'G') return false;
             int Be(int o) => data[o] << 24 | data[o + 1] << 16 | data[o + 2] << 8 | data[o + 3];
-            encoded = data;
             Resize(Be(16), Be(20));
             return true;
         }
-        public byte[] EncodeToPNG() => encoded;
         static Texture2D Solid(Color c, string name)
         {
             var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
@@ -101,11 +95,9 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
         /// <summary>The pivot is given normalised, as the caller passes it; the sprite keeps it in pixels.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture ? texture.name : "" };
+            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), name = texture ? texture.name : "" };
     }
 
     public partial class Shader : Object
@@ -117,9 +109,6 @@ namespace UnityEngine
             ["Hopoo Games/Deferred/Standard"] = Props("_Color:C _MainTex:T _Cull:F _SpecularStrength:R _RampInfo:F _DitherOn:F _Fade:R _FresnelPower:R"),
             ["Legacy Shaders/Particles/Alpha Blended"] = Props("_TintColor:C _MainTex:T _InvFade:R"),
             ["Legacy Shaders/Particles/Additive"] = Props("_TintColor:C _MainTex:T _InvFade:R"),
-            ["Hopoo Games/FX/Cloud Remap"] = Props("_TintColor:C _MainTex:T _RemapTex:T _Cull:F _InvFade:R _Boost:R"),
-            ["Sprites/Default"] = Props("_Color:C _MainTex:T"),
-            ["UI/Default"] = Props("_Color:C _MainTex:T"),
         };
         static (string, ShaderPropertyType)[] Props(string spec) => spec.Split(' ').Select(p => (p.Substring(0, p.Length - 2),
             p.EndsWith("C") ? ShaderPropertyType.Color : p.EndsWith("T") ? ShaderPropertyType.Texture : p.EndsWith("R") ? ShaderPropertyType.Range : ShaderPropertyType.Float)).ToArray();
@@ -164,9 +153,6 @@ namespace UnityEngine
         public int renderQueue { get => queue >= 0 ? queue : shaderRef ? shaderRef.renderQueue : 2000; set => queue = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => props.Get("_MainTex_ST", Vector2.one); set => props.Set("_MainTex_ST", value); }
-        public Vector2 mainTextureOffset { get => props.Get("_MainTex_Off", Vector2.zero); set => props.Set("_MainTex_Off", value); }
-        public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new List<string>(value); }
         public bool HasProperty(string name) => shaderRef && shaderRef.FindPropertyIndex(name) >= 0;
         public bool HasProperty(int id) => HasProperty(Shader.IdName(id));
         public void SetColor(string name, Color c) => props.Set(name, c);
@@ -179,23 +165,17 @@ namespace UnityEngine
         public float GetFloat(int id) => GetFloat(Shader.IdName(id));
         public void SetInt(string name, int v) => SetFloat(name, v);
         public void SetInt(int id, int v) => SetFloat(id, v);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 v) => props.Set(name, v);
-        public Vector4 GetVector(string name) => props.Get(name, Vector4.zero);
         public void SetTexture(string name, Texture t) => props.Set(name, t);
         public void SetTexture(int id, Texture t) => SetTexture(Shader.IdName(id), t);
         public Texture GetTexture(string name) => props.Get<Texture>(name);
         public Texture GetTexture(int id) => GetTexture(Shader.IdName(id));
         public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); }
-        public void DisableKeyword(string k) => keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => keywords.Contains(k);
-        public void CopyPropertiesFromMaterial(Material m) { props.CopyFrom(m.props); keywords = new List<string>(m.keywords); }
     }
 
     public partial class MaterialPropertyBlock
     {
         internal readonly Bag props = new Bag();
-        public bool isEmpty => props.keys.Count == 0;
         public void Clear() => props.Clear();
         public void SetFloat(string name, float v) => props.Set(name, v);
         public void SetFloat(int id, float v) => SetFloat(Shader.IdName(id), v);
@@ -205,11 +185,6 @@ namespace UnityEngine
         public void SetColor(int id, Color c) => SetColor(Shader.IdName(id), c);
         public Color GetColor(string name) => props.Get(name, Color.clear);
         public Color GetColor(int id) => GetColor(Shader.IdName(id));
-        public void SetVector(string name, Vector4 v) => props.Set(name, v);
-        public void SetVector(int id, Vector4 v) => SetVector(Shader.IdName(id), v);
-        public Vector4 GetVector(int id) => props.Get(Shader.IdName(id), Vector4.zero);
-        public void SetTexture(string name, Texture t) => props.Set(name, t);
-        public void SetTexture(int id, Texture t) => SetTexture(Shader.IdName(id), t);
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }

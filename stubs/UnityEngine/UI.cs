@@ -1,6 +1,4 @@
 // Stand-in for Unity's UI, input and event types: plain holders.
-using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -53,35 +51,9 @@ namespace UnityEngine.UI
         public bool preserveAspect { get => aspect; set => aspect = value; }
     }
 
-    public partial class RawImage : Graphic
-    {
-        [SerializeField] Texture tex;
-        [SerializeField] Rect uv = new Rect(0, 0, 1, 1);
-        public Texture texture { get => tex; set => tex = value; }
-        public Rect uvRect { get => uv; set => uv = value; }
-    }
 }
 
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-
-    /// <summary>A list of listeners called in the order they were added.</summary>
-    public partial class UnityEvent
-    {
-        readonly List<UnityAction> calls = new List<UnityAction>();
-        public void AddListener(UnityAction a) => calls.Add(a);
-        public void RemoveListener(UnityAction a) => calls.Remove(a);
-        public void RemoveAllListeners() => calls.Clear();
-        public void Invoke() { foreach (var c in calls.ToArray()) c(); }
-    }
-    public partial class UnityEvent<T0>
-    {
-        readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> a) => calls.Add(a);
-        public void RemoveListener(UnityAction<T0> a) => calls.Remove(a);
-        public void RemoveAllListeners() => calls.Clear();
-        public void Invoke(T0 arg) { foreach (var c in calls.ToArray()) c(arg); }
-    }
 }
