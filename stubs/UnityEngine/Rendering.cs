@@ -23,8 +23,8 @@ namespace UnityEngine
     public partial class Texture : Object
     {
         [SerializeField] internal int w, h;
-        public virtual int width { get => w; set => w = value; }
-        public virtual int height { get => h; set => h = value; }
+        public int width => w;
+        public int height => h;
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
