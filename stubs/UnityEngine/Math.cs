@@ -415,6 +415,21 @@ namespace UnityEngine
         public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
+        /// <summary>Slab test: true when the ray enters the box, with the entry distance (0 from inside).</summary>
+        public bool IntersectRay(Ray ray, out float distance)
+        {
+            float near = float.NegativeInfinity, far = float.PositiveInfinity;
+            for (int i = 0; i < 3; i++)
+            {
+                float o = ray.origin[i], d = ray.direction[i], lo = min[i], hi = max[i];
+                if (Mathf.Abs(d) < 1e-8f) { if (o < lo || o > hi) { distance = 0f; return false; } continue; }
+                float a = (lo - o) / d, b = (hi - o) / d;
+                if (a > b) (a, b) = (b, a);
+                near = Mathf.Max(near, a); far = Mathf.Min(far, b);
+            }
+            distance = Mathf.Max(0f, near);
+            return far >= Mathf.Max(0f, near);
+        }
     }
 
     public partial struct Ray
