@@ -1,11 +1,129 @@
 // Stand-in for Rewired: players, controller maps and their action-element bindings.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
 namespace Rewired
 {
-    public partial class Player { }
-    public partial class ControllerMap { }
-    public partial class KeyboardMap : ControllerMap { }
-    public partial class ActionElementMap { }
-    public enum ModifierKeyFlags { None = 0, Control = 1, Alt = 2, Shift = 4, Command = 8 }
+    /// <summary>One input player: its keyboard map and the keys the host holds down.</summary>
+    public partial class Player
+    {
+        public int id;
+        public string name;
+        public KeyboardMap keyboardMap = new KeyboardMap();
+        readonly HashSet<int> held = new HashSet<int>();
+        public Player(int id, string name) { this.id = id; this.name = name; }
+        /// <summary>The host presses (true) or releases (false) a key.</summary>
+        public void SetKey(KeyCode key, bool down) { if (down) held.Add((int)key); else held.Remove((int)key); }
+        public bool GetKey(KeyboardKeyCode key) => held.Contains((int)key);
+        /// <summary>True while a key bound to the action is held with all of its modifiers.</summary>
+        public bool GetButton(int actionId) =>
+            keyboardMap != null && keyboardMap.AllMaps.Any(m => m.actionId == actionId && GetKey(m.keyboardKeyCode) && ModifiersHeld(m));
+        bool ModifiersHeld(ActionElementMap m)
+        {
+            foreach (var k in new[] { m.modifierKey1, m.modifierKey2, m.modifierKey3 })
+                switch (k)
+                {
+                    case ModifierKey.Control: if (!GetKey(KeyboardKeyCode.LeftControl) && !GetKey(KeyboardKeyCode.RightControl)) return false; break;
+                    case ModifierKey.Alt: if (!GetKey(KeyboardKeyCode.LeftAlt) && !GetKey(KeyboardKeyCode.RightAlt)) return false; break;
+                    case ModifierKey.Shift: if (!GetKey(KeyboardKeyCode.LeftShift) && !GetKey(KeyboardKeyCode.RightShift)) return false; break;
+                    case ModifierKey.Command: if (!GetKey(KeyboardKeyCode.LeftCommand) && !GetKey(KeyboardKeyCode.RightCommand)) return false; break;
+                }
+            return true;
+        }
+    }
+
+    public partial class ControllerMap
+    {
+        static int nextMapId = 1;
+        protected readonly List<ActionElementMap> maps = new List<ActionElementMap>();
+        public IEnumerable<ActionElementMap> AllMaps => maps.ToArray();
+        public IEnumerable<ActionElementMap> ButtonMaps => maps.Where(m => m.elementType == ControllerElementType.Button).ToArray();
+        public int Count => maps.Count;
+        public ActionElementMap[] GetElementMapsWithAction(int actionId) => maps.Where(m => m.actionId == actionId).ToArray();
+        public bool ContainsAction(int actionId) => maps.Any(m => m.actionId == actionId);
+        public ActionElementMap GetElementMap(int elementMapId) => maps.FirstOrDefault(m => m.id == elementMapId);
+        public bool DeleteElementMap(int elementMapId) => maps.RemoveAll(m => m.id == elementMapId) > 0;
+        public bool DeleteElementMapsWithAction(int actionId) => maps.RemoveAll(m => m.actionId == actionId) > 0;
+        public void ClearElementMaps() => maps.Clear();
+        protected ActionElementMap Added(ActionElementMap m) { m.id = nextMapId++; m.controllerMap = this; maps.Add(m); return m; }
+    }
+
+    public partial class KeyboardMap : ControllerMap
+    {
+        public KeyboardMap() { }
+        /// <summary>A copy with copies of every element map (ids kept).</summary>
+        public KeyboardMap(KeyboardMap source)
+        {
+            foreach (var m in source.maps) { var c = m.Copy(); c.controllerMap = this; maps.Add(c); }
+        }
+        /// <summary>Binds <paramref name="keyCode"/> to the action; the element id is the keyboard's id for that key.</summary>
+        public bool CreateElementMap(int actionId, Pole axisContribution, KeyCode keyCode, ModifierKeyFlags modifierKeyFlags)
+        {
+            var key = (KeyboardKeyCode)(int)keyCode;
+            if (key == KeyboardKeyCode.None || !Enum.IsDefined(typeof(KeyboardKeyCode), key)) return false;
+            var m = new ActionElementMap
+            {
+                actionId = actionId, axisContribution = axisContribution, keyboardKeyCode = key,
+                elementType = ControllerElementType.Button, elementIdentifierId = Keyboard.GetElementIdentifierId(key),
+            };
+            var mods = new[] { ModifierKey.Control, ModifierKey.Alt, ModifierKey.Shift, ModifierKey.Command }
+                .Where(k => (modifierKeyFlags & (ModifierKeyFlags)(1 << ((int)k - 1))) != 0).ToArray();
+            if (mods.Length > 0) m.modifierKey1 = mods[0];
+            if (mods.Length > 1) m.modifierKey2 = mods[1];
+            if (mods.Length > 2) m.modifierKey3 = mods[2];
+            Added(m);
+            return true;
+        }
+    }
+
+    /// <summary>The keyboard's element identifiers: each key's id is its place in the keyboard's key list.</summary>
+    public static partial class Keyboard
+    {
+        static readonly KeyboardKeyCode[] keys = ((KeyboardKeyCode[])Enum.GetValues(typeof(KeyboardKeyCode))).Where(k => k != KeyboardKeyCode.None).ToArray();
+        public static int GetElementIdentifierId(KeyboardKeyCode key) => Array.IndexOf(keys, key);
+        public static string GetElementIdentifierName(int elementIdentifierId) =>
+            elementIdentifierId >= 0 && elementIdentifierId < keys.Length ? keys[elementIdentifierId].ToString() : "None";
+    }
+
+    public partial class ActionElementMap
+    {
+        public int id { get; set; }
+        public int actionId { get; set; }
+        public int elementIdentifierId { get; set; }
+        public string elementIdentifierName => Keyboard.GetElementIdentifierName(elementIdentifierId);
+        public ControllerElementType elementType { get; set; }
+        public Pole axisContribution { get; set; }
+        public KeyboardKeyCode keyboardKeyCode { get; set; }
+        public KeyCode keyCode => (KeyCode)(int)keyboardKeyCode;
+        public ModifierKey modifierKey1 { get; set; }
+        public ModifierKey modifierKey2 { get; set; }
+        public ModifierKey modifierKey3 { get; set; }
+        public ModifierKeyFlags modifierKeyFlags
+        {
+            get
+            {
+                var f = ModifierKeyFlags.None;
+                foreach (var k in new[] { modifierKey1, modifierKey2, modifierKey3 }) if (k != ModifierKey.None) f |= (ModifierKeyFlags)(1 << ((int)k - 1));
+                return f;
+            }
+        }
+        public ControllerMap controllerMap { get; internal set; }
+        internal ActionElementMap Copy() => (ActionElementMap)MemberwiseClone();
+    }
+
+    /// <summary>Keys numbered as Unity's KeyCode, so the two cast into each other.</summary>
+    public enum KeyboardKeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Delete = 127,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt, RightCommand = 309, LeftCommand = 310,
+    }
+    [Flags] public enum ModifierKeyFlags { None = 0, Control = 1, Alt = 2, Shift = 4, Command = 8 }
     public enum ModifierKey { None, Control, Alt, Shift, Command }
     public enum ControllerElementType { Axis, Button }
     public enum Pole { Positive, Negative }
