@@ -66,7 +66,6 @@ namespace BepInEx.Configuration
         readonly List<(string section, string key)> fileOrder = new List<(string, string)>();
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public IEnumerable<ConfigEntryBase> Entries => entries;
 
         public ConfigFile(string path, bool saveOnInit)
         {
@@ -145,7 +144,6 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition o) => o != null && o.Section == Section && o.Key == Key;
         public override bool Equals(object o) => Equals(o as ConfigDefinition);
         public override int GetHashCode() => (Section + "\n" + Key).GetHashCode();
-        public override string ToString() => Section + "." + Key;
     }
 
     public abstract partial class ConfigEntryBase
@@ -164,8 +162,7 @@ namespace BepInEx.Configuration
         /// <summary>A value that does not parse leaves the current one.</summary>
         public void SetSerializedValue(string text)
         {
-            try { BoxedValue = TypeConverter.FromText(text, SettingType); }
-            catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException) { }
+            try { BoxedValue = TypeConverter.FromText(text, SettingType); } catch (FormatException) { } catch (OverflowException) { } catch (ArgumentException) { }
         }
     }
 
@@ -196,10 +193,9 @@ namespace BepInEx.Configuration
         internal static readonly ConfigDescription Empty = new ConfigDescription("");
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags;
+            Description = description ?? ""; AcceptableValues = acceptableValues;
         }
     }
 
@@ -243,18 +239,8 @@ namespace BepInEx.Configuration
             if (t.IsEnum) return Enum.Parse(t, s, true);
             return Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
         }
-        static string Escape(string s) => s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t").Replace("\"", "\\\"");
-        static string Unescape(string s)
-        {
-            var sb = new StringBuilder();
-            for (int i = 0; i < s.Length; i++)
-            {
-                if (s[i] != '\\' || i + 1 == s.Length) { sb.Append(s[i]); continue; }
-                char c = s[++i];
-                sb.Append(c == 'n' ? '\n' : c == 'r' ? '\r' : c == 't' ? '\t' : c);
-            }
-            return sb.ToString();
-        }
+        static string Escape(string s) => s.Replace("\\", "\\\\").Replace("\n", "\\n");
+        static string Unescape(string s) => string.Join("\\", s.Split(new[] { "\\\\" }, StringSplitOptions.None).Select(p => p.Replace("\\n", "\n")));
     }
 }
 namespace BepInEx.Logging
@@ -278,6 +264,5 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
         public void LogDebug(object data) => Log("Debug", data);
-        public void LogFatal(object data) => Log("Fatal", data);
     }
 }

@@ -21,7 +21,7 @@ namespace R2API
         /// <summary>A copy of <paramref name="g"/> named <paramref name="nameToSet"/>, kept inactive as a prefab.</summary>
         public static GameObject InstantiateClone(GameObject g, string nameToSet, bool registerNetwork = true)
         {
-            var clone = UnityEngine.Object.Instantiate(g, Holder);
+            var clone = UnityEngine.Object.Instantiate(g, g.transform.position, g.transform.rotation, Holder);
             clone.name = nameToSet;
             if (registerNetwork && !clone.GetComponent<NetworkIdentity>()) clone.AddComponent<NetworkIdentity>();
             return clone;

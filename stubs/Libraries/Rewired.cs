@@ -40,13 +40,10 @@ namespace Rewired
         protected readonly List<ActionElementMap> maps = new List<ActionElementMap>();
         public IEnumerable<ActionElementMap> AllMaps => maps.ToArray();
         public IEnumerable<ActionElementMap> ButtonMaps => maps.Where(m => m.elementType == ControllerElementType.Button).ToArray();
-        public int Count => maps.Count;
         public ActionElementMap[] GetElementMapsWithAction(int actionId) => maps.Where(m => m.actionId == actionId).ToArray();
         public bool ContainsAction(int actionId) => maps.Any(m => m.actionId == actionId);
-        public ActionElementMap GetElementMap(int elementMapId) => maps.FirstOrDefault(m => m.id == elementMapId);
         public bool DeleteElementMap(int elementMapId) => maps.RemoveAll(m => m.id == elementMapId) > 0;
         public bool DeleteElementMapsWithAction(int actionId) => maps.RemoveAll(m => m.actionId == actionId) > 0;
-        public void ClearElementMaps() => maps.Clear();
         protected ActionElementMap Added(ActionElementMap m) { m.id = nextMapId++; m.controllerMap = this; maps.Add(m); return m; }
     }
 
@@ -120,7 +117,6 @@ namespace Rewired
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Delete = 127,
         UpArrow = 273, DownArrow, RightArrow, LeftArrow,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt, RightCommand = 309, LeftCommand = 310,
     }
     [Flags] public enum ModifierKeyFlags { None = 0, Control = 1, Alt = 2, Shift = 4, Command = 8 }

@@ -17,7 +17,6 @@ namespace RoR2
         public string displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken;
         public Color primaryColor;
         public float desiredSortPosition;
-        public bool hidden;
         public SurvivorIndex survivorIndex = SurvivorIndex.None;
     }
     public enum SurvivorIndex { None = -1 }
@@ -26,7 +25,7 @@ namespace RoR2
     public static partial class BodyCatalog
     {
         static GameObject[] prefabs = new GameObject[0];
-        public static IEnumerable<GameObject> allBodyPrefabs => prefabs;
+        public static IEnumerable<GameObject> bodyPrefabs => prefabs;
         public static int bodyCount => prefabs.Length;
         internal static void Set(IEnumerable<GameObject> bodies) => prefabs = bodies.Where(b => b).Distinct().ToArray();
         public static GameObject GetBodyPrefab(BodyIndex i) => (int)i >= 0 && (int)i < prefabs.Length ? prefabs[(int)i] : null;
@@ -40,14 +39,12 @@ namespace RoR2
             int i = Array.IndexOf(prefabs, bodyObject);
             return i >= 0 ? (BodyIndex)i : FindBodyIndex(bodyObject.name.Replace("(Clone)", "").Trim());
         }
-        public static BodyIndex FindBodyIndex(CharacterBody body) => body ? FindBodyIndex(body.gameObject) : BodyIndex.None;
-        public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
     }
 
     public static partial class SurvivorCatalog
     {
         static SurvivorDef[] defs = new SurvivorDef[0];
-        public static IEnumerable<SurvivorDef> allSurvivorDefs => defs;
+        public static IEnumerable<SurvivorDef> survivorDefs => defs;
         public static int survivorCount => defs.Length;
         internal static void Set(IEnumerable<SurvivorDef> all)
         {
@@ -56,11 +53,6 @@ namespace RoR2
         }
         public static SurvivorIndex FindSurvivorIndex(string survivorName) => (SurvivorIndex)Array.FindIndex(defs, d => d.cachedName == survivorName);
         public static SurvivorDef GetSurvivorDef(SurvivorIndex i) => (int)i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
-        public static SurvivorDef FindSurvivorDef(string survivorName) => GetSurvivorDef(FindSurvivorIndex(survivorName));
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject body) =>
-            defs.FirstOrDefault(d => d.bodyPrefab && BodyCatalog.FindBodyIndex(d.bodyPrefab) == BodyCatalog.FindBodyIndex(body));
-        /// <summary>Survivors in character-select order.</summary>
-        public static IEnumerable<SurvivorDef> orderedSurvivorDefs => defs.OrderBy(d => d.desiredSortPosition);
     }
 
     public static partial class RoR2Application
@@ -68,7 +60,6 @@ namespace RoR2
         /// <summary>Fired once, after every content pack is loaded and the catalogs are filled.</summary>
         public static Action onLoad;
         public static bool loadFinished { get; internal set; }
-        public static bool isInSinglePlayer => true;
     }
 
     public static partial class LegacyResourcesAPI
@@ -94,7 +85,6 @@ namespace RoR2
     {
         internal static readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
         public static string GetString(string token) => token != null && tokens.TryGetValue(token, out var s) ? s : token;
-        public static bool IsTokenInvalid(string token) => token == null || !tokens.ContainsKey(token);
     }
 
     public static partial class ViewablesCatalog
@@ -103,13 +93,8 @@ namespace RoR2
         {
             public readonly string name;
             public readonly bool isFolder;
-            public Node parent { get; private set; }
-            public readonly List<Node> children = new List<Node>();
-            public Node(string name, bool isFolder, Node parent = null)
-            {
-                this.name = name; this.isFolder = isFolder; this.parent = parent;
-                parent?.children.Add(this);
-            }
+            public readonly Node parent;
+            public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; }
             public string fullName => (parent != null ? parent.fullName : "/") + name + (isFolder ? "/" : "");
         }
     }
@@ -123,10 +108,7 @@ namespace RoR2.ContentManagement
     {
         readonly List<T> items = new List<T>();
         public int Count => items.Count;
-        public T this[int i] => items[i];
         public void Add(T[] newItems) { if (newItems != null) items.AddRange(newItems); }
-        public void Clear() => items.Clear();
-        public T[] ToArray() => items.ToArray();
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
         internal void CopyFrom(NamedAssetCollection<T> other) { items.Clear(); items.AddRange(other.items); }
@@ -138,7 +120,6 @@ namespace RoR2.ContentManagement
         public readonly NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
         public readonly NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
         public readonly NamedAssetCollection<GameObject> networkedObjectPrefabs = new NamedAssetCollection<GameObject>();
-        public readonly NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>();
         public readonly NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
         public readonly NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
         public readonly NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
@@ -152,7 +133,6 @@ namespace RoR2.ContentManagement
             dest.bodyPrefabs.CopyFrom(src.bodyPrefabs);
             dest.masterPrefabs.CopyFrom(src.masterPrefabs);
             dest.networkedObjectPrefabs.CopyFrom(src.networkedObjectPrefabs);
-            dest.projectilePrefabs.CopyFrom(src.projectilePrefabs);
             dest.survivorDefs.CopyFrom(src.survivorDefs);
             dest.skillDefs.CopyFrom(src.skillDefs);
             dest.skillFamilies.CopyFrom(src.skillFamilies);

@@ -41,12 +41,9 @@ namespace RoR2
         public float scale = 1f;
         public float genericFloat;
         public uint genericUInt;
-        public bool genericBool;
         public Color color = Color.white;
         public GameObject rootObject;
-        public short modelChildIndex = -1;
         public EffectData Clone() => (EffectData)MemberwiseClone();
-        public void Reset() { origin = start = Vector3.zero; rotation = Quaternion.identity; scale = 1f; genericFloat = 0f; genericUInt = 0; genericBool = false; color = Color.white; rootObject = null; modelChildIndex = -1; }
     }
 
     public partial class EffectComponent : MonoBehaviour
@@ -91,7 +88,6 @@ namespace RoR2
     public partial struct Wave
     {
         public float amplitude, frequency, cycleOffset;
-        public float Evaluate(float t) => Mathf.Sin(Mathf.PI * 2f * (frequency * t + cycleOffset)) * amplitude;
     }
 
     /// <summary>A screen shake source: lives <see cref="duration"/> seconds, felt within <see cref="radius"/>.</summary>
@@ -100,20 +96,11 @@ namespace RoR2
         public static readonly List<ShakeEmitter> instances = new List<ShakeEmitter>();
         public Wave wave;
         public float duration, radius;
-        public bool scaleShakeRadiusWithLocalScale, amplitudeTimeDecay = true;
+        public bool scaleShakeRadiusWithLocalScale;
         float age;
         void OnEnable() => instances.Add(this);
         void OnDisable() => instances.Remove(this);
         void Update() { age += Time.deltaTime; if (age >= duration) Destroy(gameObject); }
-        /// <summary>The offset felt at <paramref name="position"/> now: the wave, fading with distance and, if set, with age.</summary>
-        public Vector3 ComputeShake(Vector3 position)
-        {
-            float r = radius * (scaleShakeRadiusWithLocalScale ? transform.lossyScale.x : 1f);
-            float d = Vector3.Distance(position, transform.position);
-            if (d >= r || duration <= 0f) return Vector3.zero;
-            float fade = (1f - d / r) * (amplitudeTimeDecay ? 1f - Mathf.Clamp01(age / duration) : 1f);
-            return Vector3.up * wave.Evaluate(age) * fade;
-        }
         public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool scaleShakeRadiusWithLocalScale)
         {
             var go = new GameObject("ShakeEmitter");
@@ -137,8 +124,6 @@ namespace RoR2.Projectile
     public partial class ProjectileController : MonoBehaviour
     {
         public GameObject owner;
-        public float procCoefficient = 1f;
-        public GameObject ghostPrefab;
         public TeamFilter teamFilter => GetComponent<TeamFilter>();
     }
 

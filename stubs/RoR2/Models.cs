@@ -41,13 +41,9 @@ namespace RoR2
         [Serializable]
         public partial struct NameTransformPair { public string name; public Transform transform; }
         public NameTransformPair[] transformPairs = new NameTransformPair[0];
-        public int Count => transformPairs.Length;
         public int FindChildIndex(string childName) => Array.FindIndex(transformPairs, p => p.name == childName);
-        public int FindChildIndex(Transform t) => Array.FindIndex(transformPairs, p => p.transform == t);
         public Transform FindChild(int i) => i >= 0 && i < transformPairs.Length ? transformPairs[i].transform : null;
         public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
-        public GameObject FindChildGameObject(string childName) => FindChild(childName)?.gameObject;
-        public string FindChildName(int i) => i >= 0 && i < transformPairs.Length ? transformPairs[i].name : null;
     }
 
     /// <summary>The skins of a model. Start applies the skin its owner's loadout picks (or the first).</summary>
@@ -175,7 +171,7 @@ namespace RoR2
         public float minDistance = 1.5f, maxDistance = 10f;
     }
 
-    /// <summary>A material laid over a model for a while, its alpha following a curve.</summary>
+    /// <summary>A material laid over a model for <see cref="duration"/> seconds.</summary>
     public partial class TemporaryOverlayInstance
     {
         public GameObject gameObject;
@@ -183,33 +179,31 @@ namespace RoR2
         public bool animateShaderAlpha, destroyComponentOnEnd;
         public AnimationCurve alphaCurve;
         public Material originalMaterial;
-        public CharacterModel characterModel { get; private set; }
-        public bool done { get; private set; }
+        public CharacterModel characterModel;
         public void AddToCharacterModel(CharacterModel cm) { characterModel = cm; if (cm) cm.temporaryOverlays.Add(this); }
-        public void RemoveFromCharacterModel() { if (characterModel) characterModel.temporaryOverlays.Remove(this); characterModel = null; }
-        internal void Step(float dt)
-        {
-            stopwatch += dt;
-            if (stopwatch < duration && gameObject) return;
-            done = true;
-            if (destroyComponentOnEnd || !gameObject) RemoveFromCharacterModel();
-        }
     }
 
     public static partial class TemporaryOverlayManager
     {
         public static readonly List<TemporaryOverlayInstance> instances = new List<TemporaryOverlayInstance>();
-        static bool hooked;
         public static TemporaryOverlayInstance AddOverlay(GameObject go)
         {
-            if (!hooked) { hooked = true; Engine.BeforeUpdate += Tick; }
+            if (instances.Count == 0) Engine.BeforeUpdate += Tick;
             var o = new TemporaryOverlayInstance { gameObject = go };
             instances.Add(o);
             return o;
         }
+        /// <summary>Ages every overlay; one past its duration (or on a destroyed object) leaves its model.</summary>
         static void Tick()
         {
-            foreach (var o in instances.ToArray()) { o.Step(Time.deltaTime); if (o.done) instances.Remove(o); }
+            foreach (var o in instances.ToArray())
+            {
+                o.stopwatch += Time.deltaTime;
+                if (o.stopwatch < o.duration && o.gameObject) continue;
+                instances.Remove(o);
+                if (o.characterModel) o.characterModel.temporaryOverlays.Remove(o);
+            }
+            if (instances.Count == 0) Engine.BeforeUpdate -= Tick;
         }
     }
 }
