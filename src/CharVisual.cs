@@ -107,7 +107,7 @@ namespace GaaraMod
             bones = Rig.GetComponentsInChildren<Transform>(true);
             boneCache.Clear();
             var spine = Bone("spine");
-            var tl0 = Bone("l thigh"), tr0 = Bone("r thigh");
+            Transform tl0 = Bone("l thigh"), tr0 = Bone("r thigh");
             // These flag arrays run parallel to bones. IsChildOf counts a bone as its own child,
             // so the spine and thighs flag themselves.
             upper = bones.Select(t => spine && t.IsChildOf(spine)).ToArray();
@@ -762,7 +762,7 @@ namespace GaaraMod
             float deg = Family == 1 ? LeanG7 : Family == 2 ? LeanG1 : LeanG2;
             if (deg == 0f) return;
             var spine = Bone("spine");
-            var tl = Bone("l thigh"), tr = Bone("r thigh");
+            Transform tl = Bone("l thigh"), tr = Bone("r thigh");
             if (!spine || !tl || !tr) return;
             float k = leanW * leanW * (3f - 2f * leanW);
             var axis = presRot * Vector3.forward;
@@ -805,7 +805,7 @@ namespace GaaraMod
             // per second to go out (about 0.14 s).
             legWeight = Mathf.MoveTowards(legWeight, wantLegs ? 1f : 0f, Time.deltaTime * (wantLegs ? LegsIn : LegsOut));
             var spine = Bone("spine");
-            var tl = Bone("l thigh"), tr = Bone("r thigh");
+            Transform tl = Bone("l thigh"), tr = Bone("r thigh");
             bool haveChain = spine && tl && tr;
             Vector3 legL = haveChain ? tl.position : new Vector3(0, 0, 0);
             Vector3 legR = haveChain ? tr.position : new Vector3(0, 0, 0);
