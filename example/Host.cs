@@ -49,9 +49,7 @@ namespace GaaraMod.Example
             new GameObject("Run").AddComponent<Run>();
             // The local player: a profile, a user and its network user.
             host.User = LocalUserManager.AddUser(new UserProfile { name = "Player" });
-            host.NetUser = new GameObject("NetworkUser").AddComponent<NetworkUser>();
-            host.NetUser.localUser = host.User;
-            host.User.ApplyUserProfileBindingsToRewiredPlayer();
+            host.NetUser = host.User.currentNetworkUser;
             return host;
         }
 
@@ -66,8 +64,8 @@ namespace GaaraMod.Example
             master.bodyPrefab = survivor.bodyPrefab;
             master.teamIndex = TeamIndex.Player;
             master.loadout = User.userProfile.loadout;
+            master.playerControlled = true;
             Gaara = master.SpawnBody(at, Quaternion.identity);
-            Gaara.isPlayerControlled = true;
             User.cachedBody = Gaara;
             if (!Hud) Hud = new GameObject("HUD").AddComponent<HUD>();
             Hud.targetBodyObject = Gaara.gameObject;
@@ -107,17 +105,19 @@ namespace GaaraMod.Example
             if (Gaara && Gaara.inputBank)
             {
                 var bank = Gaara.inputBank;
-                bank.aimOrigin = Gaara.corePosition;
                 bank.aimDirection = AimPoint - bank.aimOrigin;
                 bank.moveVector = Move;
                 bank.skill1.PushState(Down("M1")); bank.skill2.PushState(Down("M2"));
                 bank.skill3.PushState(Down("Shift")); bank.skill4.PushState(Down("R"));
                 bank.jump.PushState(Down("Jump")); bank.sprint.PushState(Down("Sprint"));
-                var extra = Gaara.GetComponent<ExtraSkillSlots.ExtraInputBankTest>();
-                if (extra) { extra.extraSkill1.PushState(Down("X")); extra.extraSkill2.PushState(Down("C")); }
+                // The extra slots read their keys from the user's input player.
+                User.inputPlayer.SetKey(KeyCode.X, Down("X"));
+                User.inputPlayer.SetKey(KeyCode.C, Down("C"));
             }
-            tapped.Clear();
+            float fixedBefore = Time.fixedTime;
             Engine.Frame(dt);
+            // A tap lasts until a physics step has seen it.
+            if (Time.fixedTime != fixedBefore) tapped.Clear();
         }
         bool Down(string key) => held.Contains(key) || tapped.Contains(key);
 
