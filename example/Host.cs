@@ -38,6 +38,7 @@ namespace GaaraMod.Example
             if (Instance != null) return Instance;
             var host = Instance = new Host();
             BepInEx.Logging.ManualLogSource.Listeners += (level, source, message) => { if (source == "Gaara") host.Log.Add(level + ": " + message); };
+            BepInEx.Logging.ManualLogSource.WriteToConsole = false;
             BepInEx.Paths.ConfigPath = Path.GetDirectoryName(ConfigFile);
             NetworkServer.active = true;
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem : Component
     {
         // Every module's settings live in the system itself, so a module struct copy writes through to it.
