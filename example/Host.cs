@@ -49,7 +49,7 @@ namespace GaaraMod.Example
             ground.AddComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
             new GameObject("Run").AddComponent<Run>();
             // The local player: a profile, a user and its network user.
-            host.User = LocalUserManager.AddUser(new UserProfile { name = "Player" });
+            host.User = LocalUserManager.AddUser(new UserProfile("Player"));
             host.NetUser = host.User.currentNetworkUser;
             return host;
         }
@@ -87,11 +87,11 @@ namespace GaaraMod.Example
             return body;
         }
 
-        /// <summary>A wall of world geometry, <paramref name="width"/> wide, facing along z.</summary>
-        public GameObject Wall(Vector3 at, float width = 20f, float height = 10f, float yaw = 0f)
+        /// <summary>A wall of world geometry, <paramref name="width"/> wide, facing along z; a negative <paramref name="tilt"/> leans its top toward -z (an overhang).</summary>
+        public GameObject Wall(Vector3 at, float width = 20f, float height = 10f, float yaw = 0f, float tilt = 0f)
         {
             var wall = new GameObject("Wall") { layer = LayerIndex.world.intVal };
-            wall.transform.SetPositionAndRotation(at + Vector3.up * height * 0.5f, Quaternion.Euler(0f, yaw, 0f));
+            wall.transform.SetPositionAndRotation(at + Vector3.up * height * 0.5f, Quaternion.Euler(tilt, yaw, 0f));
             wall.AddComponent<BoxCollider>().size = new Vector3(width, height, 1f);
             return wall;
         }
@@ -160,6 +160,16 @@ namespace GaaraMod.Example
             if (open && !PreGameController.instance) new GameObject("PreGameController").AddComponent<PreGameController>();
             if (!open && PreGameController.instance) Object.Destroy(PreGameController.instance.gameObject);
             NetUser.bodyIndexPreference = GaaraIndex;
+        }
+
+        /// <summary>Rebinds extra skill 1 or 2 in the profile, as the game's settings menu does.</summary>
+        public void Bind(int slot, KeyCode key)
+        {
+            var action = (slot == 1 ? ExtraSkillSlots.RewiredAction.FirstExtraSkill : ExtraSkillSlots.RewiredAction.SecondExtraSkill).ActionId;
+            User.userProfile.keyboardMap.DeleteElementMapsWithAction(action);
+            User.userProfile.keyboardMap.CreateElementMap(action, Rewired.Pole.Positive, key, Rewired.ModifierKeyFlags.None);
+            User.ApplyUserProfileBindingsToRewiredPlayer();
+            InputBindingDisplayController.onBindingsChanged?.Invoke();
         }
 
         public int SlotIndex(string skillName) =>

@@ -18,7 +18,7 @@ namespace GaaraMod.Example
   set <section> | <key> | <value>   edit the config file (before the first game command)
   gaara <x> <z>                     spawn Gaara (the local player) there
   enemy <x> <z> [health]            spawn an enemy there
-  wall <x> <z> [width] [yaw]        raise a world wall there
+  wall <x> <z> [width] [yaw] [tilt] raise a world wall there (tilt < 0: overhang)
   aim <x> <y> <z> | aim enemy <n>   aim at a point or an enemy
   press|hold|release <key>          M1 M2 Shift R X C Jump Sprint
   move <x> <z> | stop               move input (world directions)
@@ -27,6 +27,8 @@ namespace GaaraMod.Example
   shoot <n>                         enemy n fires a projectile at Gaara
   skin <index> | voice jp|en        loadout choices (apply on the next spawn)
   select | leave                    open or leave character select with Gaara chosen
+  bind 1|2 <key>                    rebind extra skill 1 or 2 in the profile (settings menu)
+  text <token>                      the game's text for a language token
   status";
 
         public static int Main(string[] args)
@@ -60,7 +62,7 @@ namespace GaaraMod.Example
             {
                 case "gaara": host.SpawnGaara(new Vector3(F(1), 0f, F(2))); break;
                 case "enemy": host.SpawnEnemy(new Vector3(F(1), 0f, F(2)), a.Length > 3 ? F(3) : 0f); host.Frame(); break;
-                case "wall": host.Wall(new Vector3(F(1), 0f, F(2)), a.Length > 3 ? F(3) : 20f, 10f, a.Length > 4 ? F(4) : 0f); break;
+                case "wall": host.Wall(new Vector3(F(1), 0f, F(2)), a.Length > 3 ? F(3) : 20f, 10f, a.Length > 4 ? F(4) : 0f, a.Length > 5 ? F(5) : 0f); break;
                 case "aim":
                     host.AimPoint = a[1] == "enemy" ? host.Enemies[int.Parse(a[2])].corePosition : new Vector3(F(1), F(2), F(3));
                     host.Frame();
@@ -80,6 +82,8 @@ namespace GaaraMod.Example
                     break;
                 case "select": host.CharacterSelect(true); host.Wait(0.2f); break;
                 case "leave": host.CharacterSelect(false); host.Frame(); break;
+                case "bind": host.Bind(int.Parse(a[1]), (KeyCode)Enum.Parse(typeof(KeyCode), a[2], true)); host.Frame(); break;
+                case "text": Console.WriteLine(Language.GetString(a[1])); break;
                 case "status": break;
                 default: Console.WriteLine("unknown command (try help)"); return;
             }
