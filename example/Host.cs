@@ -49,7 +49,7 @@ namespace GaaraMod.Example
             ground.AddComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
             new GameObject("Run").AddComponent<Run>();
             // The local player: a profile, a user and its network user.
-            host.User = LocalUserManager.AddUser(new UserProfile { name = "Player" });
+            host.User = LocalUserManager.AddUser(new UserProfile("Player"));
             host.NetUser = host.User.currentNetworkUser;
             return host;
         }

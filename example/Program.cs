@@ -22,6 +22,7 @@ namespace GaaraMod.Example
   aim <x> <y> <z> | aim enemy <n>   aim at a point or an enemy
   press|hold|release <key>          M1 M2 Shift R X C Jump Sprint
   move <x> <z> | stop               move input (world directions)
+  walk <n> <x> <z>                  enemy n walks that way (0 0 stops it)
   wait <seconds>
   hit <n> <damage>                  enemy n hits Gaara
   shoot <n>                         enemy n fires a projectile at Gaara
@@ -70,6 +71,7 @@ namespace GaaraMod.Example
                 case "release": host.Release(a[1]); host.Frame(); break;
                 case "move": host.Move = new Vector3(F(1), 0f, F(2)).normalized; host.Frame(); break;
                 case "stop": host.Move = Vector3.zero; host.Frame(); break;
+                case "walk": host.Enemies[int.Parse(a[1])].inputBank.moveVector = new Vector3(F(2), 0f, F(3)).normalized; host.Frame(); break;
                 case "wait": host.Wait(F(1)); break;
                 case "hit": host.Hit(host.Enemies[int.Parse(a[1])], F(2)); host.Frame(); break;
                 case "shoot": host.Shoot(host.Enemies[int.Parse(a[1])]); host.Frame(); break;

@@ -121,6 +121,7 @@ namespace RoR2
 }
 namespace RoR2.Projectile
 {
+    [RequireComponent(typeof(TeamFilter))]
     public partial class ProjectileController : MonoBehaviour
     {
         public GameObject owner;
