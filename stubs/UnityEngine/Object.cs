@@ -449,8 +449,9 @@ namespace UnityEngine
         }
         static void Run(List<Behaviour> list, string message)
         {
+            // A behaviour gets no update before its Start has run (one added later in the frame waits).
             foreach (var b in list)
-                if (b && b.enabled && b.gameObject.activeInHierarchy) Message(b, message);
+                if (b && b.started && b.enabled && b.gameObject.activeInHierarchy) Message(b, message);
         }
 
         /// <summary>Runs one frame of <paramref name="dt"/> seconds.</summary>
