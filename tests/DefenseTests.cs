@@ -36,7 +36,8 @@ namespace GaaraMod.Tests
         {
             Stage();
             Assert.Equal(3, Guard.Charges);
-            for (int i = 0; i < 3; i++) { host.Hit(enemy, 20f); host.Frame(); }
+            // Each hit on its own physics step, so none is taken for the same event.
+            for (int i = 0; i < 3; i++) { host.Hit(enemy, 20f); host.Wait(0.03f); }
             Assert.Equal(140f, Hp);
             Assert.Equal(0, Guard.Charges);
             host.Hit(enemy, 20f); host.Frame();
