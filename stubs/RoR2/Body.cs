@@ -46,6 +46,8 @@ namespace RoR2
         public float baseArmor, levelArmor;
         public float sprintingSpeedMultiplier = 1.45f;
         public Transform aimOriginTransform;
+        /// <summary>The loadout's skin for this body; set by the master on spawn, applied by the model's skin controller.</summary>
+        public uint skinIndex;
 
         public float maxHealth { get; private set; }
         public float regen { get; private set; }
@@ -442,6 +444,8 @@ namespace RoR2
         {
             if (loadout == null || loadout.bodyLoadoutManager == null) return;
             var index = BodyCatalog.FindBodyIndex(bodyPrefab);
+            var body = go.GetComponent<CharacterBody>();
+            if (body) body.skinIndex = loadout.bodyLoadoutManager.GetSkinIndex(index);
             var slots = go.GetComponents<GenericSkill>();
             for (int i = 0; i < slots.Length; i++)
             {

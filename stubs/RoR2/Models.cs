@@ -58,10 +58,8 @@ namespace RoR2
             if (currentSkinIndex >= 0 || skins == null || skins.Length == 0) return;
             var cm = characterModel;
             var body = cm && cm.body ? cm.body : GetComponentInParent<CharacterBody>();
-            int index = 0;
-            var user = body ? LocalUserManager.readOnlyLocalUsersList.FirstOrDefault(u => u.cachedBody == body) : null;
-            if (user?.userProfile != null) index = (int)user.userProfile.loadout.bodyLoadoutManager.GetSkinIndex(BodyCatalog.FindBodyIndex(body.gameObject));
-            ApplySkin(index);
+            // The body carries the skin its master's loadout chose at spawn.
+            ApplySkin(body ? (int)body.skinIndex : 0);
         }
 
         public void ApplySkin(int skinIndex)
