@@ -143,15 +143,9 @@ namespace GaaraMod.Example
             var pc = p.AddComponent<RoR2.Projectile.ProjectileController>();
             pc.owner = enemy.gameObject;
             pc.teamFilter.teamIndex = enemy.teamComponent.teamIndex;
-            p.AddComponent<Flight>().velocity = (Gaara.corePosition - enemy.corePosition).normalized * speed;
+            p.transform.rotation = Quaternion.LookRotation(Gaara.corePosition - enemy.corePosition);
+            p.AddComponent<RoR2.Projectile.ProjectileSimple>().desiredForwardSpeed = speed;
             return p;
-        }
-
-        /// <summary>Moves a projectile straight on; the game's projectile motion, reduced to that.</summary>
-        sealed class Flight : MonoBehaviour
-        {
-            public Vector3 velocity;
-            void FixedUpdate() => transform.position += velocity * Time.fixedDeltaTime;
         }
 
         /// <summary>Opens character select with Gaara chosen, as the lobby does.</summary>
