@@ -22,6 +22,8 @@ namespace GaaraMod.Example
 
         /// <summary>Every log line of the plug-in, in order.</summary>
         public readonly List<string> Log = new List<string>();
+        /// <summary>Every hit that took health, as "victim -amount".</summary>
+        public readonly List<string> Hits = new List<string>();
         public readonly List<CharacterBody> Enemies = new List<CharacterBody>();
         public CharacterBody Gaara;
         public LocalUser User;
@@ -42,6 +44,12 @@ namespace GaaraMod.Example
             BepInEx.Paths.ConfigPath = Path.GetDirectoryName(ConfigFile);
             NetworkServer.active = true;
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            On.RoR2.HealthComponent.TakeDamage += (orig, hc, info) =>
+            {
+                float before = hc.health;
+                orig(hc, info);
+                if (hc.health < before) host.Hits.Add(hc.name + " -" + (before - hc.health).ToString("0.##"));
+            };
             ContentManager.LoadContent();
             // The stage: flat ground on the world layer, and a run for the clocks.
             var ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };

@@ -49,7 +49,7 @@ namespace GaaraMod.Example
         static IEnumerable<string> ReadAll(TextReader r) { string l; while ((l = r.ReadLine()) != null) yield return l; }
 
         static Host host;
-        static int logSeen;
+        static int logSeen, hitSeen;
 
         static void Run(string line)
         {
@@ -129,6 +129,7 @@ namespace GaaraMod.Example
                 if (!e) { Console.WriteLine($"enemy {i} dead"); continue; }
                 Console.WriteLine($"enemy {i} hp={e.healthComponent.health:0.##}/{e.maxHealth:0.##} pos={e.footPosition} buffs=[{string.Join(",", e.activeBuffDefs.Select(b => b.name))}]");
             }
+            for (; hitSeen < host.Hits.Count; hitSeen++) Console.WriteLine("hit " + host.Hits[hitSeen]);
             for (; logSeen < host.Log.Count; logSeen++) Console.WriteLine("log " + host.Log[logSeen]);
         }
     }
