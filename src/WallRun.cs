@@ -74,27 +74,23 @@ namespace GaaraMod
                 if (running && motion && Vector3.Dot(motion.Velocity, normal) > 2f) Stop();
                 Track(motor && motor.isGrounded, body.inputBank ? body.inputBank.moveVector : Vector3.zero);
             }
-            // One anti-gravity grant while steering the run, released when it stops.
-            var want = running && motor && LocalAuthority;
-            if (want != antiGrav && motor)
-            {
-                var p = motor.gravityParameters;
-                p.channeledAntiGravityGranterCount += want ? 1 : -1;
-                motor.gravityParameters = p;
-                antiGrav = want;
-            }
+            Grant(running && LocalAuthority);
         }
 
         private void OnDisable()
         {
             running = false;
-            if (antiGrav && motor)
-            {
-                var p = motor.gravityParameters;
-                p.channeledAntiGravityGranterCount--;
-                motor.gravityParameters = p;
-                antiGrav = false;
-            }
+            Grant(false);
+        }
+
+        // One anti-gravity grant while steering the run, released when it stops.
+        private void Grant(bool want)
+        {
+            if (want == antiGrav || !motor) return;
+            var p = motor.gravityParameters;
+            p.channeledAntiGravityGranterCount += want ? 1 : -1;
+            motor.gravityParameters = p;
+            antiGrav = want;
         }
 
         private void Steer(CharacterMotor m, float dt)
