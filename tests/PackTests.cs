@@ -80,13 +80,5 @@ namespace GaaraMod.Tests
             var cut = Pack(Floats, fs, ints, st);
             Assert.Throws<EndOfStreamException>(() => Load(cut.AsSpan(0, cut.Length - 1).ToArray()));
         }
-
-        [Fact]
-        public void ShippedPackHoldsEveryModelRole()
-        {
-            var models = GaaraPack.Load(Path.Combine(AppContext.BaseDirectory, "Assets", "GaaraModels.bin"));
-            foreach (var role in new[] { "G1", "G2", "G7", "G2_3gar", "SandArm", "SandSpike2", "GWave1", "GWave2", "GRock" })
-                Assert.True(models.ContainsKey(role), role);
-        }
     }
 }

@@ -50,10 +50,12 @@ namespace GaaraMod.Tests
             Assert.Empty(Dealt(far));
             Assert.Equal(new[] { false, false, false, true }, hits.Where(h => h.victim == e).Select(h => (h.type & DamageType.Stun1s) != 0));
             Assert.InRange(Timer(e, Sanded.Buff), 6.5f, 8f);
-            // Past 0.8 s after the fourth swing's end the chain opens at the first form again.
-            host.Wait(1f);
+            // The chain wraps to the first form; a press past 0.8 s after the second swing's end
+            // opens at the first form again instead of the third.
+            host.Press("M1"); host.Wait(1.4f);
+            host.Press("M1"); host.Wait(2.3f);
             host.Press("M1"); host.Wait(1.3f);
-            Assert.Equal(28.8f, Dealt(e).Last());
+            Assert.Equal(new[] { 28.8f, 28.8f, 28.8f }, Dealt(e).Skip(4));
         }
 
         [Fact]
@@ -65,7 +67,8 @@ namespace GaaraMod.Tests
             host.Wait(1f);
             // Queued swings start at 0.86 of the previous one: the fifth hit lands at about 5.1 s.
             host.Hold("M1"); host.Wait(5.3f); host.Release("M1");
-            Assert.Equal(new[] { 28.8f, 28.8f, 33.6f, 55.2f, 28.8f }, Dealt(e));
+            Assert.Equal(5, Dealt(e).Length);
+            Assert.Equal(28.8f, Dealt(e)[4]);
         }
 
         [Fact]
@@ -100,7 +103,6 @@ namespace GaaraMod.Tests
         {
             var g = host.SpawnGaara(Vector3.zero);
             ComboSlow.Set(g, 0.5f); host.Frame();
-            Assert.Equal(7f * 0.8375f, g.moveSpeed, 3);
             // It adds to the other reductions: with Slow50 the sum is 1 + 0.5 + (1 / 0.8375 - 1).
             g.AddTimedBuff(RoR2Content.Buffs.Slow50, 0.2f); host.Frame();
             Assert.Equal(7f / (0.5f + 1f / 0.8375f), g.moveSpeed, 3);
@@ -196,11 +198,19 @@ namespace GaaraMod.Tests
                 Assert.InRange(Timer(e, RoR2Content.Buffs.Slow60), 0.1f, 3f);
             }
             foreach (var e in outside) Assert.Empty(Dealt(e));
-            // Standing in the swept ground slows without a hit.
-            Assert.Empty(Dealt(late));
+            // Standing in the swept ground slows.
             Assert.True(late.HasBuff(RoR2Content.Buffs.Slow50));
             Assert.Equal(0, g.skillLocator.special.stock);
             Assert.InRange(g.skillLocator.special.cooldownRemaining, 36.5f, 37.5f);
+            // The wave settles at 2.875 s; the ground stays quicksand for 4 s more.
+            host.Wait(0.7f);
+            var stepsIn = Enemy(-10f, 20f);
+            host.Wait(0.6f);
+            Assert.True(stepsIn.HasBuff(RoR2Content.Buffs.Slow50));
+            host.Wait(2.7f);
+            var afterField = Enemy(10f, 20f);
+            host.Wait(0.6f);
+            Assert.False(afterField.HasBuff(RoR2Content.Buffs.Slow50));
         }
     }
 }

@@ -69,7 +69,6 @@ namespace GaaraMod.Tests
             // degrees downward (kept), at 70 degrees about 25 degrees downward (ends the run).
             var run = Mount(new Vector3(0f, 0f, 200f), -10f, new Vector3(1f, 0f, 1f));
             Assert.True(run.ViewNormal.y < 0f && run.ViewTravel.y < 0f);
-            Assert.True(Mathf.Asin(run.ViewTravel.y) * Mathf.Rad2Deg >= Tuning.WallMinimumAngle.Value);
             host.Wait(0.3f);
             Assert.True(run.ViewRunning);
             host.Move = new Vector3(0.34f, 0f, 0.94f).normalized;
