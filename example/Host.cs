@@ -29,6 +29,8 @@ namespace GaaraMod.Example
         public LocalUser User;
         public NetworkUser NetUser;
         public HUD Hud;
+        /// <summary>The survivor's display model while character select is open.</summary>
+        public GameObject Display;
         public Vector3 AimPoint;
         public Vector3 Move;
         readonly HashSet<string> held = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -156,13 +158,26 @@ namespace GaaraMod.Example
             return p;
         }
 
-        /// <summary>Opens character select with Gaara chosen, as the lobby does.</summary>
+        /// <summary>Opens character select with Gaara chosen, as the lobby does: his display model shows the loadout's skin.</summary>
         public void CharacterSelect(bool open)
         {
-            if (open && !PreGameController.instance) new GameObject("PreGameController").AddComponent<PreGameController>();
-            if (!open && PreGameController.instance) Object.Destroy(PreGameController.instance.gameObject);
+            if (open && !PreGameController.instance)
+            {
+                new GameObject("PreGameController").AddComponent<PreGameController>();
+                Display = Object.Instantiate(SurvivorCatalog.GetSurvivorDef(SurvivorCatalog.FindSurvivorIndex("Gaara")).displayPrefab);
+                ShowSkin();
+            }
+            if (!open && PreGameController.instance) { Object.Destroy(PreGameController.instance.gameObject); Object.Destroy(Display); }
             NetUser.bodyIndexPreference = GaaraIndex;
         }
+
+        /// <summary>Picks a skin in the loadout; an open character select shows it on the display.</summary>
+        public void Skin(uint index)
+        {
+            User.userProfile.loadout.bodyLoadoutManager.SetSkinIndex(GaaraIndex, index);
+            if (Display) ShowSkin();
+        }
+        void ShowSkin() => Display.GetComponentInChildren<ModelSkinController>().ApplySkin((int)User.userProfile.loadout.bodyLoadoutManager.GetSkinIndex(GaaraIndex));
 
         /// <summary>Rebinds extra skill 1 or 2 in the profile, as the game's settings menu does.</summary>
         public void Bind(int slot, KeyCode key)

@@ -26,7 +26,7 @@ namespace GaaraMod.Example
   wait <seconds>
   hit <n> <damage>                  enemy n hits Gaara
   shoot <n>                         enemy n fires a projectile at Gaara
-  skin <index> | voice jp|en        loadout choices (apply on the next spawn)
+  skin <index> | voice jp|en        loadout choices (apply on the next spawn and in character select)
   select | leave                    open or leave character select with Gaara chosen
   bind 1|2 <key>                    rebind extra skill 1 or 2 in the profile (settings menu)
   text <token>                      the game's text for a language token
@@ -77,7 +77,7 @@ namespace GaaraMod.Example
                 case "wait": host.Wait(F(1)); break;
                 case "hit": host.Hit(host.Enemies[int.Parse(a[1])], F(2)); host.Frame(); break;
                 case "shoot": host.Shoot(host.Enemies[int.Parse(a[1])]); host.Frame(); break;
-                case "skin": host.User.userProfile.loadout.bodyLoadoutManager.SetSkinIndex(host.GaaraIndex, uint.Parse(a[1])); host.Frame(); break;
+                case "skin": host.Skin(uint.Parse(a[1])); host.Frame(); break;
                 case "voice":
                     host.User.userProfile.loadout.bodyLoadoutManager.SetSkillVariant(host.GaaraIndex, host.SlotIndex("GaaraVoice"), a[1] == "en" ? 1u : 0u);
                     host.Frame();

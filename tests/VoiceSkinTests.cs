@@ -81,15 +81,18 @@ namespace GaaraMod.Tests
             try
             {
                 int log = LogMark, mark = AkSoundEngine.Posted.Count;
+                Choices.SetSkinIndex(host.GaaraIndex, 3);
                 host.CharacterSelect(true);
                 host.Wait(0.2f);
+                // The display model shows the loadout's skin.
+                Assert.Contains("GAARA_SKIN show index=3 skin=GaaraSkinBoruto rig=G7 display=True", LogSince(log).Select(l => l.Substring(l.IndexOf(' ') + 1)));
                 Assert.Contains(LogSince(log), l => l.Contains("GAARA_SELECT_VOICE lang=Japanese") && l.Contains("event=Play_Gaara_V_Select "));
                 Voice(true);
                 host.Wait(0.2f);
                 Assert.Contains(LogSince(log), l => l.Contains("GAARA_SELECT_VOICE lang=English") && l.Contains("event=Play_Gaara_VE_Select "));
                 Assert.Equal(new[] { "Play_Gaara_V_Select", "Play_Gaara_VE_Select" }, PostsSince(mark));
             }
-            finally { Voice(false); host.CharacterSelect(false); host.Frame(); }
+            finally { Voice(false); Choices.SetSkinIndex(host.GaaraIndex, 0); host.CharacterSelect(false); host.Frame(); }
         }
 
         [Fact]
