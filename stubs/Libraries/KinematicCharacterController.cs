@@ -9,12 +9,10 @@ namespace KinematicCharacterController
         public float CapsuleRadius = 0.5f, CapsuleHeight = 2f;
         internal float mustUngroundUntil = -1f;
         public bool MustUnground => Time.fixedTime < mustUngroundUntil;
-        public Vector3 TransientPosition => transform.position;
 
         /// <summary>Keeps the character off the ground for <paramref name="time"/> seconds.</summary>
         public void ForceUnground(float time = 0.1f) => mustUngroundUntil = Mathf.Max(mustUngroundUntil, Time.fixedTime + time);
 
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
-        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true) => transform.rotation = rotation;
     }
 }

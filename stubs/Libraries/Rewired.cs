@@ -39,9 +39,6 @@ namespace Rewired
         static int nextMapId = 1;
         protected readonly List<ActionElementMap> maps = new List<ActionElementMap>();
         public IEnumerable<ActionElementMap> AllMaps => maps.ToArray();
-        public IEnumerable<ActionElementMap> ButtonMaps => maps.Where(m => m.elementType == ControllerElementType.Button).ToArray();
-        public ActionElementMap[] GetElementMapsWithAction(int actionId) => maps.Where(m => m.actionId == actionId).ToArray();
-        public bool ContainsAction(int actionId) => maps.Any(m => m.actionId == actionId);
         public bool DeleteElementMap(int elementMapId) => maps.RemoveAll(m => m.id == elementMapId) > 0;
         public bool DeleteElementMapsWithAction(int actionId) => maps.RemoveAll(m => m.actionId == actionId) > 0;
         protected ActionElementMap Added(ActionElementMap m) { m.id = nextMapId++; m.controllerMap = this; maps.Add(m); return m; }
@@ -93,19 +90,9 @@ namespace Rewired
         public ControllerElementType elementType { get; set; }
         public Pole axisContribution { get; set; }
         public KeyboardKeyCode keyboardKeyCode { get; set; }
-        public KeyCode keyCode => (KeyCode)(int)keyboardKeyCode;
         public ModifierKey modifierKey1 { get; set; }
         public ModifierKey modifierKey2 { get; set; }
         public ModifierKey modifierKey3 { get; set; }
-        public ModifierKeyFlags modifierKeyFlags
-        {
-            get
-            {
-                var f = ModifierKeyFlags.None;
-                foreach (var k in new[] { modifierKey1, modifierKey2, modifierKey3 }) if (k != ModifierKey.None) f |= (ModifierKeyFlags)(1 << ((int)k - 1));
-                return f;
-            }
-        }
         public ControllerMap controllerMap { get; internal set; }
         internal ActionElementMap Copy() => (ActionElementMap)MemberwiseClone();
     }

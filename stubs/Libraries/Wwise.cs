@@ -18,9 +18,6 @@ public static partial class AkSoundEngine
     static readonly List<byte[]> banks = new List<byte[]>();
     static uint nextId = 1;
 
-    public static int LoadedBankCount => banks.Count;
-    public static bool IsInitialized() => true;
-
     /// <summary>A bank must carry the BKHD header; the device keeps it and gives it an id.</summary>
     public static AKRESULT LoadBank(byte[] data, out uint bankId)
     {
@@ -41,7 +38,6 @@ public static partial class AkSoundEngine
         return id;
     }
 
-    public static void StopPlayingID(uint playingId) => StopPlayingID(playingId, 0);
     public static void StopPlayingID(uint playingId, int transitionDuration)
     {
         if (!byId.TryGetValue(playingId, out var e) || e.stopped) return;

@@ -91,7 +91,6 @@ namespace RoR2
         public bool isFlying => !characterMotor || characterMotor.isFlying;
         public bool isBoss;
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
-        public bool isPlayerControlled => master && master.playerControlled;
         bool sprinting;
         public bool isSprinting { get => sprinting; set { if (sprinting != value) { sprinting = value; statsDirty = true; } } }
         public float aimTimer { get; private set; }
@@ -248,14 +247,6 @@ namespace RoR2
             }
         }
 
-        public float Heal(float amount)
-        {
-            if (!alive || amount <= 0f) return 0f;
-            float before = health;
-            health = Mathf.Min(fullHealth, health + amount);
-            return health - before;
-        }
-
         public void Suicide(GameObject killerOverride = null)
         {
             if (!alive) return;
@@ -301,7 +292,7 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
-        public bool canBeStunned = true, canBeHitStunned = true, canBeFrozen = true;
+        public bool canBeStunned = true;
 
         public void SetStun(float duration)
         {
@@ -319,8 +310,6 @@ namespace RoR2
             public bool down, wasDown;
             bool pending;
             public bool hasPressBeenClaimed { get => !pending; set => pending = !value; }
-            public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState)
             {
                 if (newState && !down) pending = true;
@@ -333,7 +322,7 @@ namespace RoR2
         public Vector3 aimDirection { get => aim; set { if (value.sqrMagnitude > 1e-8f) aim = value.normalized; } }
         public Vector3 aimOrigin { get { var b = GetComponent<CharacterBody>(); return b ? b.aimOrigin : transform.position; } }
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment, ping;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
     }
 
     public partial class DamageInfo
@@ -394,9 +383,8 @@ namespace RoR2
 
     public partial class BuffDef : ScriptableObject
     {
-        public BuffIndex buffIndex = BuffIndex.None;
         public Color buffColor = Color.white;
-        public bool canStack, isDebuff, isHidden, isCooldown;
+        public bool canStack, isDebuff, isHidden;
         public Sprite iconSprite;
     }
     public static partial class RoR2Content
@@ -421,8 +409,6 @@ namespace RoR2
         public bool playerControlled;
         public Loadout loadout;
         CharacterBody body;
-        public CharacterBody GetBody() => body;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
 
         /// <summary>Spawns the body with its feet at <paramref name="position"/>.</summary>
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
@@ -459,7 +445,6 @@ namespace RoR2
     public static partial class Util
     {
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward.sqrMagnitude > 1e-8f ? Quaternion.LookRotation(forward) : Quaternion.identity;
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 up) => forward.sqrMagnitude > 1e-8f ? Quaternion.LookRotation(forward, up) : Quaternion.identity;
         public static bool CheckRoll(float percentChance, CharacterMaster effectOwnerMaster = null) =>
             percentChance > 0f && (percentChance >= 100f || Random.value * 100f < percentChance);
         /// <summary>This process is the host with no remote owners, so the server has authority over every object.</summary>
@@ -472,7 +457,7 @@ namespace RoR2
         public readonly int intVal;
         LayerIndex(int v) { intVal = v; }
         public int mask => 1 << intVal;
-        public static readonly LayerIndex defaultLayer = new LayerIndex(0), body = new LayerIndex(8), world = new LayerIndex(11),
+        public static readonly LayerIndex body = new LayerIndex(8), world = new LayerIndex(11),
             entityPrecise = new LayerIndex(13), projectile = new LayerIndex(14), debris = new LayerIndex(15),
             collideWithCharacterHullOnly = new LayerIndex(16), noCollision = new LayerIndex(17);
     }

@@ -25,11 +25,8 @@ namespace RoR2
     public static partial class BodyCatalog
     {
         static GameObject[] prefabs = new GameObject[0];
-        public static IEnumerable<GameObject> bodyPrefabs => prefabs;
-        public static int bodyCount => prefabs.Length;
         internal static void Set(IEnumerable<GameObject> bodies) => prefabs = bodies.Where(b => b).Distinct().ToArray();
         public static GameObject GetBodyPrefab(BodyIndex i) => (int)i >= 0 && (int)i < prefabs.Length ? prefabs[(int)i] : null;
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex i) => GetBodyPrefab(i)?.GetComponent<CharacterBody>();
         public static string GetBodyName(BodyIndex i) => GetBodyPrefab(i)?.name;
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)Array.FindIndex(prefabs, p => p.name == bodyName);
         /// <summary>A prefab, or a spawned copy of one (found by its name without "(Clone)").</summary>
@@ -44,8 +41,6 @@ namespace RoR2
     public static partial class SurvivorCatalog
     {
         static SurvivorDef[] defs = new SurvivorDef[0];
-        public static IEnumerable<SurvivorDef> survivorDefs => defs;
-        public static int survivorCount => defs.Length;
         internal static void Set(IEnumerable<SurvivorDef> all)
         {
             defs = all.Where(d => d).Distinct().ToArray();
@@ -95,7 +90,6 @@ namespace RoR2
             public readonly bool isFolder;
             public readonly Node parent;
             public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; }
-            public string fullName => (parent != null ? parent.fullName : "/") + name + (isFolder ? "/" : "");
         }
     }
 
@@ -107,7 +101,6 @@ namespace RoR2.ContentManagement
     public partial class NamedAssetCollection<T> : IEnumerable<T>
     {
         readonly List<T> items = new List<T>();
-        public int Count => items.Count;
         public void Add(T[] newItems) { if (newItems != null) items.AddRange(newItems); }
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();

@@ -14,8 +14,6 @@ namespace RoR2
         public EffectIndex index = EffectIndex.Invalid;
         public EffectDef() { }
         public EffectDef(GameObject effectPrefab) { prefab = effectPrefab; }
-        public string prefabName => prefab ? prefab.name : null;
-        public EffectComponent prefabEffectComponent => prefab ? prefab.GetComponent<EffectComponent>() : null;
     }
     public enum EffectIndex { Invalid = -1 }
 
@@ -40,8 +38,6 @@ namespace RoR2
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
         public float genericFloat;
-        public uint genericUInt;
-        public Color color = Color.white;
         public GameObject rootObject;
         public EffectData Clone() => (EffectData)MemberwiseClone();
     }
@@ -87,7 +83,7 @@ namespace RoR2
 
     public partial struct Wave
     {
-        public float amplitude, frequency, cycleOffset;
+        public float amplitude, frequency;
     }
 
     /// <summary>A screen shake source: lives <see cref="duration"/> seconds, felt within <see cref="radius"/>.</summary>

@@ -10,7 +10,6 @@ namespace RoR2.UI
         public GameObject mainContainer, mainUIPanel;
         public SkillIcon[] skillIcons;
         [NonSerialized] public LocalUser localUserViewer;
-        [NonSerialized] public CharacterMaster targetMaster;
         [NonSerialized] public GameObject targetBodyObject;
 
         void Awake() => On.RoR2.UI.HUD.ChainAwake(AwakeOriginal)(this);

@@ -30,7 +30,6 @@ namespace RoR2
     {
         static readonly List<LocalUser> users = new List<LocalUser>();
         public static IReadOnlyList<LocalUser> readOnlyLocalUsersList => users;
-        public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
         /// <summary>The host signs a profile in: a local user with its own input player and network user; its bindings are applied.</summary>
         public static LocalUser AddUser(UserProfile profile)
         {
@@ -42,11 +41,6 @@ namespace RoR2
             u.ApplyUserProfileBindingsToRewiredPlayer();
             return u;
         }
-        public static void RemoveUser(LocalUser u)
-        {
-            if (!users.Remove(u)) return;
-            if (u.currentNetworkUser) UnityEngine.Object.Destroy(u.currentNetworkUser.gameObject);
-        }
     }
 
     public partial class NetworkUser : MonoBehaviour
@@ -57,7 +51,6 @@ namespace RoR2
         public string userName;
         /// <summary>The body picked in character select.</summary>
         public BodyIndex bodyIndexPreference = BodyIndex.None;
-        public CharacterMaster master;
         public bool isLocalPlayer => localUser != null;
         void OnEnable() => instances.Add(this);
         void OnDisable() => instances.Remove(this);
