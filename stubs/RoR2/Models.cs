@@ -10,8 +10,7 @@ namespace RoR2
 {
     public partial class ModelLocator : MonoBehaviour
     {
-        public Transform modelTransform, modelBaseTransform, modelParentTransform;
-        public bool autoUpdateModelTransform = true, dontDetatchFromParent;
+        public Transform modelTransform, modelParentTransform;
     }
 
     public partial class CharacterModel : MonoBehaviour
@@ -22,7 +21,7 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
+            public bool ignoreOverlays;
         }
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
@@ -41,9 +40,6 @@ namespace RoR2
         [Serializable]
         public partial struct NameTransformPair { public string name; public Transform transform; }
         public NameTransformPair[] transformPairs = new NameTransformPair[0];
-        public int FindChildIndex(string childName) => Array.FindIndex(transformPairs, p => p.name == childName);
-        public Transform FindChild(int i) => i >= 0 && i < transformPairs.Length ? transformPairs[i].transform : null;
-        public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
     }
 
     /// <summary>The skins of a model. Start applies the skin its owner's loadout picks (or the first).</summary>
@@ -74,8 +70,8 @@ namespace RoR2
     {
         [Serializable] public partial struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
         [Serializable] public partial struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        [Serializable] public partial struct ProjectileGhostReplacement { public GameObject projectilePrefab, projectileGhostReplacementPrefab; }
-        [Serializable] public partial struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
+        [Serializable] public partial struct ProjectileGhostReplacement { }
+        [Serializable] public partial struct MinionSkinReplacement { }
         public SkinDef[] baseSkins = new SkinDef[0];
         public Sprite icon;
         public string nameToken;
@@ -150,16 +146,10 @@ namespace RoR2
         public DisplayRuleGroup[] runtimeItemRuleGroups = new DisplayRuleGroup[0];
         public DisplayRuleGroup[] runtimeEquipmentRuleGroups = new DisplayRuleGroup[0];
     }
-    [Serializable] public partial struct ItemDisplayRule
-    {
-        public GameObject followerPrefab;
-        public string childName;
-        public Vector3 localPos, localAngles, localScale;
-    }
+    [Serializable] public partial struct ItemDisplayRule { }
     [Serializable] public partial struct DisplayRuleGroup
     {
         public ItemDisplayRule[] rules;
-        public bool isEmpty => rules == null || rules.Length == 0;
     }
 
     public partial class ModelPanelParameters : MonoBehaviour

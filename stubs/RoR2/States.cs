@@ -84,8 +84,6 @@ namespace RoR2
         public float finalRechargeInterval => baseRechargeInterval;
         public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
-        public bool isCombatSkill => skillDef && skillDef.isCombatSkill;
-        public Sprite icon => skillDef ? skillDef.GetCurrentIcon(this) : null;
 
         void Awake()
         {
@@ -113,7 +111,6 @@ namespace RoR2
             return true;
         }
         public void DeductStock(int count) => stock = Mathf.Max(0, stock - count);
-        public void AddOneStock() => stock = Mathf.Min(maxStock, stock + 1);
         public void RestockSteplike()
         {
             stock = Mathf.Min(maxStock, stock + (skillDef ? skillDef.rechargeStock : 1));
@@ -137,13 +134,11 @@ namespace RoR2
         public struct PassiveSkill
         {
             public bool enabled;
-            public string skillNameToken, skillDescriptionToken, keywordToken;
+            public string skillNameToken, skillDescriptionToken;
             public Sprite icon;
         }
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-        public GenericSkill FindSkill(string skillName) => allSkills.FirstOrDefault(s => s.skillName == skillName);
     }
 }
 namespace RoR2.Skills
@@ -151,13 +146,12 @@ namespace RoR2.Skills
     public partial class SkillDef : ScriptableObject
     {
         public string skillName, skillNameToken, skillDescriptionToken;
-        public string[] keywordTokens = new string[0];
         public SerializableEntityStateType activationState;
         public string activationStateMachineName = "Weapon";
         public InterruptPriority interruptPriority = InterruptPriority.Any;
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, stockToConsume = 1;
-        public bool beginSkillCooldownOnSkillEnd, fullRestockOnAssign = true, dontAllowPastMaxStocks, resetCooldownTimerOnUse;
+        public bool beginSkillCooldownOnSkillEnd, fullRestockOnAssign = true, resetCooldownTimerOnUse;
         public bool isCombatSkill = true, mustKeyPress, cancelSprintingOnActivation = true, canceledFromSprinting;
         public Sprite icon;
         public int requiredStock = 1;
@@ -204,13 +198,10 @@ namespace EntityStates
         public Transform transform => outer ? outer.transform : null;
         public T GetComponent<T>() => outer ? outer.GetComponent<T>() : default;
         public RoR2.CharacterBody characterBody => GetComponent<RoR2.CharacterBody>();
-        public RoR2.HealthComponent healthComponent => GetComponent<RoR2.HealthComponent>();
         public RoR2.CharacterMotor characterMotor => GetComponent<RoR2.CharacterMotor>();
         public RoR2.CharacterDirection characterDirection => GetComponent<RoR2.CharacterDirection>();
         public RoR2.InputBankTest inputBank => GetComponent<RoR2.InputBankTest>();
         public RoR2.SkillLocator skillLocator => GetComponent<RoR2.SkillLocator>();
-        public RoR2.ModelLocator modelLocator => GetComponent<RoR2.ModelLocator>();
-        public Rigidbody rigidbody => GetComponent<Rigidbody>();
         public bool isAuthority => RoR2.Util.HasEffectiveAuthority(gameObject);
 
         public virtual void OnEnter() { }
@@ -240,19 +231,10 @@ namespace EntityStates
             if (!b) return;
             damageStat = b.damage; attackSpeedStat = b.attackSpeed; moveSpeedStat = b.moveSpeed; critStat = b.crit;
         }
-        public bool RollCrit() => characterBody && characterBody.RollCrit();
     }
     public partial class BaseSkillState : BaseState
     {
         public RoR2.GenericSkill activatorSkillSlot;
-        public bool IsKeyDownAuthority()
-        {
-            var ib = inputBank;
-            if (!isAuthority || !ib || !activatorSkillSlot || !skillLocator) return false;
-            var l = skillLocator;
-            return activatorSkillSlot == l.primary ? ib.skill1.down : activatorSkillSlot == l.secondary ? ib.skill2.down
-                : activatorSkillSlot == l.utility ? ib.skill3.down : activatorSkillSlot == l.special && ib.skill4.down;
-        }
     }
     public partial class BaseCharacterMain : BaseState { }
     /// <summary>Turns the input bank into movement, sprint, jumps and skill activations.</summary>
@@ -347,9 +329,7 @@ namespace EntityStates
     {
         [SerializeField] private Type _stateType;
         public SerializableEntityStateType(Type stateType) { _stateType = stateType; }
-        public SerializableEntityStateType(string typeName) { _stateType = Type.GetType(typeName); }
         public Type stateType { get => _stateType; set => _stateType = value; }
-        public string typeName => _stateType?.AssemblyQualifiedName ?? "";
         public EntityState Instantiate() =>
             _stateType != null && typeof(EntityState).IsAssignableFrom(_stateType) ? (EntityState)Activator.CreateInstance(_stateType) : null;
     }
