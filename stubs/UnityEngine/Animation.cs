@@ -16,13 +16,10 @@ namespace UnityEngine
     {
         [SerializeField] List<string> names = new List<string>();
         [SerializeField] List<AnimationClip> clips = new List<AnimationClip>();
-        [SerializeField] AnimationClip defaultClip;
-        [SerializeField] public bool playAutomatically = true;
         [SerializeField] public WrapMode wrapMode;
         [SerializeField] public AnimationCullingType cullingType;
         readonly List<AnimationState> states = new List<AnimationState>();
 
-        public AnimationClip clip { get => defaultClip; set => defaultClip = value; }
         List<AnimationState> States()
         {
             // States are made on first use from the serialised clip list (a clone builds its own).
@@ -40,10 +37,7 @@ namespace UnityEngine
             names.Add(newName); clips.Add(clip);
         }
         public AnimationClip GetClip(string name) { int i = names.IndexOf(name); return i >= 0 ? clips[i] : null; }
-        public bool isPlaying => States().Any(s => s.enabled);
-        public bool IsPlaying(string name) => this[name]?.enabled ?? false;
 
-        public bool Play() => defaultClip != null && Play(names[clips.IndexOf(defaultClip)]);
         public bool Play(string name, PlayMode mode = PlayMode.StopSameLayer)
         {
             var st = this[name];
@@ -65,7 +59,6 @@ namespace UnityEngine
                 if (s != st && s.enabled && (mode == PlayMode.StopAll || s.layer == st.layer)) s.fadeRate = -1f / fadeLength;
         }
         public void Stop() { foreach (var s in States()) s.Stop(); }
-        public void Stop(string name) => this[name]?.Stop();
 
         /// <summary>Applies the strongest enabled state to the rig at its current time.</summary>
         public void Sample()
@@ -75,7 +68,6 @@ namespace UnityEngine
             best?.clip.SampleAnimation(gameObject, best.SampleTime);
         }
 
-        void Start() { if (playAutomatically && defaultClip != null) Play(); }
         void Update()
         {
             float dt = Time.deltaTime;
@@ -109,7 +101,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public WrapMode wrapMode { get; set; }
         public float length => clip ? clip.length : 0f;
-        public float normalizedTime { get => length > 0f ? time / length : 0f; set => time = value * length; }
         internal void Stop() { enabled = false; time = 0f; weight = 0f; fadeRate = 0f; }
         internal float SampleTime =>
             wrapMode == WrapMode.Loop ? Mathf.Repeat(time, length) : wrapMode == WrapMode.PingPong ? Mathf.PingPong(time, length) : Mathf.Clamp(time, 0f, length);
@@ -223,28 +214,6 @@ namespace UnityEngine
             return new AnimationCurve(new Keyframe(t0, v0, 0f, slope), new Keyframe(t1, v1, slope, 0f));
         }
         public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
-        public static AnimationCurve Constant(float t0, float t1, float v) => new AnimationCurve(new Keyframe(t0, v), new Keyframe(t1, v));
-
-        /// <summary>Adds a key whose tangents follow its neighbours (a smooth key); returns its index, or -1 if a key already sits at that time.</summary>
-        public int AddKey(float time, float value)
-        {
-            int i = AddKey(new Keyframe(time, value));
-            if (i < 0) return i;
-            float left = i > 0 ? (value - ks[i - 1].value) / (time - ks[i - 1].time) : float.NaN;
-            float right = i + 1 < ks.Length ? (ks[i + 1].value - value) / (ks[i + 1].time - time) : float.NaN;
-            float tan = float.IsNaN(left) ? (float.IsNaN(right) ? 0f : right) : float.IsNaN(right) ? left : (left + right) * 0.5f;
-            ks[i].inTangent = ks[i].outTangent = tan;
-            return i;
-        }
-        public int AddKey(Keyframe key)
-        {
-            if (ks.Any(k => k.time == key.time)) return -1;
-            var list = ks.ToList();
-            int i = list.FindIndex(k => k.time > key.time);
-            if (i < 0) i = list.Count;
-            list.Insert(i, key); ks = list.ToArray();
-            return i;
-        }
 
         /// <summary>Cubic Hermite between the keys around <paramref name="time"/> using their tangents; an infinite tangent holds the left value.</summary>
         public float Evaluate(float time)

@@ -19,7 +19,6 @@ namespace UnityEngine
         public bool isDynamic { get; private set; }
         public void MarkDynamic() => isDynamic = true;
 
-        public int vertexCount => verts.Length;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Color[] colors { get => (Color[])cols.Clone(); set => cols = (Color[])(value ?? new Color[0]).Clone(); }
@@ -39,7 +38,6 @@ namespace UnityEngine
             get => subMeshes.SelectMany(t => t).ToArray();
             set { subMeshes = new List<int[]> { Check(value) }; RecalculateBounds(); }
         }
-        public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds = true)
         {
             subMeshCount = Math.Max(subMeshCount, submesh + 1);
@@ -91,12 +89,5 @@ namespace UnityEngine
     {
         [SerializeField] Mesh meshRef;
         public Mesh sharedMesh { get => meshRef; set => meshRef = value; }
-        /// <summary>Like Unity, the first read of <c>mesh</c> gives this filter its own copy of a shared mesh.</summary>
-        bool own;
-        public Mesh mesh
-        {
-            get { if (meshRef && !own) { meshRef = Instantiate(meshRef); own = true; } return meshRef; }
-            set { meshRef = value; own = true; }
-        }
     }
 }

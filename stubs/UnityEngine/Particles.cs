@@ -67,7 +67,6 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType { get => m.G(ParticleSystemShapeType.Cone); set => m.S(value); }
             public float radius { get => m.G(1f); set => m.S(value); }
             public float radiusThickness { get => m.G(1f); set => m.S(value); }
-            public float angle { get => m.G(25f); set => m.S(value); }
             public Vector3 rotation { get => m.G(Vector3.zero); set => m.S(value); }
         }
         public struct SizeOverLifetimeModule
@@ -149,10 +148,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this()
-            { mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curveMax = max; }
-            public float constant { get => constantMax; set => constantMax = value; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
             public static implicit operator MinMaxCurve(float v) => new MinMaxCurve(v);
             /// <summary>The value at normalised time <paramref name="time"/>, <paramref name="lerp"/> choosing between min and max.</summary>
             public float Evaluate(float time, float lerp = 1f)
@@ -172,28 +167,19 @@ namespace UnityEngine
         {
             public ParticleSystemGradientMode mode;
             public Color colorMin, colorMax;
-            public Gradient gradientMin, gradientMax;
+            public Gradient gradientMax;
             public MinMaxGradient(Color c) : this() { mode = ParticleSystemGradientMode.Color; colorMin = colorMax = c; }
-            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
             public MinMaxGradient(Gradient g) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = g; }
-            public Color color { get => colorMax; set => colorMax = value; }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
             public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c);
             public static implicit operator MinMaxGradient(Gradient g) => new MinMaxGradient(g);
-            public Color Evaluate(float time, float lerp = 1f) =>
-                mode == ParticleSystemGradientMode.Color ? colorMax
-                : mode == ParticleSystemGradientMode.TwoColors ? Color.Lerp(colorMin, colorMax, lerp)
-                : gradientMax?.Evaluate(time) ?? Color.white;
         }
 
         /// <summary>Per-particle overrides for Emit; a field left unset takes the main module's value.</summary>
         public struct EmitParams
         {
             float? life, size; Color32? col;
-            public Vector3 position, velocity, rotation3D, angularVelocity3D, startSize3D, axisOfRotation;
-            public float rotation, angularVelocity;
-            public bool applyShapeToPosition;
-            public uint randomSeed;
+            public Vector3 position, velocity, rotation3D;
+            public float rotation;
             public float startLifetime { get => life ?? 0f; set => life = value; }
             public float startSize { get => size ?? 0f; set => size = value; }
             public Color32 startColor { get => col ?? new Color32(255, 255, 255, 255); set => col = value; }
@@ -203,9 +189,6 @@ namespace UnityEngine
         // -- Playback and particle counting --------------------------------
         public bool isPlaying { get { Step(); return (playing ?? main.playOnAwake) && gameObject.activeInHierarchy; } }
         public bool isEmitting => isPlaying && (emitting ?? true);
-        public bool isStopped => !isPlaying && particleCount == 0;
-        public int particleCount { get { Step(); return deaths.Count; } }
-        public float time => isPlaying ? Time.time - playedAt : 0f;
 
         IEnumerable<ParticleSystem> Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play() => Play(true);
@@ -228,7 +211,6 @@ namespace UnityEngine
                 if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) { p.deaths.Clear(); p.playing = false; }
             }
         }
-        public void Clear(bool withChildren = true) { foreach (var p in Family(withChildren)) p.deaths.Clear(); }
         public void Emit(int count) => Emit(new EmitParams(), count);
         public void Emit(EmitParams ep, int count)
         {

@@ -12,29 +12,15 @@ namespace UnityEngine
         [SerializeField] ShadowCastingMode castMode = ShadowCastingMode.On;
         [SerializeField] Bounds? boundsOverride;
         MaterialPropertyBlock block;
-        bool ownMaterials;
         public bool enabled { get => on; set => on = value; }
         public ShadowCastingMode shadowCastingMode { get => castMode; set => castMode = value; }
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; } }
-        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? new Material[0]).Clone(); }
-        /// <summary>As in Unity, reading <c>material(s)</c> gives this renderer its own copies of the shared materials.</summary>
-        public Material[] materials
-        {
-            get
-            {
-                if (!ownMaterials) { mats = mats.Select(m => m ? new Material(m) { name = m.name + " (Instance)" } : m).ToArray(); ownMaterials = true; }
-                return (Material[])mats.Clone();
-            }
-            set { sharedMaterials = value; ownMaterials = true; }
-        }
-        public Material material { get => materials.FirstOrDefault(); set { sharedMaterial = value; ownMaterials = true; } }
         public void SetPropertyBlock(MaterialPropertyBlock b)
         {
             if (b == null) { block = null; return; }
             block = block ?? new MaterialPropertyBlock();
             block.props.CopyFrom(b.props);
         }
-        public void GetPropertyBlock(MaterialPropertyBlock into) { into.Clear(); if (block != null) into.props.CopyFrom(block.props); }
 
         /// <summary>The bounds in the space of <see cref="BoundsSpace"/>: set explicitly, or what the renderer holds.</summary>
         public Bounds localBounds { get => boundsOverride ?? OwnBounds(); set => boundsOverride = value; }
@@ -80,8 +66,6 @@ namespace UnityEngine
         public void Clear() { }
     }
 
-    public partial class LineRenderer : Renderer { }
-
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
     public partial class Light : Behaviour
@@ -119,25 +103,6 @@ namespace UnityEngine
         {
             colorKeys = colors.OrderBy(k => k.time).ToArray();
             alphaKeys = alphas.OrderBy(k => k.time).ToArray();
-        }
-        /// <summary>Blends linearly between the keys around <paramref name="t"/>, colour and alpha apart.</summary>
-        public Color Evaluate(float t)
-        {
-            var c = Blend(colorKeys.Select(k => (k.time, (Vector4)k.color)).ToArray(), t);
-            var a = Blend(alphaKeys.Select(k => (k.time, new Vector4(k.alpha, 0, 0, 0))).ToArray(), t);
-            return new Color(c.x, c.y, c.z, a.x);
-        }
-        static Vector4 Blend((float t, Vector4 v)[] keys, float t)
-        {
-            if (keys.Length == 0) return Vector4.one;
-            if (t <= keys[0].t) return keys[0].v;
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= keys[i].t)
-                {
-                    float s = (t - keys[i - 1].t) / Mathf.Max(1e-6f, keys[i].t - keys[i - 1].t);
-                    return keys[i - 1].v * (1f - s) + keys[i].v * s;
-                }
-            return keys[keys.Length - 1].v;
         }
     }
 }

@@ -13,11 +13,9 @@ namespace UnityEngine
     {
         public List<string> keys = new List<string>();
         public List<object> values = new List<object>();
-        public bool Has(string k) => keys.Contains(k);
         public T Get<T>(string k, T def = default) { int i = keys.IndexOf(k); return i >= 0 && values[i] is T v ? v : def; }
         public void Set(string k, object v) { int i = keys.IndexOf(k); if (i >= 0) values[i] = v; else { keys.Add(k); values.Add(v); } }
         public void CopyFrom(Bag b) { keys = new List<string>(b.keys); values = new List<object>(b.values); }
-        public void Clear() { keys.Clear(); values.Clear(); }
     }
 
     public partial class Texture : Object
@@ -47,7 +45,6 @@ namespace UnityEngine
             for (int i = 0; i < levels.Length; i++) levels[i] = new Color[Math.Max(1, w >> i) * Math.Max(1, h >> i)];
         }
         public int mipmapCount => levels.Length;
-        public Color[] GetPixels(int miplevel = 0) => (Color[])levels[miplevel].Clone();
         public Color32[] GetPixels32(int miplevel = 0) => levels[miplevel].Select(c => (Color32)c).ToArray();
         public void SetPixels(Color[] colors, int miplevel = 0)
         {
@@ -85,9 +82,8 @@ namespace UnityEngine
             t.SetPixels(Enumerable.Repeat(c, 16).ToArray());
             return t;
         }
-        static Texture2D black, white;
+        static Texture2D black;
         public static Texture2D blackTexture => black ? black : black = Solid(Color.black, "UnityBlack");
-        public static Texture2D whiteTexture => white ? white : white = Solid(Color.white, "UnityWhite");
     }
 
     public partial class Sprite : Object
@@ -154,37 +150,20 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string name) => shaderRef && shaderRef.FindPropertyIndex(name) >= 0;
-        public bool HasProperty(int id) => HasProperty(Shader.IdName(id));
         public void SetColor(string name, Color c) => props.Set(name, c);
-        public void SetColor(int id, Color c) => SetColor(Shader.IdName(id), c);
         public Color GetColor(string name) => props.Get(name, Color.white);
-        public Color GetColor(int id) => GetColor(Shader.IdName(id));
         public void SetFloat(string name, float v) => props.Set(name, v);
-        public void SetFloat(int id, float v) => SetFloat(Shader.IdName(id), v);
-        public float GetFloat(string name) => props.Get(name, 0f);
-        public float GetFloat(int id) => GetFloat(Shader.IdName(id));
         public void SetInt(string name, int v) => SetFloat(name, v);
-        public void SetInt(int id, int v) => SetFloat(id, v);
         public void SetTexture(string name, Texture t) => props.Set(name, t);
-        public void SetTexture(int id, Texture t) => SetTexture(Shader.IdName(id), t);
         public Texture GetTexture(string name) => props.Get<Texture>(name);
-        public Texture GetTexture(int id) => GetTexture(Shader.IdName(id));
         public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); }
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     public partial class MaterialPropertyBlock
     {
         internal readonly Bag props = new Bag();
-        public void Clear() => props.Clear();
         public void SetFloat(string name, float v) => props.Set(name, v);
         public void SetFloat(int id, float v) => SetFloat(Shader.IdName(id), v);
-        public float GetFloat(string name) => props.Get(name, 0f);
-        public float GetFloat(int id) => GetFloat(Shader.IdName(id));
-        public void SetColor(string name, Color c) => props.Set(name, c);
-        public void SetColor(int id, Color c) => SetColor(Shader.IdName(id), c);
-        public Color GetColor(string name) => props.Get(name, Color.clear);
-        public Color GetColor(int id) => GetColor(Shader.IdName(id));
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }

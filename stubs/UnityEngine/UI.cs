@@ -23,11 +23,7 @@ namespace UnityEngine.UI
     public partial class Graphic : Behaviour
     {
         [SerializeField] Color tint = Color.white;
-        [SerializeField] Material mat;
-        [SerializeField] bool raycast = true;
         public Color color { get => tint; set => tint = value; }
-        public Material material { get => mat; set => mat = value; }
-        public bool raycastTarget { get => raycast; set => raycast = value; }
         public RectTransform rectTransform => transform as RectTransform;
     }
 
@@ -40,14 +36,13 @@ namespace UnityEngine.UI
         [SerializeField] FillMethod method = FillMethod.Radial360;
         [SerializeField] float amount = 1f;
         [SerializeField] int origin;
-        [SerializeField] bool clockwise = true, aspect;
+        [SerializeField] bool aspect;
         public Sprite sprite { get => sp; set => sp = value; }
         public Type type { get => kind; set => kind = value; }
         public FillMethod fillMethod { get => method; set => method = value; }
         /// <summary>Clamped to 0..1 as Unity does.</summary>
         public float fillAmount { get => amount; set => amount = Mathf.Clamp01(value); }
         public int fillOrigin { get => origin; set => origin = value; }
-        public bool fillClockwise { get => clockwise; set => clockwise = value; }
         public bool preserveAspect { get => aspect; set => aspect = value; }
     }
 
