@@ -48,7 +48,6 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object o) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)InstantiateCore(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)InstantiateCore(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)InstantiateCore(original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
@@ -56,7 +55,6 @@ namespace UnityEngine
             var o = InstantiateCore(original, parent, false, position, rotation);
             return (T)o;
         }
-        public static Object Instantiate(Object original) => InstantiateCore(original, null, false);
         static Object InstantiateCore(Object original, Transform parent, bool stays, Vector3? pos = null, Quaternion? rot = null)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
@@ -73,10 +71,8 @@ namespace UnityEngine
             return clone;
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Engine.AllObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>().Where(c => !(c is Behaviour b) || b.enabled).ToArray();
-        protected object MemberwiseCloneInternal() => MemberwiseClone();
     }
 
     public partial class ScriptableObject : Object
@@ -94,11 +90,9 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         bool selfActive = true;
-        internal bool isPrefabRoot;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
         {
@@ -110,7 +104,6 @@ namespace UnityEngine
         internal GameObject(string name, bool bare) { this.name = name; }
         public bool activeSelf => selfActive;
         public bool activeInHierarchy => !destroyed && selfActive && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public Scene scene => new Scene();
         public void SetActive(bool value)
         {
             if (selfActive == value) return;
@@ -145,12 +138,8 @@ namespace UnityEngine
         }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type t) => components.FirstOrDefault(c => !c.destroyed && t.IsInstanceOfType(c));
-        public Component GetComponent(string typeName) => components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == typeName);
         public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null && !(c is Object o && !o); }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public Component[] GetComponents(Type t) => components.Where(c => !c.destroyed && t.IsInstanceOfType(c)).ToArray();
-        public void GetComponents<T>(List<T> into) { into.Clear(); into.AddRange(GetComponents<T>()); }
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -159,8 +148,6 @@ namespace UnityEngine
             Collect(transform, includeInactive, list);
             return list.ToArray();
         }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> into) { into.Clear(); into.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> into) => GetComponentsInChildren(false, into);
         static void Collect<T>(Transform t, bool inactive, List<T> into)
         {
             if (!inactive && !t.gameObject.activeInHierarchy) return;
@@ -178,27 +165,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (var t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
-            return list.ToArray();
-        }
-        public static GameObject Find(string name)
-        {
-            if (name.Contains("/"))
-            {
-                var parts = name.Split(new[] { '/' }, 2);
-                var root = Engine.roots.FirstOrDefault(g => g && g.name == parts[0] && g.activeInHierarchy);
-                return root ? root.transform.Find(parts[1])?.gameObject : null;
-            }
-            return Engine.AllObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-        }
-        public void SendMessage(string method, object arg = null, SendMessageOptions opts = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in GetComponents<MonoBehaviour>()) Engine.Message(c, method, arg);
-        }
 
         internal void DestroyNow()
         {
@@ -213,20 +179,11 @@ namespace UnityEngine
         }
     }
 
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
-    public partial struct Scene
-    {
-        public bool IsValid() => true;
-        public string name => "stage";
-    }
-
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0, m_Type1;
         public RequireComponent(Type t) { m_Type0 = t; }
-        public RequireComponent(Type t, Type u) { m_Type0 = t; m_Type1 = u; }
     }
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
@@ -234,32 +191,21 @@ namespace UnityEngine
         public int order { get; }
         public DefaultExecutionOrder(int order) { this.order = order; }
     }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
 
     public partial class Component : Object
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public new string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.CompareTag(t);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => gameObject.GetComponent(t);
         public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> into) => gameObject.GetComponents(into);
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> into) => gameObject.GetComponentsInChildren(includeInactive, into);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string method, object arg = null, SendMessageOptions opts = SendMessageOptions.RequireReceiver) => gameObject.SendMessage(method, arg, opts);
         internal virtual void Teardown(bool wasActive) { destroyed = true; }
         internal void DestroyNow()
         {
@@ -289,7 +235,6 @@ namespace UnityEngine
                 }
             }
         }
-        public bool isActiveAndEnabled => on && gameObject != null && gameObject.activeInHierarchy;
         internal override void Teardown(bool wasActive)
         {
             if (wasActive && enabledCalled) { enabledCalled = false; Engine.Message(this, "OnDisable"); }
@@ -298,71 +243,17 @@ namespace UnityEngine
         }
     }
 
-    public partial class MonoBehaviour : Behaviour
-    {
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            var co = new Coroutine { owner = this, stack = new Stack<IEnumerator>() };
-            co.stack.Push(routine);
-            Engine.coroutines.Add(co);
-            co.Step();
-            return co;
-        }
-        public void StopCoroutine(Coroutine co) { if (co != null) co.done = true; }
-        public void StopAllCoroutines() { foreach (var c in Engine.coroutines) if (c.owner == this) c.done = true; }
-        public void Invoke(string method, float time) => Engine.invokes.Add((this, method, Time.time + time));
-        public void CancelInvoke() => Engine.invokes.RemoveAll(i => i.Item1 == this);
-        public void CancelInvoke(string method) => Engine.invokes.RemoveAll(i => i.Item1 == this && i.Item2 == method);
-        public bool IsInvoking(string method) => Engine.invokes.Any(i => i.Item1 == this && i.Item2 == method);
-        public static void print(object o) => Debug.Log(o);
-    }
-
-    public class YieldInstruction { }
-    public sealed class Coroutine : YieldInstruction
-    {
-        internal MonoBehaviour owner;
-        internal Stack<IEnumerator> stack;
-        internal bool done;
-        internal float waitUntil;
-        internal bool waitFixed;
-        internal void Step()
-        {
-            while (!done && stack.Count > 0)
-            {
-                if (!owner || !owner.gameObject.activeInHierarchy) { done = true; return; }
-                var top = stack.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); done = true; return; }
-                if (!more) { stack.Pop(); continue; }
-                switch (top.Current)
-                {
-                    case WaitForSeconds w: waitUntil = Time.time + w.seconds; return;
-                    case WaitForFixedUpdate _: waitFixed = true; return;
-                    case IEnumerator nested: stack.Push(nested); continue;
-                    default: return;
-                }
-            }
-            done = true;
-        }
-    }
-    public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float s) { seconds = s; } }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public partial class MonoBehaviour : Behaviour { }
 
     public static partial class Time
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledTime => fixedTime;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => (float)Engine.clock.Elapsed.TotalSeconds;
-        public static float timeSinceLevelLoad => time;
         public static bool inFixedTimeStep { get; internal set; }
     }
 
@@ -370,28 +261,22 @@ namespace UnityEngine
     {
         /// <summary>Where engine log lines go; the host may replace it.</summary>
         public static Action<string, string> Sink = (level, msg) => Console.Error.WriteLine("[" + level + "] " + msg);
-        public static void Log(object o) => Sink("Info", o?.ToString());
-        public static void LogWarning(object o) => Sink("Warning", o?.ToString());
         public static void LogError(object o) => Sink("Error", o?.ToString());
         public static void LogException(Exception e) => Sink("Exception", e.ToString());
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c, float d = 0f) { }
     }
 
     /// <summary>
     /// The frame loop. The host calls <see cref="Frame"/> once per rendered frame; it runs the fixed
-    /// steps that fall inside it, Update, LateUpdate, coroutines, Invoke calls and delayed destroys.
+    /// steps that fall inside it, Update, LateUpdate and delayed destroys.
     /// </summary>
     public static class Engine
     {
         internal static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         internal static readonly List<GameObject> roots = new List<GameObject>();
         internal static readonly List<(Object, float)> pendingDestroy = new List<(Object, float)>();
-        internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
-        internal static readonly List<(MonoBehaviour, string, float)> invokes = new List<(MonoBehaviour, string, float)>();
         static float fixedAccumulator;
-        /// <summary>Hooks the other stand-ins run once per fixed step (before the scripts) and once per frame.</summary>
-        public static event Action BeforeFixedUpdate, AfterFixedUpdate, BeforeUpdate;
+        /// <summary>A hook the other stand-ins run once per frame, before the scripts' Update.</summary>
+        public static event Action BeforeUpdate;
 
         internal static IEnumerable<GameObject> AllObjects()
         {
@@ -469,13 +354,10 @@ namespace UnityEngine
                 fixedAccumulator -= Time.fixedDeltaTime;
                 Time.fixedTime += Time.fixedDeltaTime;
                 Time.inFixedTimeStep = true;
-                BeforeFixedUpdate?.Invoke();
                 var fixedList = Live();
                 foreach (var b in fixedList)
                     if (!b.started && b.enabled && b.gameObject.activeInHierarchy) { b.started = true; Message(b, "Start"); }
                 Run(fixedList, "FixedUpdate");
-                AfterFixedUpdate?.Invoke();
-                foreach (var co in coroutines.ToArray()) if (co.waitFixed && !co.done) { co.waitFixed = false; co.Step(); }
                 Time.inFixedTimeStep = false;
             }
             BeforeUpdate?.Invoke();
@@ -483,26 +365,12 @@ namespace UnityEngine
             foreach (var b in live)
                 if (!b.started && b.enabled && b.gameObject.activeInHierarchy) { b.started = true; Message(b, "Start"); }
             Run(live, "Update");
-            foreach (var inv in invokes.Where(i => i.Item3 <= Time.time).ToArray())
-            {
-                invokes.Remove(inv);
-                if (inv.Item1) Message(inv.Item1, inv.Item2);
-            }
-            foreach (var co in coroutines.ToArray())
-                if (!co.done && !co.waitFixed && co.waitUntil <= Time.time) { co.waitUntil = 0; co.Step(); }
-            coroutines.RemoveAll(c => c.done);
             Run(Live(), "LateUpdate");
             foreach (var d in pendingDestroy.Where(p => p.Item2 <= Time.time).ToArray())
             {
                 pendingDestroy.Remove(d);
                 Object.DestroyImmediate(d.Item1);
             }
-        }
-
-        /// <summary>Runs frames of <paramref name="dt"/> until <paramref name="seconds"/> have passed.</summary>
-        public static void Advance(float seconds, float dt = 1f / 60f)
-        {
-            for (float t = 0; t < seconds - 1e-5f; t += dt) Frame(Mathf.Min(dt, seconds - t));
         }
     }
 
