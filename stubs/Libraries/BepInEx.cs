@@ -21,14 +21,13 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>() ?? new BepInPlugin(GetType().FullName, GetType().Name, "0.0.0");
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location, Instance = this };
+            Info = new PluginInfo { Location = GetType().Assembly.Location, Instance = this };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
         }
     }
     public partial class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
         /// <summary>The plugin assembly's path; the host may set it.</summary>
         public string Location { get; set; }
         public BaseUnityPlugin Instance { get; set; }

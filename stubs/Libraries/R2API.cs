@@ -14,7 +14,7 @@ namespace R2API
         {
             get
             {
-                if (!holder) { holder = new GameObject("PrefabAPI prefabs") { hideFlags = HideFlags.HideAndDontSave }; holder.SetActive(false); }
+                if (!holder) { holder = new GameObject("PrefabAPI prefabs"); holder.SetActive(false); }
                 return holder.transform;
             }
         }

@@ -41,7 +41,7 @@ namespace Rewired
         public IEnumerable<ActionElementMap> AllMaps => maps.ToArray();
         public bool DeleteElementMap(int elementMapId) => maps.RemoveAll(m => m.id == elementMapId) > 0;
         public bool DeleteElementMapsWithAction(int actionId) => maps.RemoveAll(m => m.actionId == actionId) > 0;
-        protected ActionElementMap Added(ActionElementMap m) { m.id = nextMapId++; m.controllerMap = this; maps.Add(m); return m; }
+        protected ActionElementMap Added(ActionElementMap m) { m.id = nextMapId++; maps.Add(m); return m; }
     }
 
     public partial class KeyboardMap : ControllerMap
@@ -50,7 +50,7 @@ namespace Rewired
         /// <summary>A copy with copies of every element map (ids kept).</summary>
         public KeyboardMap(KeyboardMap source)
         {
-            foreach (var m in source.maps) { var c = m.Copy(); c.controllerMap = this; maps.Add(c); }
+            foreach (var m in source.maps) { maps.Add(m.Copy()); }
         }
         /// <summary>Binds <paramref name="keyCode"/> to the action; the element id is the keyboard's id for that key.</summary>
         public bool CreateElementMap(int actionId, Pole axisContribution, KeyCode keyCode, ModifierKeyFlags modifierKeyFlags)
@@ -93,7 +93,6 @@ namespace Rewired
         public ModifierKey modifierKey1 { get; set; }
         public ModifierKey modifierKey2 { get; set; }
         public ModifierKey modifierKey3 { get; set; }
-        public ControllerMap controllerMap { get; internal set; }
         internal ActionElementMap Copy() => (ActionElementMap)MemberwiseClone();
     }
 

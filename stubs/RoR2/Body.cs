@@ -219,7 +219,6 @@ namespace RoR2
         public float combinedHealth => health;
         public float fullCombinedHealth => fullHealth;
         public bool alive => health > 0f;
-        public GameObject lastHitAttacker { get; private set; }
         bool dead;
 
         public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.ChainTakeDamage(TakeDamageOriginal)(this, damageInfo);
@@ -235,7 +234,6 @@ namespace RoR2
             float armor = b ? b.armor : 0f;
             if ((info.damageType.damageType & DamageType.BypassArmor) == 0)
                 d *= armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
-            lastHitAttacker = info.attacker;
             health -= d;
             if ((info.damageType.damageType & DamageType.NonLethal) != 0) health = Mathf.Max(health, 1f);
             if (b && b.characterMotor && info.force != Vector3.zero) b.characterMotor.ApplyForce(info.force);
@@ -250,7 +248,6 @@ namespace RoR2
         public void Suicide(GameObject killerOverride = null)
         {
             if (!alive) return;
-            lastHitAttacker = killerOverride;
             health = 0f;
             Die();
         }

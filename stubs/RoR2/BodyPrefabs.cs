@@ -35,7 +35,7 @@ namespace RoR2
         {
             if (!holder)
             {
-                holder = new GameObject("StockPrefabs") { hideFlags = HideFlags.HideAndDontSave };
+                holder = new GameObject("StockPrefabs");
                 holder.SetActive(false);
                 Object.DontDestroyOnLoad(holder);
             }

@@ -17,7 +17,6 @@ namespace RoR2
         public string displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken;
         public Color primaryColor;
         public float desiredSortPosition;
-        public SurvivorIndex survivorIndex = SurvivorIndex.None;
     }
     public enum SurvivorIndex { None = -1 }
 
@@ -44,7 +43,6 @@ namespace RoR2
         internal static void Set(IEnumerable<SurvivorDef> all)
         {
             defs = all.Where(d => d).Distinct().ToArray();
-            for (int i = 0; i < defs.Length; i++) defs[i].survivorIndex = (SurvivorIndex)i;
         }
         public static SurvivorIndex FindSurvivorIndex(string survivorName) => (SurvivorIndex)Array.FindIndex(defs, d => d.cachedName == survivorName);
         public static SurvivorDef GetSurvivorDef(SurvivorIndex i) => (int)i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
@@ -54,7 +52,6 @@ namespace RoR2
     {
         /// <summary>Fired once, after every content pack is loaded and the catalogs are filled.</summary>
         public static Action onLoad;
-        public static bool loadFinished { get; internal set; }
     }
 
     public static partial class LegacyResourcesAPI
@@ -163,8 +160,6 @@ namespace RoR2.ContentManagement
     {
         public delegate void AddContentPackProviderDelegate(IContentPackProvider provider);
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
-        /// <summary>The packs the providers generated, in provider order.</summary>
-        public static ContentPack[] allLoadedContentPacks { get; private set; } = new ContentPack[0];
         /// <summary>The stock game bodies, registered ahead of any pack's.</summary>
         public static readonly List<string> stockBodyPaths = new List<string> { "Prefabs/CharacterBodies/CommandoBody" };
 
@@ -186,12 +181,10 @@ namespace RoR2.ContentManagement
                 packs.Add(args.output);
             }
             foreach (var p in providers) Run(p.FinalizeAsync(new FinalizeAsyncArgs()));
-            allLoadedContentPacks = packs.ToArray();
 
             BodyCatalog.Set(stockBodyPaths.Select(LegacyResourcesAPI.Load<GameObject>).Concat(packs.SelectMany(k => k.bodyPrefabs)));
             SurvivorCatalog.Set(packs.SelectMany(k => k.survivorDefs));
             EffectCatalog.Set(packs.SelectMany(k => k.effectDefs));
-            RoR2Application.loadFinished = true;
             RoR2Application.onLoad?.Invoke();
         }
 

@@ -46,7 +46,6 @@ namespace RoR2
     {
         /// <summary>Set by <see cref="EffectManager.SpawnEffect"/> before the effect's Start.</summary>
         [NonSerialized] public EffectData effectData;
-        [NonSerialized] public EffectIndex effectIndex = EffectIndex.Invalid;
         public bool applyScale;
         public bool parentToReferencedTransform;
         void Start()
@@ -76,7 +75,7 @@ namespace RoR2
             var data = effectData.Clone();
             var go = Object.Instantiate(effectPrefab, data.origin, data.rotation);
             var ec = go.GetComponent<EffectComponent>();
-            if (ec) { ec.effectData = data; ec.effectIndex = index; }
+            if (ec) ec.effectData = data;
             Spawned.Add(new SpawnedEffect { prefab = effectPrefab, data = data, instance = go, time = Time.time, transmit = transmit });
         }
     }

@@ -75,7 +75,6 @@ namespace RoR2
         [SerializeField] private SkillFamily _skillFamily;
         public SkillFamily skillFamily => _skillFamily;
         public SkillDef skillDef { get; private set; }
-        public SkillDef baseSkill { get; private set; }
         public EntityStateMachine stateMachine { get; private set; }
         public CharacterBody characterBody => GetComponent<CharacterBody>();
         public float rechargeStopwatch;
@@ -98,7 +97,7 @@ namespace RoR2
         }
         void Assign(SkillDef def)
         {
-            baseSkill = skillDef = def;
+            skillDef = def;
             stateMachine = def ? EntityStateMachine.FindByCustomName(gameObject, def.activationStateMachineName) : null;
             rechargeStopwatch = 0f;
         }
@@ -223,13 +222,13 @@ namespace EntityStates
     }
     public partial class BaseState : EntityState
     {
-        public float damageStat, attackSpeedStat = 1f, moveSpeedStat, critStat;
+        public float attackSpeedStat = 1f;
         public override void OnEnter()
         {
             base.OnEnter();
             var b = characterBody;
             if (!b) return;
-            damageStat = b.damage; attackSpeedStat = b.attackSpeed; moveSpeedStat = b.moveSpeed; critStat = b.crit;
+            attackSpeedStat = b.attackSpeed;
         }
     }
     public partial class BaseSkillState : BaseState

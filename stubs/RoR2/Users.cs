@@ -36,7 +36,7 @@ namespace RoR2
             var u = new LocalUser { id = users.Count + 1, userProfile = profile, inputPlayer = new Player(users.Count, "Player" + users.Count) };
             users.Add(u);
             var nu = new GameObject("NetworkUser " + profile?.name).AddComponent<NetworkUser>();
-            nu.localUser = u; nu.userName = profile?.name;
+            nu.localUser = u;
             u.currentNetworkUser = nu;
             u.ApplyUserProfileBindingsToRewiredPlayer();
             return u;
@@ -48,7 +48,6 @@ namespace RoR2
         static readonly List<NetworkUser> instances = new List<NetworkUser>();
         public static IReadOnlyList<NetworkUser> readOnlyInstancesList => instances;
         [NonSerialized] public LocalUser localUser;
-        public string userName;
         /// <summary>The body picked in character select.</summary>
         public BodyIndex bodyIndexPreference = BodyIndex.None;
         public bool isLocalPlayer => localUser != null;

@@ -34,7 +34,6 @@ namespace UnityEngine.Networking
         {
             get { if (id == 0) { id = nextId++; live[id] = this; } return new NetworkInstanceId(id); }
         }
-        public bool isSpawned { get; internal set; }
         internal static NetworkIdentity Find(uint id) => live.TryGetValue(id, out var n) && n ? n : null;
         void OnDestroy() { if (id != 0) live.Remove(id); }
     }
@@ -49,7 +48,6 @@ namespace UnityEngine.Networking
             if (!ni) { Debug.LogError("SpawnObject " + obj + " has no NetworkIdentity"); return; }
             if (!active) { Debug.LogError("SpawnObject for " + obj + ", NetworkServer is not active"); return; }
             _ = ni.netId;
-            ni.isSpawned = true;
         }
         public static void Destroy(GameObject obj)
         {

@@ -7,8 +7,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSave = 52, HideAndDontSave = 61 }
-
     public partial class Object
     {
         static int nextId = 1;
@@ -16,7 +14,6 @@ namespace UnityEngine
         internal void NewId() => id = nextId++;
         internal bool destroyed;
         public string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().Name + ")";
         public override bool Equals(object o) => ReferenceEquals(this, o) || (o == null && destroyed);
