@@ -244,8 +244,10 @@ namespace UnityEngine
 
     public static partial class Time
     {
-        public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; } = 1f / 60f;
+        static float frameTime, frameDelta = 1f / 60f;
+        /// <summary>As in Unity, inside a fixed step these give the fixed step's clock (fixedTime, fixedDeltaTime).</summary>
+        public static float time { get => inFixedTimeStep ? fixedTime : frameTime; internal set => frameTime = value; }
+        public static float deltaTime { get => inFixedTimeStep ? fixedDeltaTime : frameDelta; internal set => frameDelta = value; }
         public static float unscaledTime => time;
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
