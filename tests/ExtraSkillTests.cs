@@ -29,6 +29,12 @@ namespace GaaraMod.Tests
             var gaara = host.SpawnGaara(Vector3.zero);
             var walker = Foe(6f, 30f);
             var behind = Foe(3f, 10f);
+            // A binding that shows X but carries Z's element id fires on Z: applying the profile rebuilds it on X, and X fires.
+            var kb = host.User.userProfile.keyboardMap;
+            int first = ExtraSkillSlots.RewiredAction.FirstExtraSkill.ActionId;
+            kb.AllMaps.First(m => m.actionId == first).elementIdentifierId = Rewired.Keyboard.GetElementIdentifierId(Rewired.KeyboardKeyCode.Z);
+            host.User.ApplyUserProfileBindingsToRewiredPlayer();
+            Assert.Equal(Rewired.Keyboard.GetElementIdentifierId(Rewired.KeyboardKeyCode.X), kb.AllMaps.Single(m => m.actionId == first).elementIdentifierId);
             Press("X", new Vector3(0f, 0f, 20f));
             host.Wait(1f);
             Assert.True((Wall.center - new Vector3(0f, 0f, 20f)).magnitude < 0.1f);

@@ -17,9 +17,9 @@ namespace Rewired
         /// <summary>The host presses (true) or releases (false) a key.</summary>
         public void SetKey(KeyCode key, bool down) { if (down) held.Add((int)key); else held.Remove((int)key); }
         public bool GetKey(KeyboardKeyCode key) => held.Contains((int)key);
-        /// <summary>True while a key bound to the action is held with all of its modifiers.</summary>
+        /// <summary>True while the key of a binding's element id is held with all of its modifiers: the element fires, not the key the binding shows.</summary>
         public bool GetButton(int actionId) =>
-            keyboardMap != null && keyboardMap.AllMaps.Any(m => m.actionId == actionId && GetKey(m.keyboardKeyCode) && ModifiersHeld(m));
+            keyboardMap != null && keyboardMap.AllMaps.Any(m => m.actionId == actionId && GetKey(Keyboard.KeyOf(m.elementIdentifierId)) && ModifiersHeld(m));
         bool ModifiersHeld(ActionElementMap m)
         {
             foreach (var k in new[] { m.modifierKey1, m.modifierKey2, m.modifierKey3 })
@@ -77,6 +77,8 @@ namespace Rewired
     {
         static readonly KeyboardKeyCode[] keys = ((KeyboardKeyCode[])Enum.GetValues(typeof(KeyboardKeyCode))).Where(k => k != KeyboardKeyCode.None).ToArray();
         public static int GetElementIdentifierId(KeyboardKeyCode key) => Array.IndexOf(keys, key);
+        internal static KeyboardKeyCode KeyOf(int elementIdentifierId) =>
+            elementIdentifierId >= 0 && elementIdentifierId < keys.Length ? keys[elementIdentifierId] : KeyboardKeyCode.None;
         public static string GetElementIdentifierName(int elementIdentifierId) =>
             elementIdentifierId >= 0 && elementIdentifierId < keys.Length ? keys[elementIdentifierId].ToString() : "None";
     }
