@@ -355,13 +355,12 @@ namespace RoR2
         }
     }
 
-    /// <summary>Counts the on-hit events raised for hits that landed.</summary>
+    /// <summary>The on-hit events raised for hits that landed; they set off item effects, and no body here carries items.</summary>
     public partial class GlobalEventManager
     {
         public static readonly GlobalEventManager instance = new GlobalEventManager();
-        public int hitEnemyCount, hitAllCount;
-        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { if (damageInfo != null && victim) hitEnemyCount++; }
-        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { if (damageInfo != null) hitAllCount++; }
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { }
+        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
     }
 
     public partial class HurtBox : MonoBehaviour

@@ -68,12 +68,10 @@ namespace RoR2
         public string name;
         public KeyboardMap keyboardMap = DefaultKeyboardMap();
         public Loadout loadout = new Loadout();
-        /// <summary>Set when something asked for the profile to be saved; the host clears it when it saves.</summary>
-        public bool saveRequestPending;
-        public int saveRequests;
         public UserProfile() { }
         public UserProfile(string fileName, string name = null) { this.fileName = fileName; this.name = name ?? fileName; }
-        public void RequestEventualSave() { saveRequestPending = true; saveRequests++; }
+        /// <summary>Profiles live in memory here; there is no profile file to write.</summary>
+        public void RequestEventualSave() { }
 
         /// <summary>The keys a new profile starts with.</summary>
         public static KeyboardMap DefaultKeyboardMap()
