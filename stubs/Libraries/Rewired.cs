@@ -17,9 +17,9 @@ namespace Rewired
         /// <summary>The host presses (true) or releases (false) a key.</summary>
         public void SetKey(KeyCode key, bool down) { if (down) held.Add((int)key); else held.Remove((int)key); }
         public bool GetKey(KeyboardKeyCode key) => held.Contains((int)key);
-        /// <summary>True while a key bound to the action is held with all of its modifiers.</summary>
+        /// <summary>True while the key of a binding's element id is held with all of its modifiers: the element fires, not the key the binding shows.</summary>
         public bool GetButton(int actionId) =>
-            keyboardMap != null && keyboardMap.AllMaps.Any(m => m.actionId == actionId && GetKey(m.keyboardKeyCode) && ModifiersHeld(m));
+            keyboardMap != null && keyboardMap.AllMaps.Any(m => m.actionId == actionId && GetKey(Keyboard.KeyOf(m.elementIdentifierId)) && ModifiersHeld(m));
         bool ModifiersHeld(ActionElementMap m)
         {
             foreach (var k in new[] { m.modifierKey1, m.modifierKey2, m.modifierKey3 })
@@ -39,12 +39,9 @@ namespace Rewired
         static int nextMapId = 1;
         protected readonly List<ActionElementMap> maps = new List<ActionElementMap>();
         public IEnumerable<ActionElementMap> AllMaps => maps.ToArray();
-        public IEnumerable<ActionElementMap> ButtonMaps => maps.Where(m => m.elementType == ControllerElementType.Button).ToArray();
-        public ActionElementMap[] GetElementMapsWithAction(int actionId) => maps.Where(m => m.actionId == actionId).ToArray();
-        public bool ContainsAction(int actionId) => maps.Any(m => m.actionId == actionId);
         public bool DeleteElementMap(int elementMapId) => maps.RemoveAll(m => m.id == elementMapId) > 0;
         public bool DeleteElementMapsWithAction(int actionId) => maps.RemoveAll(m => m.actionId == actionId) > 0;
-        protected ActionElementMap Added(ActionElementMap m) { m.id = nextMapId++; m.controllerMap = this; maps.Add(m); return m; }
+        protected ActionElementMap Added(ActionElementMap m) { m.id = nextMapId++; maps.Add(m); return m; }
     }
 
     public partial class KeyboardMap : ControllerMap
@@ -53,7 +50,7 @@ namespace Rewired
         /// <summary>A copy with copies of every element map (ids kept).</summary>
         public KeyboardMap(KeyboardMap source)
         {
-            foreach (var m in source.maps) { var c = m.Copy(); c.controllerMap = this; maps.Add(c); }
+            foreach (var m in source.maps) { maps.Add(m.Copy()); }
         }
         /// <summary>Binds <paramref name="keyCode"/> to the action; the element id is the keyboard's id for that key.</summary>
         public bool CreateElementMap(int actionId, Pole axisContribution, KeyCode keyCode, ModifierKeyFlags modifierKeyFlags)
@@ -80,6 +77,8 @@ namespace Rewired
     {
         static readonly KeyboardKeyCode[] keys = ((KeyboardKeyCode[])Enum.GetValues(typeof(KeyboardKeyCode))).Where(k => k != KeyboardKeyCode.None).ToArray();
         public static int GetElementIdentifierId(KeyboardKeyCode key) => Array.IndexOf(keys, key);
+        internal static KeyboardKeyCode KeyOf(int elementIdentifierId) =>
+            elementIdentifierId >= 0 && elementIdentifierId < keys.Length ? keys[elementIdentifierId] : KeyboardKeyCode.None;
         public static string GetElementIdentifierName(int elementIdentifierId) =>
             elementIdentifierId >= 0 && elementIdentifierId < keys.Length ? keys[elementIdentifierId].ToString() : "None";
     }
@@ -93,20 +92,9 @@ namespace Rewired
         public ControllerElementType elementType { get; set; }
         public Pole axisContribution { get; set; }
         public KeyboardKeyCode keyboardKeyCode { get; set; }
-        public KeyCode keyCode => (KeyCode)(int)keyboardKeyCode;
         public ModifierKey modifierKey1 { get; set; }
         public ModifierKey modifierKey2 { get; set; }
         public ModifierKey modifierKey3 { get; set; }
-        public ModifierKeyFlags modifierKeyFlags
-        {
-            get
-            {
-                var f = ModifierKeyFlags.None;
-                foreach (var k in new[] { modifierKey1, modifierKey2, modifierKey3 }) if (k != ModifierKey.None) f |= (ModifierKeyFlags)(1 << ((int)k - 1));
-                return f;
-            }
-        }
-        public ControllerMap controllerMap { get; internal set; }
         internal ActionElementMap Copy() => (ActionElementMap)MemberwiseClone();
     }
 

@@ -17,7 +17,6 @@ namespace RoR2
         public string displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken;
         public Color primaryColor;
         public float desiredSortPosition;
-        public SurvivorIndex survivorIndex = SurvivorIndex.None;
     }
     public enum SurvivorIndex { None = -1 }
 
@@ -25,11 +24,8 @@ namespace RoR2
     public static partial class BodyCatalog
     {
         static GameObject[] prefabs = new GameObject[0];
-        public static IEnumerable<GameObject> bodyPrefabs => prefabs;
-        public static int bodyCount => prefabs.Length;
         internal static void Set(IEnumerable<GameObject> bodies) => prefabs = bodies.Where(b => b).Distinct().ToArray();
         public static GameObject GetBodyPrefab(BodyIndex i) => (int)i >= 0 && (int)i < prefabs.Length ? prefabs[(int)i] : null;
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex i) => GetBodyPrefab(i)?.GetComponent<CharacterBody>();
         public static string GetBodyName(BodyIndex i) => GetBodyPrefab(i)?.name;
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)Array.FindIndex(prefabs, p => p.name == bodyName);
         /// <summary>A prefab, or a spawned copy of one (found by its name without "(Clone)").</summary>
@@ -44,12 +40,9 @@ namespace RoR2
     public static partial class SurvivorCatalog
     {
         static SurvivorDef[] defs = new SurvivorDef[0];
-        public static IEnumerable<SurvivorDef> survivorDefs => defs;
-        public static int survivorCount => defs.Length;
         internal static void Set(IEnumerable<SurvivorDef> all)
         {
             defs = all.Where(d => d).Distinct().ToArray();
-            for (int i = 0; i < defs.Length; i++) defs[i].survivorIndex = (SurvivorIndex)i;
         }
         public static SurvivorIndex FindSurvivorIndex(string survivorName) => (SurvivorIndex)Array.FindIndex(defs, d => d.cachedName == survivorName);
         public static SurvivorDef GetSurvivorDef(SurvivorIndex i) => (int)i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
@@ -59,7 +52,6 @@ namespace RoR2
     {
         /// <summary>Fired once, after every content pack is loaded and the catalogs are filled.</summary>
         public static Action onLoad;
-        public static bool loadFinished { get; internal set; }
     }
 
     public static partial class LegacyResourcesAPI
@@ -95,7 +87,6 @@ namespace RoR2
             public readonly bool isFolder;
             public readonly Node parent;
             public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; }
-            public string fullName => (parent != null ? parent.fullName : "/") + name + (isFolder ? "/" : "");
         }
     }
 
@@ -107,7 +98,6 @@ namespace RoR2.ContentManagement
     public partial class NamedAssetCollection<T> : IEnumerable<T>
     {
         readonly List<T> items = new List<T>();
-        public int Count => items.Count;
         public void Add(T[] newItems) { if (newItems != null) items.AddRange(newItems); }
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
@@ -170,8 +160,6 @@ namespace RoR2.ContentManagement
     {
         public delegate void AddContentPackProviderDelegate(IContentPackProvider provider);
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
-        /// <summary>The packs the providers generated, in provider order.</summary>
-        public static ContentPack[] allLoadedContentPacks { get; private set; } = new ContentPack[0];
         /// <summary>The stock game bodies, registered ahead of any pack's.</summary>
         public static readonly List<string> stockBodyPaths = new List<string> { "Prefabs/CharacterBodies/CommandoBody" };
 
@@ -193,12 +181,10 @@ namespace RoR2.ContentManagement
                 packs.Add(args.output);
             }
             foreach (var p in providers) Run(p.FinalizeAsync(new FinalizeAsyncArgs()));
-            allLoadedContentPacks = packs.ToArray();
 
             BodyCatalog.Set(stockBodyPaths.Select(LegacyResourcesAPI.Load<GameObject>).Concat(packs.SelectMany(k => k.bodyPrefabs)));
             SurvivorCatalog.Set(packs.SelectMany(k => k.survivorDefs));
             EffectCatalog.Set(packs.SelectMany(k => k.effectDefs));
-            RoR2Application.loadFinished = true;
             RoR2Application.onLoad?.Invoke();
         }
 

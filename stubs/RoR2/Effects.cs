@@ -14,8 +14,6 @@ namespace RoR2
         public EffectIndex index = EffectIndex.Invalid;
         public EffectDef() { }
         public EffectDef(GameObject effectPrefab) { prefab = effectPrefab; }
-        public string prefabName => prefab ? prefab.name : null;
-        public EffectComponent prefabEffectComponent => prefab ? prefab.GetComponent<EffectComponent>() : null;
     }
     public enum EffectIndex { Invalid = -1 }
 
@@ -40,8 +38,6 @@ namespace RoR2
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
         public float genericFloat;
-        public uint genericUInt;
-        public Color color = Color.white;
         public GameObject rootObject;
         public EffectData Clone() => (EffectData)MemberwiseClone();
     }
@@ -50,7 +46,6 @@ namespace RoR2
     {
         /// <summary>Set by <see cref="EffectManager.SpawnEffect"/> before the effect's Start.</summary>
         [NonSerialized] public EffectData effectData;
-        [NonSerialized] public EffectIndex effectIndex = EffectIndex.Invalid;
         public bool applyScale;
         public bool parentToReferencedTransform;
         void Start()
@@ -80,14 +75,14 @@ namespace RoR2
             var data = effectData.Clone();
             var go = Object.Instantiate(effectPrefab, data.origin, data.rotation);
             var ec = go.GetComponent<EffectComponent>();
-            if (ec) { ec.effectData = data; ec.effectIndex = index; }
+            if (ec) ec.effectData = data;
             Spawned.Add(new SpawnedEffect { prefab = effectPrefab, data = data, instance = go, time = Time.time, transmit = transmit });
         }
     }
 
     public partial struct Wave
     {
-        public float amplitude, frequency, cycleOffset;
+        public float amplitude, frequency;
     }
 
     /// <summary>A screen shake source: lives <see cref="duration"/> seconds, felt within <see cref="radius"/>.</summary>

@@ -30,22 +30,16 @@ namespace RoR2
     {
         static readonly List<LocalUser> users = new List<LocalUser>();
         public static IReadOnlyList<LocalUser> readOnlyLocalUsersList => users;
-        public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
         /// <summary>The host signs a profile in: a local user with its own input player and network user; its bindings are applied.</summary>
         public static LocalUser AddUser(UserProfile profile)
         {
             var u = new LocalUser { id = users.Count + 1, userProfile = profile, inputPlayer = new Player(users.Count, "Player" + users.Count) };
             users.Add(u);
             var nu = new GameObject("NetworkUser " + profile?.name).AddComponent<NetworkUser>();
-            nu.localUser = u; nu.userName = profile?.name;
+            nu.localUser = u;
             u.currentNetworkUser = nu;
             u.ApplyUserProfileBindingsToRewiredPlayer();
             return u;
-        }
-        public static void RemoveUser(LocalUser u)
-        {
-            if (!users.Remove(u)) return;
-            if (u.currentNetworkUser) UnityEngine.Object.Destroy(u.currentNetworkUser.gameObject);
         }
     }
 
@@ -54,10 +48,8 @@ namespace RoR2
         static readonly List<NetworkUser> instances = new List<NetworkUser>();
         public static IReadOnlyList<NetworkUser> readOnlyInstancesList => instances;
         [NonSerialized] public LocalUser localUser;
-        public string userName;
         /// <summary>The body picked in character select.</summary>
         public BodyIndex bodyIndexPreference = BodyIndex.None;
-        public CharacterMaster master;
         public bool isLocalPlayer => localUser != null;
         void OnEnable() => instances.Add(this);
         void OnDisable() => instances.Remove(this);
@@ -76,12 +68,10 @@ namespace RoR2
         public string name;
         public KeyboardMap keyboardMap = DefaultKeyboardMap();
         public Loadout loadout = new Loadout();
-        /// <summary>Set when something asked for the profile to be saved; the host clears it when it saves.</summary>
-        public bool saveRequestPending;
-        public int saveRequests;
         public UserProfile() { }
         public UserProfile(string fileName, string name = null) { this.fileName = fileName; this.name = name ?? fileName; }
-        public void RequestEventualSave() { saveRequestPending = true; saveRequests++; }
+        /// <summary>Profiles live in memory here; there is no profile file to write.</summary>
+        public void RequestEventualSave() { }
 
         /// <summary>The keys a new profile starts with.</summary>
         public static KeyboardMap DefaultKeyboardMap()
