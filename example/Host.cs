@@ -177,7 +177,7 @@ namespace GaaraMod.Example
             User.userProfile.loadout.bodyLoadoutManager.SetSkinIndex(GaaraIndex, index);
             if (Display) ShowSkin();
         }
-        void ShowSkin() => Display.GetComponentInChildren<ModelSkinController>().ApplySkin((int)User.userProfile.loadout.bodyLoadoutManager.GetSkinIndex(GaaraIndex));
+        void ShowSkin() => Display.GetComponentInChildren<ModelSkinController>(true).ApplySkin((int)User.userProfile.loadout.bodyLoadoutManager.GetSkinIndex(GaaraIndex));
 
         /// <summary>Rebinds extra skill 1 or 2 in the profile, as the game's settings menu does.</summary>
         public void Bind(int slot, KeyCode key)
