@@ -79,8 +79,7 @@ namespace Rewired
         public static int GetElementIdentifierId(KeyboardKeyCode key) => Array.IndexOf(keys, key);
         internal static KeyboardKeyCode KeyOf(int elementIdentifierId) =>
             elementIdentifierId >= 0 && elementIdentifierId < keys.Length ? keys[elementIdentifierId] : KeyboardKeyCode.None;
-        public static string GetElementIdentifierName(int elementIdentifierId) =>
-            elementIdentifierId >= 0 && elementIdentifierId < keys.Length ? keys[elementIdentifierId].ToString() : "None";
+        public static string GetElementIdentifierName(int elementIdentifierId) => KeyOf(elementIdentifierId).ToString();
     }
 
     public partial class ActionElementMap
