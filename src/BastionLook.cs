@@ -594,5 +594,8 @@ namespace GaaraMod
             m.RecalculateBounds();
             return m;
         }
+
+        // Meshes made with new Mesh are not freed with their GameObject.
+        void OnDestroy() { if (mesh) Destroy(mesh); if (streakM) Destroy(streakM); }
     }
 }

@@ -795,7 +795,8 @@ namespace GaaraMod
                 // Moving after the play point cuts the gesture's tail short.
                 g.duration = t + TailYield; g.fadeOut = TailYield;
             }
-            float w = Mathf.Clamp01(t / g.fadeIn) * Mathf.Clamp01((g.duration - t) / g.fadeOut);
+            // A replacing gesture has no fade-in (the snap eases it in), so it starts at full weight.
+            float w = (g.fadeIn > 0f ? Mathf.Clamp01(t / g.fadeIn) : 1f) * Mathf.Clamp01((g.duration - t) / g.fadeOut);
             // This compares a squared speed: 1.2 is about 1.1 units per second.
             bool stationary = grounded && moveSpeed < 1.2f;
             // && binds before ||, so each of the three conditions is enough by itself.

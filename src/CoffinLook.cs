@@ -695,7 +695,8 @@ namespace GaaraMod
                 crushRip = press * 1.7f * (1f - 0.4f * snap);
                 ySc = Mathf.Lerp(1f, 0.95f, press) * (1f - pulse * 0.5f);
                 crushFold = snap;
-                if (press > 0.05f && snap < 1f && Live <= 8 || Random.value < 0.5f)
+                // Past 8 live coffins, about half the frames draw the converging grains.
+                if (press > 0.05f && snap < 1f && (Live <= 8 || Random.value < 0.5f))
                 {
                     float rr = Mathf.Max(rx, rz);
                     Grains.Converge(baseP + Vector3.up * h * (upright ? tb + (1f - tb) * 0.45f : 0.45f), rr * 1.9f, snap > 0f ? 5 : 3, 0.2f);
@@ -751,6 +752,9 @@ namespace GaaraMod
                 {
                     Crumble();
                     if (drip) { drip.Release(3f); drip = null; }
+                    foreach (var g in grips)
+                        if (g) g.Release(3f);
+                    grips.Clear();
                 }
                 fade = Mathf.MoveTowards(fade, 0f, Time.deltaTime / 0.45f);
                 hh *= Mathf.Lerp(0.4f, 1f, fade);

@@ -128,8 +128,9 @@ namespace GaaraMod
                 if (lat > ConePad + cb.bestFitRadius * 0.5f + t * tanC) continue;
                 // Visible from either the aim origin or the caster's body.
                 if (!Combat.Visible(aim.origin, p) && !Combat.Visible(o, p)) continue;
-                bool mine = CoffinActor.IsCoffined(cb.gameObject);
-                bool free = !mine && Sanded.Has(cb);
+                // A body in another caster's coffin is neither mine nor free.
+                bool mine = CoffinActor.IsCoffined(cb.gameObject, gameObject);
+                bool free = !CoffinActor.IsCoffined(cb.gameObject) && Sanded.Has(cb);
                 // Bodies that are neither coffined nor sanded are never chosen.
                 if (mine || free)
                 {
@@ -267,9 +268,9 @@ namespace GaaraMod
         /// </summary>
         public bool Bound { get { return !crushed && crushAt > -1.5f; } }
         public static bool IsBound(GameObject v) { foreach (CoffinActor a in Active) if (a && a.victim == v && a.Bound) return true; return false; }
-        public static bool IsCoffined(GameObject v)
+        public static bool IsCoffined(GameObject v, GameObject owner = null)
         {
-            foreach (CoffinActor a in Active) if (a && a.victim == v && a.Holding) return true;
+            foreach (CoffinActor a in Active) if (a && a.victim == v && a.Holding && (!owner || a.owner == owner)) return true;
             return false;
         }
         public static int CountFor(GameObject owner)

@@ -93,11 +93,12 @@ namespace GaaraMod
                 Vector3 t = (Path(Mathf.Min(1f, w + 0.01f)) - Path(Mathf.Max(0f, w - 0.01f)));
                 if (t.sqrMagnitude < 1e-8f) t = Vector3.forward;
                 t.Normalize();
-                // The previous ring's normal is reused to limit twisting. Vector3.right replaces
+                // The previous ring's up vector is reused to limit twisting. Vector3.right replaces
                 // it when it is almost parallel to the tangent, where the cross product
                 // degenerates.
                 Vector3 nrm = Vector3.Cross(t, Mathf.Abs(Vector3.Dot(prevN, t)) > 0.95f ? Vector3.right : prevN).normalized, bin = Vector3.Cross(t, nrm);
-                prevN = Vector3.Cross(bin, t);
+                // Carrying -bin forward gives the same nrm on the next ring, so a straight path does not twist.
+                prevN = Vector3.Cross(nrm, t);
                 // The clamp keeps the ends from reaching zero width. The factor is about 0.23 at
                 // the tail, 0.9 in the middle and 0.41 at the head.
                 float taper = Mathf.Pow(Mathf.Sin(Mathf.PI * Mathf.Clamp(f, 0.04f, 0.96f)), 0.5f)

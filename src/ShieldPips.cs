@@ -216,7 +216,7 @@ namespace GaaraMod
         class LiveCount : MonoBehaviour { void OnDestroy() => Live--; }
 
         static ParticleSystem Make(Vector3 pos, Material mat, Color c, float size, float life, int max,
-            float gravity, bool sheet)
+            float gravity, bool sheet, bool held = false)
         {
             if (LifeCap > 0 && mat != Grains) life = Mathf.Min(life, LifeCap);
             if (AlphaCap > 0 && mat != Grains) c.a = Mathf.Min(c.a, AlphaCap);
@@ -262,8 +262,8 @@ namespace GaaraMod
             }
             if (mat == Grains) SandGrains.Apply(ps, 0.7f);
             // The object is removed 0.3 s after the longest particle life, which also triggers the
-            // Live decrement.
-            Object.Destroy(go, life + 0.3f);
+            // Live decrement. A held system lives as long as the stream object it is parented to.
+            if (!held) Object.Destroy(go, life + 0.3f);
             Live++;
             go.AddComponent<LiveCount>();
             return ps;
@@ -413,9 +413,9 @@ namespace GaaraMod
             // can continue if the source is destroyed.
             s.from = from; s.start = from.position; s.to = to; s.secs = Mathf.Max(0.06f, secs); s.scale = scale;
             s.grains = Make(from.position, Grains, new Color(Ochre.r * 1.25f, Ochre.g * 1.25f, Ochre.b * 1.25f, 1),
-                0.24f * scale, 0.55f, MaxLive, 0.3f, true);
+                0.24f * scale, 0.55f, MaxLive, 0.3f, true, true);
             s.dust = Make(from.position, Dust, new Color(Tan.r, Tan.g, Tan.b, 0.45f),
-                0.4f * scale, 0.45f, 40, -0.02f, false);
+                0.4f * scale, 0.45f, 40, -0.02f, false, true);
             Puff(from.position, 0.45f * scale, Vector3.up, 3, 8, 0.6f);
             // World position is kept while parenting, so destroying this object also removes both
             // systems.
@@ -437,7 +437,7 @@ namespace GaaraMod
             // and at 3 m it is raised to 0.35 s.
             s.secs = Mathf.Clamp(Vector3.Distance(from, v.GourdMouth.position) / 30f, 0.35f, 0.8f);
             s.grains = Make(from, Grains, new Color(Ochre.r * 1.2f, Ochre.g * 1.2f, Ochre.b * 1.2f, 1),
-                0.2f, 0.4f, 120, 0f, true);
+                0.2f, 0.4f, 120, 0f, true, true);
             s.grains.transform.SetParent(go.transform, true);
             Object.Destroy(go, s.secs + 1f);
         }

@@ -234,9 +234,9 @@ namespace GaaraMod
         private void SampleGround(float front, float H)
         {
             float half = actor.width * .5f;
-            // Only every fourth column is raycast. The columns in between are filled in by
-            // interpolation below, which keeps each scan to a few dozen rays.
-            for (int i = 0; i <= NX; i += 4)
+            // Only every fourth column and the last are raycast. The columns in between are filled
+            // in by interpolation below, which keeps each scan to a few dozen rays.
+            for (int i = 0; i <= NX; i = i < NX && i + 4 > NX ? NX : i + 4)
             {
                 float x = i / (float)NX * 2f - 1f, lx = x * half;
                 if (Ground(lx, front, gFront[i], out float y1)) gFront[i] = y1;
@@ -247,7 +247,7 @@ namespace GaaraMod
                 if (Ground(lx, front - 0.62f * H, gBack[i], out float y2)) gBack[i] = y2;
             }
             // resample to every column so the V stays continuous
-            for (int i = 0; i <= NX; i++) if (i % 4 != 0)
+            for (int i = 0; i < NX; i++) if (i % 4 != 0)
             {
                 // a is the sampled column below i and d the next one, clamped to NX. The Max(1,
                 // ...) keeps the divisor above zero.

@@ -69,7 +69,13 @@ namespace GaaraMod.Tests
             host.SpawnGaara(Vector3.zero);
             var far = Foe(0f, 34f);
             Press("X", new Vector3(0f, 0f, 60f));
-            host.Wait(0.5f);
+            host.Wait(0.2f);
+            // The sand tube thrown from the gourd keeps its rings turned alike along its arc
+            // (25 rings of 10 vertices, the last closing the ring).
+            var v = Object.FindObjectsOfType<SandTube>().Single().GetComponent<MeshFilter>().sharedMesh.vertices;
+            var spoke = Enumerable.Range(0, 25).Select(i => (v[i * 10] - Enumerable.Range(0, 9).Aggregate(Vector3.zero, (c, k) => c + v[i * 10 + k]) / 9f).normalized).ToArray();
+            Assert.All(Enumerable.Range(1, 24), i => Assert.True(Vector3.Dot(spoke[i - 1], spoke[i]) > 0.8f));
+            host.Wait(0.3f);
             Assert.InRange(Wall.center.z, 29.9f, 30f);
             host.Wait(9f);
             Assert.Equal(1, X.stock);
@@ -82,6 +88,9 @@ namespace GaaraMod.Tests
             Press("X", Vector3.zero);
             host.Wait(1.2f);
             Assert.Null(Wall);
+            // The sand that returns from 30 m reaches the gourd and puffs there.
+            var mouth = CharVisual.Find(host.Gaara).GourdMouth.position;
+            Assert.Contains(Object.FindObjectsOfType<ParticleSystem>(), p => p.name == "GaaraSandFx" && (p.transform.position - mouth).magnitude < 0.5f);
             Assert.Equal(400f, far.healthComponent.health);
             Assert.Equal(0, X.stock);
         }

@@ -66,7 +66,20 @@ namespace GaaraMod.Tests
             host.AimPoint = e.corePosition;
             host.Wait(1f);
             // Queued swings start at 0.86 of the previous one: the fifth hit lands at about 5.1 s.
-            host.Hold("M1"); host.Wait(5.3f); host.Release("M1");
+            var visual = CharVisual.Find(host.Gaara);
+            bool posed = true;
+            float lag = Time.time - Time.fixedTime;
+            host.Hold("M1");
+            // At 50 fps each frame ends on a physics step, so a queued swing replaces the running
+            // gesture at age zero; the rig keeps a finite pose through it.
+            for (int f = 0; f < 265; f++)
+            {
+                host.Frame(Time.fixedTime + Time.fixedDeltaTime - Time.time);
+                posed &= visual.Rig.GetComponentsInChildren<Transform>().All(b => float.IsFinite(b.localPosition.x));
+            }
+            // One frame of the old lag puts the physics clock back where it was, for the tests after this one.
+            host.Release("M1"); host.Frame(lag);
+            Assert.True(posed);
             Assert.Equal(5, Dealt(e).Length);
             Assert.Equal(28.8f, Dealt(e)[4]);
         }

@@ -90,7 +90,7 @@ namespace RoR2
             modelBase.transform.localPosition = new Vector3(0f, -1f, 0f);
             dir.targetTransform = modelBase.transform;
             var mdl = Make("mdl" + name, modelBase.transform);
-            mdl.AddComponent<CharacterModel>();
+            mdl.AddComponent<CharacterModel>().body = body;
             mdl.AddComponent<ChildLocator>();
             mdl.AddComponent<Animator>();
             var group = mdl.AddComponent<HurtBoxGroup>();
