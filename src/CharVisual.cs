@@ -107,11 +107,11 @@ namespace GaaraMod
             bones = Rig.GetComponentsInChildren<Transform>(true);
             boneCache.Clear();
             var spine = Bone("spine");
-            Transform tl0 = Bone("l thigh"), tr0 = Bone("r thigh");
+            Transform tl = Bone("l thigh"), tr = Bone("r thigh");
             // These flag arrays run parallel to bones. IsChildOf counts a bone as its own child,
             // so the spine and thighs flag themselves.
             upper = bones.Select(t => spine && t.IsChildOf(spine)).ToArray();
-            legs = bones.Select(t => (tl0 && t.IsChildOf(tl0)) || (tr0 && t.IsChildOf(tr0))).ToArray();
+            legs = bones.Select(t => (tl && t.IsChildOf(tl)) || (tr && t.IsChildOf(tr))).ToArray();
             cachePos = new Vector3[bones.Length];
             cacheRot = new Quaternion[bones.Length];
             // The previous rig was hidden, so whatever was playing on it is gone with
@@ -399,11 +399,11 @@ namespace GaaraMod
             float vy = vel.y;
             bool landed = ground && !groundedBefore, left = !ground && groundedBefore;
             groundedBefore = ground;
-            var head = Anim["jmp0"];
-            if (!head) return false;
+            var jump = Anim["jmp0"];
+            if (!jump) return false;
             // A second state on the same clip lets the held crest pose crossfade against the
             // playing takeoff. It is added only once.
-            if (!Anim[HoldClip]) Anim.AddClip(head.clip, HoldClip);
+            if (!Anim[HoldClip]) Anim.AddClip(jump.clip, HoldClip);
 
             if (!ground)
             {
@@ -415,12 +415,12 @@ namespace GaaraMod
                 // A new takeoff starts when vy is above CrestVy + 1 (4 by default) and either the
                 // ground was just left or vy rose by more than 3 in one frame, as a second jump in
                 // the air does.
-                if (vy > CrestVy + 1f && (left || vy - prevVy > 3f)) StartUp(head, 0f);
+                if (vy > CrestVy + 1f && (left || vy - prevVy > 3f)) StartUp(jump, 0f);
                 else if (air == AirSt.None)
                 {
                     // Rising in the air with no tracked phase, for example once an action ends,
                     // enters the takeoff 0.12 s in.
-                    if (vy > CrestVy + 1f) StartUp(head, 0.12f);
+                    if (vy > CrestVy + 1f) StartUp(jump, 0.12f);
                     else
                     {
                         // Freeze what is playing, then hold the fall pose.
@@ -430,10 +430,10 @@ namespace GaaraMod
                 }
                 else if (air == AirSt.Up)
                 {
-                    if (head.time >= UpEndF / 30f) head.speed = 0f;
+                    if (jump.time >= UpEndF / 30f) jump.speed = 0f;
                     // The gap between 4 to start rising and 3 to crest keeps small changes in vy
                     // from flipping between the two phases.
-                    if (vy < CrestVy) { head.speed = 0f; StartHold(CrestBlend); }
+                    if (vy < CrestVy) { jump.speed = 0f; StartHold(CrestBlend); }
                 }
                 prevVy = vy;
                 return true;
@@ -786,11 +786,11 @@ namespace GaaraMod
             if (!clip) { Gest = null; return; }
 
             bool grounded = Grounded;
-            float moveSpeed = body && Motion ? new Vector2(Motion.Velocity.x, Motion.Velocity.z).sqrMagnitude : 0f;
-            // moveSpeed is a squared speed, so 4 here means 2 units per second across the ground.
+            float moveSpeedSq = body && Motion ? new Vector2(Motion.Velocity.x, Motion.Velocity.z).sqrMagnitude : 0f;
+            // moveSpeedSq is a squared speed, so 4 here means 2 units per second across the ground.
             // A committed gesture whose play point has passed then keeps only TailYield seconds of
             // tail and fades over that time.
-            if (g.commit && t > g.Play && moveSpeed > 4f && g.duration - t > TailYield)
+            if (g.commit && t > g.Play && moveSpeedSq > 4f && g.duration - t > TailYield)
             {
                 // Moving after the play point cuts the gesture's tail short.
                 g.duration = t + TailYield; g.fadeOut = TailYield;
@@ -798,7 +798,7 @@ namespace GaaraMod
             // A replacing gesture has no fade-in (the snap eases it in), so it starts at full weight.
             float w = (g.fadeIn > 0f ? Mathf.Clamp01(t / g.fadeIn) : 1f) * Mathf.Clamp01((g.duration - t) / g.fadeOut);
             // This compares a squared speed: 1.2 is about 1.1 units per second.
-            bool stationary = grounded && moveSpeed < 1.2f;
+            bool stationary = grounded && moveSpeedSq < 1.2f;
             // && binds before ||, so each of the three conditions is enough by itself.
             bool wantLegs = g.commit && grounded || g.fullBodyWhenStill && stationary
                 || t >= g.legsFrom && t < g.legsUntil;

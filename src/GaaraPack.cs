@@ -25,32 +25,32 @@ namespace GaaraMod
                 if ( version != 1 )
                     throw new InvalidDataException( "GaaraModels.bin: version " + version );
 
-                ReadHeads( r, out var vertLen, out var vertStride );
+                ReadHeads( r, out var floatLen, out var floatStride );
                 ReadHeads( r, out var indLen, out var indStride );
-                var vp = ReadPlanes( r );
-                var ip = ReadPlanes( r );
+                var floatWords = ReadPlanes( r );
+                var intWords = ReadPlanes( r );
 
-                var pool = new float[vertLen.Length][];
+                var pool = new float[floatLen.Length][];
                 int at = 0;
-                for ( int i = 0; i < vertLen.Length; i++ )
+                for ( int i = 0; i < floatLen.Length; i++ )
                 {
                     // Deltas are undone on the raw 32-bit words before they are reinterpreted, so
                     // decoding is integer arithmetic on bit patterns and wraps on overflow.
-                    Undelta( vp, at, vertLen[i], vertStride[i] );
-                    var a = new float[vertLen[i]];
+                    Undelta( floatWords, at, floatLen[i], floatStride[i] );
+                    var a = new float[floatLen[i]];
                     // Arrays are packed back to back. at is the word offset of array i, and
                     // BlockCopy counts bytes, hence the times four.
-                    Buffer.BlockCopy( vp, at * 4, a, 0, vertLen[i] * 4 );
+                    Buffer.BlockCopy( floatWords, at * 4, a, 0, floatLen[i] * 4 );
                     pool[i] = a;
-                    at += vertLen[i];
+                    at += floatLen[i];
                 }
                 var idx = new int[indLen.Length][];
                 at = 0;
                 for ( int i = 0; i < indLen.Length; i++ )
                 {
-                    Undelta( ip, at, indLen[i], indStride[i] );
+                    Undelta( intWords, at, indLen[i], indStride[i] );
                     var a = new int[indLen[i]];
-                    Buffer.BlockCopy( ip, at * 4, a, 0, indLen[i] * 4 );
+                    Buffer.BlockCopy( intWords, at * 4, a, 0, indLen[i] * 4 );
                     idx[i] = a;
                     at += indLen[i];
                 }
@@ -81,12 +81,12 @@ namespace GaaraMod
                         // A negative index marks an absent array and gives null. Otherwise the
                         // mesh holds the pooled array itself, so every mesh or track naming one
                         // index shares one array.
-                        d.v = CopyF( pool, r.ReadInt32() );
-                        d.n = CopyF( pool, r.ReadInt32() );
-                        d.uv = CopyF( pool, r.ReadInt32() );
-                        d.bw = CopyF( pool, r.ReadInt32() );
-                        d.bi = CopyI( idx, r.ReadInt32() );
-                        d.tri = CopyI( idx, r.ReadInt32() );
+                        d.v = PooledF( pool, r.ReadInt32() );
+                        d.n = PooledF( pool, r.ReadInt32() );
+                        d.uv = PooledF( pool, r.ReadInt32() );
+                        d.bw = PooledF( pool, r.ReadInt32() );
+                        d.bi = PooledI( idx, r.ReadInt32() );
+                        d.tri = PooledI( idx, r.ReadInt32() );
                         m.meshes[i] = d;
                     }
 
@@ -187,7 +187,7 @@ namespace GaaraMod
             for ( int i = 0; i < n; i++ ) a[i] = r.ReadSingle();
             return a;
         }
-        static float[] CopyF( float[][] pool, int index ) => index < 0 ? null : pool[index];
-        static int[] CopyI( int[][] pool, int index ) => index < 0 ? null : pool[index];
+        static float[] PooledF( float[][] pool, int index ) => index < 0 ? null : pool[index];
+        static int[] PooledI( int[][] pool, int index ) => index < 0 ? null : pool[index];
     }
 }

@@ -92,20 +92,20 @@ namespace GaaraMod
             smooth = Vector3.Lerp( smooth, v, 1f - Mathf.Exp( -dt * 22f ) );
 
             //  Vertical is copied rather than smoothed at the moment of touchdown.
-            var now = Grounded;
-            if ( now && !wasGrounded ) smooth.y = v.y;
+            var groundedNow = Grounded;
+            if ( groundedNow && !wasGrounded ) smooth.y = v.y;
 
             //  Against the lowest vertical velocity of the last eight fixed updates rather
             //  than only zero, so a settling rise is not mistaken for a leap.
-            float fell = float.MaxValue;
-            for ( int i = 0; i < recentVy.Length; i++ ) fell = Mathf.Min( fell, recentVy[i] );
-            if ( now )
+            float lowestVy = float.MaxValue;
+            for ( int i = 0; i < recentVy.Length; i++ ) lowestVy = Mathf.Min( lowestVy, recentVy[i] );
+            if ( groundedNow )
             {
                 // The 0.2 s wait stops a jump that was just counted from being wiped while the
                 // take-off frames still read grounded.
                 if ( Time.time - lastJumpAt > 0.2f ) JumpCount = 0;
             }
-            else if ( v.y > 2f && v.y - fell > 7f && Time.time - lastJumpAt > 0.25f )
+            else if ( v.y > 2f && v.y - lowestVy > 7f && Time.time - lastJumpAt > 0.25f )
             {
                 // A leap must rise faster than 2 and at least 7 above the recent low, e.g. from −6
                 // to +3. It must also come no sooner than 0.25 s after the last one. This also
@@ -121,7 +121,7 @@ namespace GaaraMod
             }
             recentVy[recentAt] = v.y;
             recentAt = ( recentAt + 1 ) % recentVy.Length;
-            wasGrounded = now;
+            wasGrounded = groundedNow;
         }
     }
 }

@@ -29,7 +29,7 @@ namespace GaaraMod {
                     var smr = go.AddComponent<SkinnedMeshRenderer>();
                     smr.sharedMesh = Shell(mesh, width); smr.bones = src.bones; smr.rootBone = src.rootBone; smr.updateWhenOffscreen = true;
                     ((Renderer)smr).localBounds = ((Renderer)src).localBounds;
-                    ((Renderer)smr).sharedMaterial = Mat();
+                    smr.sharedMaterial = Mat();
                 }
             } catch (Exception e) { Plugin.Log.LogWarning("GAARA_OUTLINE " + e.Message); }
         }

@@ -128,7 +128,7 @@ namespace GaaraMod
         {
             // A red disc on a dark background stands in for a missing icon.
             var t = new Texture2D(128, 128, TextureFormat.RGBA32, false);
-            var bg = new Color(0.12f, 0.05f, 0.05f); var x = new Color(0.9f, 0.15f, 0.12f);
+            var bg = new Color(0.12f, 0.05f, 0.05f); var disc = new Color(0.9f, 0.15f, 0.12f);
             var px = new Color[128 * 128];
             for (int y = 0; y < 128; y++) for (int i = 0; i < 128; i++)
             {
@@ -136,7 +136,7 @@ namespace GaaraMod
                 float a = (i - 63.5f) / 63.5f, b = (y - 63.5f) / 63.5f;
                 // Radius sqrt(0.3), about 0.55 of the half-width, or roughly 35 px.
                 bool on = (a * a + b * b) < 0.3f;
-                px[y * 128 + i] = on ? x : bg;
+                px[y * 128 + i] = on ? disc : bg;
             }
             t.SetPixels(px); t.Apply();
             Plugin.Log.LogWarning("GAARA_ICON missing " + role + " (placeholder used)");

@@ -226,7 +226,7 @@ namespace GaaraMod {
             ((Renderer)smr).localBounds = new Bounds(Vector3.up, Vector3.one * 6f); // never culled while animating
             // Remap mined texture names into the local asset set, then use one material per texture.
             string tex;
-            ((Renderer)smr).sharedMaterial = Mat(eye ? EyeTexture(family)
+            smr.sharedMaterial = Mat(eye ? EyeTexture(family)
                 : TexRemap.TryGetValue(d.texture ?? "", out tex) ? tex : d.texture);
         }
     }
