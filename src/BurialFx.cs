@@ -232,7 +232,7 @@ namespace GaaraMod
             return tan;
         }
 
-        private static void E(ParticleSystem ps, Vector3 p, Vector3 v, float size, float life, Color c)
+        private static void Emit(ParticleSystem ps, Vector3 p, Vector3 v, float size, float life, Color c)
         {
             // Each mote gets its own random spin angle in degrees, so repeated motes do not line
             // up.
@@ -269,14 +269,14 @@ namespace GaaraMod
                 // Folding y upward and halving it keeps every billow level or rising, never driven
                 // into the ground.
                 dir.y = Mathf.Abs(dir.y) * 0.5f;
-                E(Billow, c + dir * r * 0.12f, dir * UnityEngine.Random.Range(14f, 20f) * s, UnityEngine.Random.Range(0.7f, 1f) * size, UnityEngine.Random.Range(0.16f, 0.24f), Tan(UnityEngine.Random.Range(0.55f, 0.7f)));
+                Emit(Billow, c + dir * r * 0.12f, dir * UnityEngine.Random.Range(14f, 20f) * s, UnityEngine.Random.Range(0.7f, 1f) * size, UnityEngine.Random.Range(0.16f, 0.24f), Tan(UnityEngine.Random.Range(0.55f, 0.7f)));
             }
             int wisps = Mathf.RoundToInt((boss ? 34 : 26) * tier);
             for (int i = 0; i < wisps; i++)
             {
                 // The offset makes most wisps rise, though a downward one is still possible.
                 dir2 = UnityEngine.Random.onUnitSphere; dir2.y = dir2.y * 0.55f + 0.18f; dir2.Normalize();
-                E(Streak, c + dir2 * r * 0.2f, dir2 * UnityEngine.Random.Range(28f, 40f) * s, UnityEngine.Random.Range(0.3f, 0.5f) * s, UnityEngine.Random.Range(0.1f, 0.17f), Tan(0.7f));
+                Emit(Streak, c + dir2 * r * 0.2f, dir2 * UnityEngine.Random.Range(28f, 40f) * s, UnityEngine.Random.Range(0.3f, 0.5f) * s, UnityEngine.Random.Range(0.1f, 0.17f), Tan(0.7f));
             }
         }
         // Tan lightened toward bone.
@@ -325,20 +325,20 @@ namespace GaaraMod
             for (int i = 0; i < core; i++)
             {
                 dir = UnityEngine.Random.onUnitSphere; dir.y = Mathf.Abs(dir.y) * 0.6f + 0.05f; dir.Normalize();
-                E(Billow, c + dir * r * 0.3f, dir * UnityEngine.Random.Range(7f, 12f) * Mathf.Sqrt(size),
+                Emit(Billow, c + dir * r * 0.3f, dir * UnityEngine.Random.Range(7f, 12f) * Mathf.Sqrt(size),
                     UnityEngine.Random.Range(0.9f, 1.4f) * size, UnityEngine.Random.Range(0.4f, 0.7f),
                     Sand(UnityEngine.Random.Range(0.6f, 0.8f), UnityEngine.Random.Range(0f, 0.35f)));
             }
             // 2. The spout: plumes of loosened sand climbing nearly straight up, tipped by the
             //    per-blast `lean`.
-            int spout = boss ? 20 : 15;
-            for (int i = 0; i < spout; i++)
+            int spoutN = boss ? 20 : 15;
+            for (int i = 0; i < spoutN; i++)
             {
                 dir = (Vector3.up + lean + UnityEngine.Random.insideUnitSphere * 0.22f).normalized;
                 float speed = UnityEngine.Random.Range(13f, 22f) * u;
                 // The start points step up the column, and the division is by float. With 15
                 // strands the last one starts about 0.19 r above the first.
-                E(Spout, c + dir * r * 0.2f + Vector3.up * r * 0.2f * i / spout,
+                Emit(Spout, c + dir * r * 0.2f + Vector3.up * r * 0.2f * i / spoutN,
                     dir * speed, UnityEngine.Random.Range(0.6f, 1.05f) * Mathf.Sqrt(size),
                     UnityEngine.Random.Range(0.9f, 1.4f), Sand(UnityEngine.Random.Range(0.7f, 0.9f), UnityEngine.Random.Range(0.1f, 0.5f)));
             }
@@ -347,7 +347,7 @@ namespace GaaraMod
             for (int i = 0; i < 10; i++)
             {
                 dir = (Vector3.up + lean + UnityEngine.Random.insideUnitSphere * 0.45f).normalized;
-                E(Streak, c + dir * r * 0.3f, dir * UnityEngine.Random.Range(16f, 24f) * u,
+                Emit(Streak, c + dir * r * 0.3f, dir * UnityEngine.Random.Range(16f, 24f) * u,
                     UnityEngine.Random.Range(0.4f, 0.65f) * Mathf.Sqrt(size), UnityEngine.Random.Range(0.25f, 0.4f),
                     Sand(0.85f, 0.3f));
             }
@@ -370,7 +370,7 @@ namespace GaaraMod
                 // Starting at ySteer turns the ring by the same per-blast angle as the lean.
                 float a = ySteer + i * 6.283f / ringN;
                 Vector3 d = twist * new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a));
-                E(Ring, c + Vector3.up * rise + d * r * 0.6f, d * UnityEngine.Random.Range(30f, 34f) * Mathf.Sqrt(size) * farThrow,
+                Emit(Ring, c + Vector3.up * rise + d * r * 0.6f, d * UnityEngine.Random.Range(30f, 34f) * Mathf.Sqrt(size) * farThrow,
                     UnityEngine.Random.Range(0.28f, 0.38f) * size, UnityEngine.Random.Range(0.17f, 0.23f), Sand(1f, 0.85f));
             }
 
@@ -378,7 +378,7 @@ namespace GaaraMod
             //    at the end of its life.
             int clumpN = Mathf.RoundToInt((boss ? 14 : 10) * (idx < 5 ? 1f : 0.8f));
             var brk = new List<KeyValuePair<Vector3, Vector3>>();
-            var rate = new List<float>();
+            var lives = new List<float>();
             // Break-up points assume the clump falls at 2.2 times scene gravity, about 21.6 m/s²
             // at Unity's default.
             Vector3 g = Physics.gravity * 2.2f;
@@ -389,7 +389,7 @@ namespace GaaraMod
                 Vector3 v = dir * UnityEngine.Random.Range(5f, 10f) * Mathf.Sqrt(size) + Vector3.up * UnityEngine.Random.Range(7f, 13f) * u;
                 float life = UnityEngine.Random.Range(0.3f, 0.6f);
                 SandGrains.Chunk(from, v, UnityEngine.Random.Range(0.22f, 0.42f) * Mathf.Sqrt(r) * (boss ? 1.3f : 1f), life / 0.78f);
-                brk.Add(new KeyValuePair<Vector3, Vector3>(from, v)); rate.Add(life);
+                brk.Add(new KeyValuePair<Vector3, Vector3>(from, v)); lives.Add(life);
             }
 
             // These are the values the deferred bursts read, frames after Release has returned.
@@ -401,7 +401,7 @@ namespace GaaraMod
             {
                 // k is copied because every pass of a for loop shares one variable. Capturing k
                 // directly would make every break-up read its final value.
-                int kc = k; float t = rate[kc];
+                int kc = k; float t = lives[kc];
                 // Frames are counted at this frame's rate: t = 0.45 at 60 fps is 27 frames. The
                 // 0.008 floor caps the count at 75 for the longest life, and Max(1, ...) waits at
                 // least until the next frame.
@@ -416,7 +416,7 @@ namespace GaaraMod
                     int gn = Mathf.RoundToInt(7 * sec0);
                     for (int i = 0; i < gn; i++)
                         Grains.Emit(q + UnityEngine.Random.insideUnitSphere * 0.2f, vel + UnityEngine.Random.insideUnitSphere * 3f, UnityEngine.Random.Range(0.05f, 0.11f), UnityEngine.Random.Range(0.5f, 1f));
-                    E(Billow, q, vel * 0.5f, UnityEngine.Random.Range(0.4f, 0.7f) * s0, UnityEngine.Random.Range(0.5f, 0.9f), Sand(0.45f, 0.5f));
+                    Emit(Billow, q, vel * 0.5f, UnityEngine.Random.Range(0.4f, 0.7f) * s0, UnityEngine.Random.Range(0.5f, 0.9f), Sand(0.45f, 0.5f));
                 });
             }
             // Only the first three releases of a frame get the rim burst.
@@ -426,7 +426,7 @@ namespace GaaraMod
                 for (int i = 0; i < 18; i++)
                 {
                     var d2 = UnityEngine.Random.onUnitSphere; d2.y = d2.y * 0.8f + 0.15f; d2.Normalize();
-                    E(Ring, c0 + d2 * r0 * 0.6f, d2 * UnityEngine.Random.Range(22f, 26f) * Mathf.Sqrt(s0), UnityEngine.Random.Range(0.25f, 0.35f) * s0, UnityEngine.Random.Range(0.15f, 0.2f), Sand(0.6f, 0.8f));
+                    Emit(Ring, c0 + d2 * r0 * 0.6f, d2 * UnityEngine.Random.Range(22f, 26f) * Mathf.Sqrt(s0), UnityEngine.Random.Range(0.25f, 0.35f) * s0, UnityEngine.Random.Range(0.15f, 0.2f), Sand(0.6f, 0.8f));
                 }
             });
             // The drift: a few large faint motes spreading slowly along the ground and settling.
@@ -437,7 +437,7 @@ namespace GaaraMod
                 for (int i = 0; i < dn; i++)
                 {
                     Vector3 dd = UnityEngine.Random.insideUnitSphere; dd.y = Mathf.Abs(dd.y) * 0.5f;
-                    E(Cloud, c0 + dd * r0 * 1.2f, new Vector3(dd.x, 0f, dd.z) * UnityEngine.Random.Range(2f, 4.5f) + Vector3.up * 0.3f, UnityEngine.Random.Range(1.8f, 2.8f) * s0, UnityEngine.Random.Range(1.2f, 2f), Sand(UnityEngine.Random.Range(0.18f, 0.28f), UnityEngine.Random.Range(0.3f, 0.7f)));
+                    Emit(Cloud, c0 + dd * r0 * 1.2f, new Vector3(dd.x, 0f, dd.z) * UnityEngine.Random.Range(2f, 4.5f) + Vector3.up * 0.3f, UnityEngine.Random.Range(1.8f, 2.8f) * s0, UnityEngine.Random.Range(1.2f, 2f), Sand(UnityEngine.Random.Range(0.18f, 0.28f), UnityEngine.Random.Range(0.3f, 0.7f)));
                 }
             });
             // Sand raining back down over the dome in five waves, each from higher up.
@@ -461,7 +461,7 @@ namespace GaaraMod
                 });
             }
             LastInfo = "idx=" + idx + " r=" + r.ToString("0.00") + " s=" + size.ToString("0.00") + " lod=" + lod.ToString("0.00") +
-                " sec=" + sec.ToString("0.00") + " core=" + core + " spout=" + spout + " grains=" + heaps + " ring=" + ringN + " clumps=" + clumpN;
+                " sec=" + sec.ToString("0.00") + " core=" + core + " spout=" + spoutN + " grains=" + heaps + " ring=" + ringN + " clumps=" + clumpN;
             // The `?.` skips tracing when no handler is set.
             Combat.Trace?.Invoke("BURIALFX " + LastInfo);
         }

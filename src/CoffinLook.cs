@@ -214,24 +214,24 @@ namespace GaaraMod
                 // leanDir has length 0.5 and sets the direction both the tail and the body top
                 // drift.
                 leanDir = dir * 0.5f;
-                float bv = rx;
-                float bw = rz;
+                float rxUncapped = rx;
+                float rzUncapped = rz;
 
                 if (MasterOn > 0.5f)
                 {
                     // Tall victims get a shorter, blunter tail; tall and wide ones are also
                     // squeezed toward WidthCap of their height, never below hurtbox + Floor.
-                    float cp = Mathf.Max(rx, rz);
-                    float cv = WidthCap * bodyH;
+                    float maxR = Mathf.Max(rx, rz);
+                    float capR = WidthCap * bodyH;
                     bool longb = Mathf.Max(hb.size.x, hb.size.z) > hb.size.y * LongRatio;
                     // Above CapFrom the tail shrinks to BluntTail of its length, and baseP rises
                     // by the removed part so the body base stays put. Example: tailL 1.9 becomes
                     // 1.14 and baseP.y rises 0.76.
                     if (bodyH > CapFrom) { blunt = true; float bt = tailL * BluntTail; baseP.y += (tailL - bt); tailL = bt; h = bodyH + tailL; tb = tailL / h; follow = baseP - vb.transform.position; }
-                    // Example: bodyH 3.5 gives cv 1.68. A radius of 2.1 then scales by 0.8, but
+                    // Example: bodyH 3.5 gives capR 1.68. A radius of 2.1 then scales by 0.8, but
                     // each axis stays at least min(own radius, hurtbox extent + Floor). Slabs
                     // (longb) skip this.
-                    if (bodyH > CapFrom && cp > cv && !longb) { float sc = cv / cp; rx = Mathf.Max(rx * sc, Mathf.Min(rx, hb.extents.x + Floor)); rz = Mathf.Max(rz * sc, Mathf.Min(rz, hb.extents.z + Floor)); }
+                    if (bodyH > CapFrom && maxR > capR && !longb) { float sc = capR / maxR; rx = Mathf.Max(rx * sc, Mathf.Min(rx, hb.extents.x + Floor)); rz = Mathf.Max(rz * sc, Mathf.Min(rz, hb.extents.z + Floor)); }
                     // ds and dh are at least 1 and multiply noise frequencies in Tear and Fold.
                     // Example: radius 3.4 gives ds = 2, twice the detail around the ring. Outside
                     // this block both keep their initial 1.
@@ -239,12 +239,12 @@ namespace GaaraMod
                     dh = Mathf.Max(1f, h / RefH);
                 }
 
-                // bv and bw hold the radii before the width cap, so the trace shows both.
+                // rxUncapped and rzUncapped hold the radii before the width cap, so the trace shows both.
                 Combat.Trace?.Invoke("COFFIN_FIT victim=" + vb.name
                     + " hb=" + hb.size.ToString("0.00") + " rb=" + (gotR ? rb.size.ToString("0.00") : "-")
                     + " bodyH=" + bodyH.ToString("0.00") + " h=" + h.ToString("0.00")
-                    + " rx " + bv.ToString("0.00") + "->" + rx.ToString("0.00")
-                    + " rz " + bw.ToString("0.00") + "->" + rz.ToString("0.00")
+                    + " rx " + rxUncapped.ToString("0.00") + "->" + rx.ToString("0.00")
+                    + " rz " + rzUncapped.ToString("0.00") + "->" + rz.ToString("0.00")
                     + " ds=" + ds.ToString("0.00") + " dh=" + dh.ToString("0.00")
                     + " master=" + MasterOn);
             }
@@ -671,7 +671,7 @@ namespace GaaraMod
             {
                 // crushAt >= 0 schedules a crush; crush goes from 0 to 1 over the last 0.45 s.
                 // Example: 0.225 s left gives 0.5.
-                crush = Mathf.Clamp01(1f - (actor.crushAt - now) / 0.45f);
+                crush = Mathf.Clamp01(1f - (actor.crushAt - now) / CoffinActor.Contract);
                 // Press is a smoothstep over the first 60% of the crush; snap follows over
                 // 0.6–0.94.
                 float press = Mathf.Clamp01(crush / 0.6f);

@@ -50,11 +50,10 @@ namespace GaaraMod
                     act = new ActionPlay { clip = "skl2_s", startF = 10f, endF = 24f, duration = duration };
                     if (feet) cv.PlayAction(act);
                 }
-                CharacterBody vbc = victim ? victim.GetComponent<CharacterBody>() : null;
-                if (cv && cv.GourdMouth && vbc)
+                CharacterBody victimBody = victim ? victim.GetComponent<CharacterBody>() : null;
+                if (cv && cv.GourdMouth && victimBody)
                 {
                     Transform gm = cv.GourdMouth;
-                    CharacterBody victimBody = vbc;
                     // Each tube end falls back to the other if its transform or body is destroyed
                     // mid-flight.
                     SandTube.Make(SandTube.Arc(
@@ -64,7 +63,7 @@ namespace GaaraMod
                 }
                 CoffinVoice(characterBody, kid);
                 // Spawn also refuses a victim that any coffin already holds.
-                if (NetworkServer.active && vbc) CoffinActor.Spawn(characterBody, vbc);
+                if (NetworkServer.active && victimBody) CoffinActor.Spawn(characterBody, victimBody);
             }
             else if (mode == MODE_BURIAL)
             {
@@ -111,8 +110,8 @@ namespace GaaraMod
             Vector3 o = characterBody.corePosition;
             float tanC = Mathf.Tan(ConeDeg * Mathf.Deg2Rad);
             CharacterBody best = null, bound = null;
-            float bestLat = float.MaxValue, keepLat = float.MaxValue;
-            bool keepMine = false;
+            float boundScore = float.MaxValue, bestKey = float.MaxValue;
+            bool boundMine = false;
             foreach (CharacterBody cb in CharacterBody.readOnlyInstancesList)
             {
                 if (!Combat.TargetBody(cb, characterBody)) continue;
@@ -143,16 +142,16 @@ namespace GaaraMod
                         // scores 0.5; free at lat 0.54 scores 0.49 and wins, giving Coffin instead
                         // of Burial.
                         float k = lat / orb - (free ? 0.05f : 0f);
-                        if (k < bestLat) { bestLat = k; bound = cb; keepMine = mine; }
+                        if (k < boundScore) { boundScore = k; bound = cb; boundMine = mine; }
                     }
                     // Only sanded, uncoffined bodies can become the fallback target, ranked by
                     // lat/t (the tangent of the angle off the ray) rather than by distance.
-                    if (free) { float key = lat / t; if (key < keepLat) { keepLat = key; best = cb; } }
+                    if (free) { float key = lat / t; if (key < bestKey) { bestKey = key; best = cb; } }
                 }
             }
             if (bound)
             {
-                mode = keepMine ? MODE_BURIAL : MODE_COFFIN;
+                mode = boundMine ? MODE_BURIAL : MODE_COFFIN;
                 victim = bound.gameObject;
                 return;
             }
@@ -353,11 +352,11 @@ namespace GaaraMod
                 if (Now >= doneAt) NetworkServer.Destroy(gameObject);
                 return;
             }
-            bool vivo = victimBody && victimBody.healthComponent && victimBody.healthComponent.alive;
+            bool victimAlive = victimBody && victimBody.healthComponent && victimBody.healthComponent.alive;
             // When the owner is gone or the victim dies before the crush, the coffin is released.
             // A scheduled crushAt is kept, but once doneAt is set the early return means Crush
             // never runs.
-            if (!owner || (!vivo && !crushed)) { doneAt = Now + 0.25f; crushAt = crushAt < 0f ? -2f : crushAt; SetDirtyBit(1); Expired++; return; }
+            if (!owner || (!victimAlive && !crushed)) { doneAt = Now + 0.25f; crushAt = crushAt < 0f ? -2f : crushAt; SetDirtyBit(1); Expired++; return; }
             // Checked before expiry. A scheduled crush has crushAt of 0 or more, so Holding is
             // false and the expiry branch cannot pre-empt it.
             if (crushAt >= 0f && Now >= crushAt && !crushed) { Crush(); return; }
@@ -439,11 +438,11 @@ namespace GaaraMod
             // The coffin is marked crushed and scheduled for removal even when a body is gone;
             // only the damage is skipped.
             if (!ownerBody || !victimBody) return;
-            bool oc = ownerBody.RollCrit();
+            bool crit = ownerBody.RollCrit();
             Combat.Source = "C.Burial";
             Vector3 at = victimBody.corePosition;
             // Heavy victims take the hit without the stun.
-            Combat.Deal(ownerBody, victimBody.mainHurtBox, at, Tuning.BurialDamage.Value, 1f, oc, Vector3.zero, heavy ? DamageType.Generic : DamageType.Stun1s, gameObject, DamageColorIndex.Default, DamageSource.Special);
+            Combat.Deal(ownerBody, victimBody.mainHurtBox, at, Tuning.BurialDamage.Value, 1f, crit, Vector3.zero, heavy ? DamageType.Generic : DamageType.Stun1s, gameObject, DamageColorIndex.Default, DamageSource.Special);
             // Seeded with the victim, which already took the direct hit.
             var hit = new HashSet<HealthComponent> { victimBody.healthComponent };
             Combat.Blast(ownerBody, at, Mathf.Max(3f, victimBody.bestFitRadius + 2.5f), Tuning.BurialBlast.Value, 0.5f, 150f, DamageType.Generic, hit, gameObject, 0.4f, DamageSource.Special);
