@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 
 namespace GaaraMod {
-    // True Sand Bastion (021): a network-synced wall that rises from the ground, stands, crumbles and
+    // True Sand Bastion: a network-synced wall that rises from the ground, stands, crumbles and
     // sinks away. Its own team passes through it; enemies get pushed out to the side they're on. Enemy
     // projectiles are deleted on contact; friendly projectiles pass through. Ends when its time is up,
     // or collapses early (dealing damage) when its owner presses the skill again.
@@ -63,7 +63,7 @@ namespace GaaraMod {
         // end of its life.
         public float EndAge => collapseAt >= 0f ? collapseAt + CollapseT : (ending ? endAt : life);
 
-        // 022: while the wall stands, the owner's extra skill keeps a stock and its recharge is held;
+        // While the wall stands, the owner's extra skill keeps a stock and its recharge is held;
         // the cooldown starts once the wall ends.
         BoxCollider box;
         float nextScan;
@@ -104,7 +104,7 @@ namespace GaaraMod {
             Prefab = PrefabAPI.InstantiateClone(raw, "GaaraSandBastion", true);
             Object.DestroyImmediate(raw);
             Plugin.NetworkPrefabs.Add(Prefab);
-            // The wall's own team passes through it (020).
+            // The wall's own team passes through it.
             On.RoR2.CharacterMotor.IsColliderValidForCollisions += (orig, self, coll) => {
                 // Only hull-only-layer colliders under a BastionActor are ignored, and only for
                 // bodies on the wall's team. Everything else goes through the original check.
@@ -122,7 +122,7 @@ namespace GaaraMod {
             // One wall per caster at a time — a new one replaces the old instead of stacking.
             foreach (var a in Active.ToArray()) if (a && a.owner == owner.gameObject) a.EndNow();
             // The cast point is at the wall's heart height; the foundation always goes on the ground
-            // underneath it (022: raise actually starts IN the ground).
+            // underneath it (raise actually starts IN the ground).
             var center = Combat.Ground(point + Vector3.up * 3f, 30f);
             var go = Object.Instantiate(Prefab, center, Quaternion.LookRotation(-facing));
             var ba = go.GetComponent<BastionActor>();
@@ -189,7 +189,7 @@ namespace GaaraMod {
             // The collider drops 0.192 s into a collapse, before the strike at 0.32 s.
             bool fallen = collapseAt >= 0f && age >= collapseAt + 0.192f;
             // Solid from half-risen (0.3 s) until 40% crumbled (0.32 s after EndAge).
-            if (box) box.enabled = rise > 0.5f && sink < 0.4f && !fallen; // gone means gone (027)
+            if (box) box.enabled = rise > 0.5f && sink < 0.4f && !fallen; // gone means gone
 
             if (!NetworkServer.active) return;
             if (collapseAt >= 0f && !collapseHit && age >= collapseAt + CollapseHitAt) { collapseHit = true; CollapseStrike(); }
@@ -239,7 +239,7 @@ namespace GaaraMod {
             return Mathf.Abs(l.x) < width * 0.5f + pad && l.y > -1f - pad && l.y < height + pad && Mathf.Abs(l.z) < Thick * 0.5f + pad;
         }
 
-        // 022 escape: enemies near the wall get snapped to the side they're on (just outside the
+        // Escape: enemies near the wall get snapped to the side they're on (just outside the
         // collider column) and their walk/fall push toward the wall is cancelled for the frame —
         // back through the wall stops, sideways and away-from-wall stay free.
         void PushOutEnemies() {
@@ -248,19 +248,19 @@ namespace GaaraMod {
             foreach (var b in tmp) {
                 if (!b || !b.teamComponent || b.teamComponent.teamIndex == team || !b.characterMotor || !b.healthComponent || !b.healthComponent.alive) continue;
                 var l = Quaternion.Inverse(rot) * (b.footPosition - center);
-                float hx = Thick * 0.5f + 0.5f; // body radius
-                if (Mathf.Abs(l.x) > width * 0.5f + 0.3f || l.y < -2f || l.y > height || Mathf.Abs(l.z) >= hx) continue;
+                float halfZ = Thick * 0.5f + 0.5f; // body radius
+                if (Mathf.Abs(l.x) > width * 0.5f + 0.3f || l.y < -2f || l.y > height || Mathf.Abs(l.z) >= halfZ) continue;
                 // Local +z points back toward the caster, since rot faces -facing. A body exactly
                 // on the center plane goes to the caster's side.
                 float side = l.z >= 0f ? 1f : -1f;
-                var set = center + rot * new Vector3(l.x, l.y, side * (hx + 0.05f));
+                var set = center + rot * new Vector3(l.x, l.y, side * (halfZ + 0.05f));
                 var m = b.characterMotor;
-                var inward = rot * Vector3.forward * side;
+                var outward = rot * Vector3.forward * side;
                 var v = m.velocity;
-                // inward points away from the wall on the body's side. A negative dot means moving
+                // outward points away from the wall on the body's side. A negative dot means moving
                 // toward the wall, and only that part is removed.
-                float into = Vector3.Dot(v, inward);
-                if (into < 0f) m.velocity = v - inward * into;
+                float into = Vector3.Dot(v, outward);
+                if (into < 0f) m.velocity = v - outward * into;
                 // Keeps the offset between transform and feet, so the feet land on set.
                 m.Motor.SetPosition(set + (b.transform.position - b.footPosition));
                 PushedOut++;
@@ -268,7 +268,7 @@ namespace GaaraMod {
         }
 
         void DeleteProjectiles() {
-            // Tight around the visible panel (020).
+            // Tight around the visible panel.
             int n = Physics.OverlapBoxNonAlloc(transform.position + rot * (Vector3.up * height * 0.5f),
                 new Vector3(width * 0.5f + 0.4f, height * 0.5f + 0.4f, Thick * 0.5f + 0.7f),
                 buf, rot, LayerIndex.projectile.mask, QueryTriggerInteraction.Collide);
@@ -306,7 +306,7 @@ namespace GaaraMod {
     public sealed class BastionHitFx : FxBase {
         protected override void Begin() {
             life = 0.2f;
-            BastionActor host = null; float best = 1e9f; // the wall nearest the shot's start records the dent (020)
+            BastionActor host = null; float best = 1e9f; // the wall nearest the shot's start records the dent
             foreach (var a in BastionActor.Active) if (a) { float d = (a.center - data.start).sqrMagnitude; if (d < best) { best = d; host = a; } }
             // Only the latest 12 hits are kept.
             if (host) { Vector3 l = Quaternion.Inverse(host.rot) * (data.origin - host.center); host.Hits.Add(new Vector4(l.x, l.y, l.z >= 0f ? 1f : -1f, Time.time)); if (host.Hits.Count > 12) host.Hits.RemoveAt(0); }

@@ -52,10 +52,10 @@ namespace GaaraMod
                 var wp = actor.center + actor.rot * new Vector3(x, 0, 0);
                 // The ray starts height/2+3 above the center and runs height+15, so it reaches
                 // height/2+12 below the center. A miss leaves that column at the center's height.
-                ground[i] = Physics.Raycast(wp + Vector3.up * (actor.height * 0.5f + 3f), Vector3.down, out var g3,
-                    actor.height + 15f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? g3.point.y - actor.center.y : 0f;
+                ground[i] = Physics.Raycast(wp + Vector3.up * (actor.height * 0.5f + 3f), Vector3.down, out var hit,
+                    actor.height + 15f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point.y - actor.center.y : 0f;
             }
-            // MakeMesh reads nx, ny and ground (through G), so those are set first. The seed
+            // MakeMesh reads nx, ny and ground (through GroundAt), so those are set first. The seed
             // follows the start time, so each wall gets its own crest.
             mesh = MakeMesh(actor.width * 0.96f, actor.height, actor.Thick * 0.8f, (int)(actor.startTime * 13));
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
@@ -81,12 +81,12 @@ namespace GaaraMod
             }
 
             float age = actor.Age, end = actor.LookEnd, t = Time.time;
-            float rise = Mathf.Clamp01(age / 0.6f);
+            float rise = Mathf.Clamp01(age / BastionActor.Rise);
             // Cubic easeOut, e.g. at age 0.3 the linear 0.5 becomes 0.875.
             rise = 1f - (1f - rise) * (1f - rise) * (1f - rise);   // heavy easeOut — it slows as it settles
             bool falling = actor.collapseAt >= 0f;
-            float fall = falling ? Mathf.Clamp01((age - actor.collapseAt) / 0.95f) : 0f;
-            float sink = falling ? 0f : Mathf.Clamp01((age - end) / 0.8f);   // the timed dissolve (skipped while it's falling)
+            float fall = falling ? Mathf.Clamp01((age - actor.collapseAt) / BastionActor.CollapseT) : 0f;
+            float sink = falling ? 0f : Mathf.Clamp01((age - end) / BastionActor.Crumble);   // the timed dissolve (skipped while it's falling)
             Vector3 right = actor.rot * Vector3.right, fwd = actor.rot * Vector3.forward;
 
             if (!burst && age > 0.02f)   // body clear of the ground: the sand BLOWS, that's the entrance
@@ -105,11 +105,11 @@ namespace GaaraMod
             // it RISES (easeOut) from below the ground, and sinks back on the timed dissolve
             float entrance = -(actor.height + 3f) * (1f - rise) - actor.height * 0.9f * sink * sink;
             // THE LAST BOW: a brisk pitch over (~0.3s, easeIn), then a sink and a settle.
-            float prLand = falling ? Mathf.Clamp01((age - actor.collapseAt) / 0.32f) : 0f;
+            float prLand = falling ? Mathf.Clamp01((age - actor.collapseAt) / BastionActor.FallT) : 0f;
             float bow = prLand * prLand;                                    // the pitch accelerates into the fold
             // vs starts once the pitch is done at 0.32s and runs for 0.5s. By its end the body is
             // 40% as tall and 4% wider.
-            float vs = falling ? Mathf.Clamp01((age - actor.collapseAt - 0.32f) / 0.5f) : 0f;
+            float vs = falling ? Mathf.Clamp01((age - actor.collapseAt - BastionActor.FallT) / 0.5f) : 0f;
 
             for (int i = 0; i < baseV.Length; i++)
             {
@@ -252,7 +252,7 @@ namespace GaaraMod
                 Combat.Trace?.Invoke("RAMPART_COLLAPSE look start t=" + t.ToString("0.000"));
             }
             // 0.32s is where prLand reaches 1, so the pitch has finished and the body is down.
-            if (falling && !impactFx && age - actor.collapseAt >= 0.32f)
+            if (falling && !impactFx && age - actor.collapseAt >= BastionActor.FallT)
             {
                 // THE LAND: the body meets the ground — dust and a grain bloom along the landing line,
                 // a forward skim baked into the burst, one shake, bass on the impact frame.
@@ -273,7 +273,7 @@ namespace GaaraMod
                             Random.Range(0.2f, 0.45f), Random.Range(0.6f, 1f));
                     }
                 }
-                Fx.Debris(land + Vector3.up * 1.5f, actor.width * 0.4f, SY, 11f, 1.6f, 1.1f);
+                Fx.Debris(land + Vector3.up * 1.5f, actor.width * 0.4f, 12, 11f, 1.6f, 1.1f);
                 SandVfx.SfxAt("S_CmbL", land);
                 SandVfx.SfxAt("S_RockBig", land);
                 SandVfx.SfxAt("S_GroundHit", land);
@@ -297,8 +297,8 @@ namespace GaaraMod
                     // pushed ahead. A sinking one starts at mid-height.
                     Vector3 ret = actor.center + Vector3.up * actor.height * (falling ? 0.15f : 0.5f) - fwd * (falling ? BastionActor.CollapseAhead * 0.4f : 0f);
                     SandVfx.Return(ret, actor.owner);
-                    var col = actor.owner ? actor.owner.GetComponent<CharacterBody>() : null;
-                    var cv = col ? CharVisual.Find(col) : null;
+                    var ownerBody = actor.owner ? actor.owner.GetComponent<CharacterBody>() : null;
+                    var cv = ownerBody ? CharVisual.Find(ownerBody) : null;
                     var mouth = cv ? cv.GourdMouth : null;
                     if (mouth)
                     {
@@ -332,9 +332,9 @@ namespace GaaraMod
                 : 1f - sink;   // the dissolving wall fades as it sinks; a falling body holds at full
 
             // 0.95s is the fold's length, where fall reaches 1. The fade-out takes 0.4s more.
-            if (falling && age > actor.collapseAt + 0.95f)
+            if (falling && age > actor.collapseAt + BastionActor.CollapseT)
             {
-                fade = 1f - Mathf.Clamp01((age - actor.collapseAt - 0.95f) / 0.4f);   // after the fold, it fades out
+                fade = 1f - Mathf.Clamp01((age - actor.collapseAt - BastionActor.CollapseT) / 0.4f);   // after the fold, it fades out
             }
 
             var cam = Fx.Cam();          // never hide the player — fade it when the camera is close
@@ -368,17 +368,17 @@ namespace GaaraMod
             {
                 for (int s = 0; s < SK; s++)
                 {
-                    float w = ((s + 0.5f) / SK - 0.5f) * (actor.width * 0.9f) + (Mathf.PerlinNoise(s * 1.7f, f) - 0.5f) * 3f;
-                    float h = 0.7f + 0.5f * Mathf.PerlinNoise(s, 3f);   // streak width, varied per streak
+                    float cx = ((s + 0.5f) / SK - 0.5f) * (actor.width * 0.9f) + (Mathf.PerlinNoise(s * 1.7f, f) - 0.5f) * 3f;
+                    float halfW = 0.7f + 0.5f * Mathf.PerlinNoise(s, 3f);   // streak width, varied per streak
                     int b = verts.Count;
                     for (int r = 0; r <= SY; r++)
                     {
                         float yy = r / (float)SY;
-                        // Two vertices per row, h either side of the streak's center. h is the
+                        // Two vertices per row, halfW either side of the streak's center. halfW is the
                         // half-width, 0.7 to 1.2.
-                        foreach (float sd in new[] { -h, h })
+                        foreach (float sd in new[] { -halfW, halfW })
                         {
-                            verts.Add(Surface(w + sd, yy, f == 0 ? 1f : -1f));
+                            verts.Add(Surface(cx + sd, yy, f == 0 ? 1f : -1f));
                             uvs.Add(new Vector2(sd > 0 ? 1f : 0f, yy * 3f));
                         }
                     }
@@ -418,14 +418,14 @@ namespace GaaraMod
             // The body mesh holds the outer face first, then the inner one, each (nx+1)*(ny+1)
             // vertices in rows of nx+1. off skips to the inner face. With nx 28 and ny 11 that is
             // 348 vertices per face.
-            int off = (nx + 1) * (ny + 1), baseO = sz > 0 ? 0 : off, rows = Mathf.Clamp(Mathf.RoundToInt(yy * ny), 0, ny);
+            int off = (nx + 1) * (ny + 1), baseO = sz > 0 ? 0 : off, row = Mathf.Clamp(Mathf.RoundToInt(yy * ny), 0, ny);
             for (int c = 0; c <= nx; c++)
             {
-                float d = Mathf.Abs(baseV[baseO + rows * (nx + 1) + c].x - x);
+                float d = Mathf.Abs(baseV[baseO + row * (nx + 1) + c].x - x);
                 if (d < bd)
                 {
                     bd = d;
-                    best = baseO + rows * (nx + 1) + c;
+                    best = baseO + row * (nx + 1) + c;
                 }
             }
 
@@ -471,16 +471,16 @@ namespace GaaraMod
             return ps;
         }
 
-        Mesh MakeMesh(float w, float h, float t, int seed)
+        Mesh MakeMesh(float w, float h, float thick, int seed)
         {
             var verts = new List<Vector3>();
             var uvs = new List<Vector2>();
             var tris = new List<int>();
             int NB = 5;   // the raised carved bands
-            float N(float xx, float yy2, float e1)
+            float N(float xx, float yy2, float freq)
             {
-                float a = Mathf.PerlinNoise(xx * e1 + seed * 0.37f, yy2 * e1 + seed * 0.11f);
-                float b = Mathf.PerlinNoise(xx * e1 * 2.3f + 7.1f, yy2 * e1 * 2.3f + 3.3f);
+                float a = Mathf.PerlinNoise(xx * freq + seed * 0.37f, yy2 * freq + seed * 0.11f);
+                float b = Mathf.PerlinNoise(xx * freq * 2.3f + 7.1f, yy2 * freq * 2.3f + 3.3f);
                 return a * 0.7f + b * 0.3f;
             }
 
@@ -492,12 +492,11 @@ namespace GaaraMod
                 // middle. At t 0.75, |2t-1|^4 is 0.0625, giving 0.978.
                 float t = x / w + 0.5f;
                 float rg = 0.06f * Mathf.Max(0f, Mathf.Sin(x * 1.1f + seed));
-                float g = h * (0.86f + 0.10f * N(x, 0f, 0.12f) + 0.06f * (N(x * 3.1f, 4f, 0.5f) - 0.5f) * 2f + rg)
+                return h * (0.86f + 0.10f * N(x, 0f, 0.12f) + 0.06f * (N(x * 3.1f, 4f, 0.5f) - 0.5f) * 2f + rg)
                           * (1f - 0.35f * Mathf.Pow(Mathf.Abs(t * 2f - 1f), 4f));
-                return g;
             }
 
-            float Butt(float x)
+            float Bands(float x)
             {
                 float s = 0f;
                 for (int k = 0; k < NB; k++)
@@ -510,7 +509,7 @@ namespace GaaraMod
 
                 return s;
             }
-            float G(float x)   // the ground this column rests on, along the plinth
+            float GroundAt(float x)   // the ground this column rests on, along the plinth
             {
                 // t maps x in [-w/2, w/2] to [0, nx]. i2 is clamped to nx so the right edge never
                 // reads past the array.
@@ -531,16 +530,16 @@ namespace GaaraMod
                         float yy = (float)rI / ny;
                         // The root is 1.5 below the sampled ground, so the foot stays buried on an
                         // uneven floor.
-                        float rootY = G(x) - 1.5f;   // sunk into the ground — a recessed root
+                        float rootY = GroundAt(x) - 1.5f;   // sunk into the ground — a recessed root
                         float topY = Top(x);
                         float y = rootY + (topY - rootY) * yy;
                         float prof = Mathf.Lerp(1.35f, 0.32f, Mathf.Pow(yy, 0.85f));   // base thick, crest thin
                         // Adds a bulge in the top 14%, highest at yy 0.93 and zero at the crest.
                         // The inner face gets half.
-                        float taper = yy > 0.86f ? 0.35f * t * Mathf.Sin((yy - 0.86f) / 0.14f * Mathf.PI) * (sf == 0 ? 1f : 0.5f) : 0f;
-                        float surf = t * prof * (0.85f + 0.3f * N(x + sign * 5f, y, 0.12f))   // the CONTINUOUS intaglio — the whole face heaves; no seams anywhere
-                                     + t * 1f * Butt(x) * Mathf.Lerp(1.2f, 0.35f, yy) * (1f - yy * 0.3f)
-                                     + taper
+                        float lip = yy > 0.86f ? 0.35f * thick * Mathf.Sin((yy - 0.86f) / 0.14f * Mathf.PI) * (sf == 0 ? 1f : 0.5f) : 0f;
+                        float surf = thick * prof * (0.85f + 0.3f * N(x + sign * 5f, y, 0.12f))   // the CONTINUOUS intaglio — the whole face heaves; no seams anywhere
+                                     + thick * 1f * Bands(x) * Mathf.Lerp(1.2f, 0.35f, yy) * (1f - yy * 0.3f)
+                                     + lip
                                      + 0.15f * (N(x * 1.7f, y * 0.4f, 0.5f) - 0.5f);
                         // The outer face sits at +z and the inner at -z. The breathing, the dents
                         // (hit.z is compared to this sign) and Surface's front/back all key off

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 
 namespace GaaraMod {
-    // True Sand Bastion (021): one key raises a wall ahead at the targeted distance; pressing the key again
+    // True Sand Bastion: one key raises a wall ahead at the targeted distance; pressing the key again
     // while your own wall stands collapses it. The network-synced actor lives in BastionActor.cs; this
     // state just plays the cast and picks the mode.
     public sealed class SandBastionCast : BaseSkillState {
@@ -19,7 +19,7 @@ namespace GaaraMod {
 
         public override void OnEnter() {
             base.OnEnter();
-            // 021: your own bastion is already up → this press collapses it.
+            // Your own bastion is already up → this press collapses it.
             BastionActor mine = null;
             // Walls already ending or collapsing don't count, so pressing during a crumble raises
             // a new wall.
@@ -40,7 +40,7 @@ namespace GaaraMod {
                     // Aiming straight down at your own feet leaves no horizontal vector, so the
                     // aim direction stands in.
                     if (to.sqrMagnitude < 0.01f) to = Aim.Flat(ray.direction);
-                    // 021: the wall's nearest face always sits at least MinDist away from the
+                    // The wall's nearest face always sits at least MinDist away from the
                     // caster, even point-blank (scaled to the wall's current thickness).
                     float dist = Mathf.Clamp(to.magnitude,
                         MinDist + BastionActor.ThickFor(Tuning.BastionHeight.Value) * 0.5f, Tuning.BastionRange.Value);
@@ -53,11 +53,11 @@ namespace GaaraMod {
 
             var v = CharVisual.Find(characterBody);
             // The action clip plays only when grounded and not flying, but OnExit still ends it.
-            bool act2 = !GaaraFlight.IsFlying(characterBody) && characterMotor && characterMotor.isGrounded;
+            bool canAct = !GaaraFlight.IsFlying(characterBody) && characterMotor && characterMotor.isGrounded;
             if (mode == 0) {
                 // Raise: plant the rampart and it rises out of the ground.
                 duration = 0.35f;
-                if (v && v.Anim && v.Anim["skl2_s"]) { act = new ActionPlay { clip = "skl2_s", startF = 8f, endF = 24f, duration = duration }; if (act2) v.PlayAction(act); }
+                if (v && v.Anim && v.Anim["skl2_s"]) { act = new ActionPlay { clip = "skl2_s", startF = 8f, endF = 24f, duration = duration }; if (canAct) v.PlayAction(act); }
                 if (v && v.GourdMouth) {
                     var src = v.GourdMouth; var tgt = Combat.Ground(point + Vector3.up * 3f, 30f);
                     SandVfx.Stream(src, tgt, 0.3f, 1.2f);
@@ -69,7 +69,7 @@ namespace GaaraMod {
             } else {
                 // Collapse: the synced actor starts crumbling; damage lands mid-crumble.
                 duration = 0.45f;
-                if (v && v.Anim && v.Anim["skl1_s"]) { act = new ActionPlay { clip = "skl1_s", startF = 14f, endF = 33f, duration = duration }; if (act2) v.PlayAction(act); }
+                if (v && v.Anim && v.Anim["skl1_s"]) { act = new ActionPlay { clip = "skl1_s", startF = 14f, endF = 33f, duration = duration }; if (canAct) v.PlayAction(act); }
                 if (NetworkServer.active && mine) mine.Collapse();
             }
             Combat.Trace?.Invoke($"BASTION_CAST mode={(mode == 0 ? "raise" : "collapse")} t={Time.time.ToString("0.000")}");

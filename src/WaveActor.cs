@@ -11,11 +11,11 @@ namespace GaaraMod
     {
         public static GameObject Prefab;
 
+        public const float Rise = 0.55f;
         /// <summary>
         /// Settle equals 0.1 * RiseTravel, and FrontAt relies on that ratio so the rise ends
         /// exactly at StartZ + RiseTravel.
         /// </summary>
-        public const float Rise = 0.55f;
         public const float Settle = 0.7f;
         public const float StartZ = 9f;
         public const float RiseTravel = 7f;
@@ -185,12 +185,12 @@ namespace GaaraMod
                     float edgeW = half * EdgeWidth(l.x / half) + rad;
                     // The face bows back toward the edges: at |x| = half with height 10, the front
                     // lags 1.2 behind the centre. The clamp stops it growing past the edge.
-                    float cross = -0.12f * height * Sq(Mathf.Clamp(l.x / half, -1f, 1f));
+                    float cross = -Lag * height * Sq(Mathf.Clamp(l.x / half, -1f, 1f));
                     float fz = front + cross;
                     // With h = 10 and rad = 1 the band spans fz - 11.5 to fz + 3 along dir.
                     if (Mathf.Abs(l.x) <= edgeW && l.z <= fz + 0.2f * h + rad && l.z >= fz - 0.95f * h - 2f)
                     {
-                        float ground = Combat.TryGround(b.corePosition + Vector3.up * 0.5f, 40f, out Vector3 ur) ? ur.y : origin.y;
+                        float ground = Combat.TryGround(b.corePosition + Vector3.up * 0.5f, 40f, out Vector3 groundPt) ? groundPt.y : origin.y;
                         // Ground more than 2 below the wave's base counts as origin.y - 2. With no
                         // ground hit, the base itself is used.
                         float stand = Mathf.Max(ground, origin.y - 2f);
@@ -219,7 +219,7 @@ namespace GaaraMod
                                 Combat.Trace?.Invoke("WAVE_HIT " + LastInfo);
                             }
                             // carried bodies are pulled toward the wave's flow for 0.6 s after the hit
-                            if (carry.TryGetValue(b, out float tag) && Now - tag < 0.6f)
+                            if (carry.TryGetValue(b, out float lastContact) && Now - lastContact < 0.6f)
                             {
                                 // Settle doubles as a factor here: speed 20 gives 14 forward plus
                                 // 2 up, so changing Settle changes carry speed.

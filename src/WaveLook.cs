@@ -57,7 +57,7 @@ namespace GaaraMod
 
         // ---- debris models (Enemy-set override materials) --------
         private List<Transform> streaks = new List<Transform>(), rocks = new List<Transform>();
-        private List<Renderer> extra = new List<Renderer>();
+        private List<Renderer> rockRends = new List<Renderer>();
 
         // ---- timing ----------------------------------------------
         private float lastShake, lastRock;
@@ -147,7 +147,7 @@ namespace GaaraMod
             for (int i = 0; i < nRocks; i++)
             {
                 GameObject g = Rigs.InstantiateModel("GRock", transform);
-                foreach (Renderer r in g.GetComponentsInChildren<Renderer>()) { r.sharedMaterial = rockMat; extra.Add(r); }
+                foreach (Renderer r in g.GetComponentsInChildren<Renderer>()) { r.sharedMaterial = rockMat; rockRends.Add(r); }
                 rocks.Add(g.transform);
             }
 
@@ -161,8 +161,8 @@ namespace GaaraMod
             BuildField();
 
             Snd.Sfx("S_Exp2", gameObject);
-            SandVfx.SfxAt("S_GroundHit", actor.origin + actor.dir * 9f);
-            SandVfx.SfxAt("S_Sabaku", actor.origin + actor.dir * 9f);
+            SandVfx.SfxAt("S_GroundHit", actor.origin + actor.dir * WaveActor.StartZ);
+            SandVfx.SfxAt("S_Sabaku", actor.origin + actor.dir * WaveActor.StartZ);
         }
 
         private ParticleSystem MakePS(string name, Material mat, Color c, float sizeA, float sizeB, float life, int max, float gravity, bool sheet)
@@ -214,7 +214,7 @@ namespace GaaraMod
         /// <summary>Staggered trigger noise in [0,1]; x is the lateral coordinate.</summary>
         private float Noise(float x, float t) { return Mathf.PerlinNoise(x + seedF, t + seedF * .37f); }
 
-        private Vector3 W(float x, float y, float z) { return actor.origin + actor.Rot * new Vector3(x, y, z); }
+        private Vector3 ToWorld(float x, float y, float z) { return actor.origin + actor.Rot * new Vector3(x, y, z); }
 
         /// <summary>Does the ground exist at local (x, nearY+h, z)?  Also returns its local height.</summary>
         private bool Ground(float x, float z, float nearY, out float y)
@@ -222,7 +222,7 @@ namespace GaaraMod
             // The ray starts 3.5 above the previous height and reaches 12 down, so it finds ground
             // between nearY + 3.5 and nearY - 8.5. Hits with normal.y at or below 0.55, which is
             // steeper than about 57 degrees, count as no ground.
-            if (Physics.Raycast(W(x, nearY + 3.5f, z), Vector3.down, out RaycastHit hit, 12f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
+            if (Physics.Raycast(ToWorld(x, nearY + 3.5f, z), Vector3.down, out RaycastHit hit, 12f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                 && hit.normal.y > 0.55f)
             {
                 y = (Quaternion.Inverse(actor.Rot) * (hit.point - actor.origin)).y;
@@ -244,7 +244,7 @@ namespace GaaraMod
                 // profile point lands, since p.x = -1.1 maps to -0.62 * H. Each probe starts from
                 // that column's last height, so a miss keeps the old value and the ground stays
                 // continuous.
-                if (Ground(lx, front - 0.62f * H, gBack[i], out float y2)) gBack[i] = y2;
+                if (Ground(lx, front - WaveActor.BackLen * H, gBack[i], out float y2)) gBack[i] = y2;
             }
             // resample to every column so the V stays continuous
             for (int i = 0; i < NX; i++) if (i % 4 != 0)
@@ -275,11 +275,11 @@ namespace GaaraMod
                 b = Mathf.Lerp(1f, 0.07f, Smooth(endT / 0.8f));
                 front += 8f * Smooth(endT / 0.7f);
             }
-            float settleK = Mathf.Clamp01((t - actor.TravelEnd) / 0.7f);
+            float settleK = Mathf.Clamp01((t - actor.TravelEnd) / WaveActor.Settle);
             // Fades the quicksand field out over the last 0.8 s before SettleEnd + field.
-            float puffK = Mathf.Clamp01((t - actor.SettleEnd - actor.field + 0.8f) / 0.8f);
+            float fieldFadeK = Mathf.Clamp01((t - actor.SettleEnd - actor.field + 0.8f) / 0.8f);
 
-            // The root follows the actor every frame, so local mesh coordinates match the W
+            // The root follows the actor every frame, so local mesh coordinates match the ToWorld
             // transform.
             transform.position = actor.origin; transform.rotation = actor.Rot;
 
@@ -298,15 +298,15 @@ namespace GaaraMod
                 {
                     // Seven puffs are spaced evenly from -0.9 to +0.9 of the half-width.
                     float fx = (i / 6f * 2f - 1f) * half * 0.9f;
-                    SandVfx.Puff(W(fx, 0.3f, 9f), 2.2f, Vector3.up, 4, 8, 1.2f);
+                    SandVfx.Puff(ToWorld(fx, 0.3f, WaveActor.StartZ), 2.2f, Vector3.up, 4, 8, 1.2f);
                 }
-                Fx.Debris(W(0f, 0.5f, 9f), half * 0.6f, 10, 9f, 1.4f, 1.2f, null);
-                ShakeEmitter.CreateSimpleShakeEmitter(W(0f, 0f, 9f), new Wave { amplitude = 2.2f, frequency = 18f }, 0.6f, 45f, true);
+                Fx.Debris(ToWorld(0f, 0.5f, WaveActor.StartZ), half * 0.6f, 10, 9f, 1.4f, 1.2f, null);
+                ShakeEmitter.CreateSimpleShakeEmitter(ToWorld(0f, 0f, WaveActor.StartZ), new Wave { amplitude = 2.2f, frequency = 18f }, 0.6f, 45f, true);
             }
 
-            bool growing = b > 0.01f;
+            bool visible = b > 0.01f;
 
-            if (growing)
+            if (visible)
             {
                 for (int xi = 0; xi <= NX; xi++)
                 {
@@ -318,21 +318,21 @@ namespace GaaraMod
                     // The tear rises from 0 at |x| = 0.8 to 1 at the tips. Being squared, most of
                     // the 0.35 * H forward push lands near the tips.
                     float tear = Mathf.InverseLerp(0.8f, 1f, absx);
-                    float Z = -0.12f * H * WaveActor.Sq(x) + (Noise(lateral * .06f + 11f, now * .6f) - 0.5f) * H * .25f + tear * tear * H * .35f;
+                    float Z = -WaveActor.Lag * H * WaveActor.Sq(x) + (Noise(lateral * .06f + 11f, now * .6f) - 0.5f) * H * .25f + tear * tear * H * .35f;
                     // During the collapse the forward side stretches to 1.9 times by endT 0.25,
                     // then eases back to about 1.36 by endT 0.8.
                     float lee = 1f + (endT > 0f ? .9f * Smooth(endT / .25f) * (1f - .6f * Smooth((endT - .3f) / .5f)) : settleK * .9f);
-                    // belief is 1 for the whole collapse. While rising it goes from 0.35 at b = 0
+                    // bottomK is 1 for the whole collapse. While rising it goes from 0.35 at b = 0
                     // to 1 at b = 1, so the bottom row sinks about 0.23 units at b = 0 and not at
                     // all at full height.
-                    float belief = Mathf.Lerp(.35f, 1f, endT > 0f ? 1f : b);
+                    float bottomK = Mathf.Lerp(.35f, 1f, endT > 0f ? 1f : b);
 
                     for (int yi = 0; yi < NP; yi++)
                     {
                         Vector2 p = prof[yi]; float lf = p.x < 0f ? 1f : 0f;
                         // The forward side scales with height and lee. The back side maps p.x =
                         // -1.1 to -0.62 * H and shrinks to 55% of that while b is 0.
-                        float X = p.x > 0f ? p.x * H * b * lee : p.x * H * (.62f / 1.1f) * Mathf.Lerp(.55f, 1f, b);
+                        float X = p.x > 0f ? p.x * H * b * lee : p.x * H * (WaveActor.BackLen / 1.1f) * Mathf.Lerp(.55f, 1f, b);
                         // Only points above p.y 0.3 are lowered by the crash. The peak at p.y 1.06
                         // loses about 30% at full crashK.
                         float Ym = p.y * Y * (1f - .4f * crashK * Mathf.Clamp01(p.y - .3f));
@@ -355,7 +355,7 @@ namespace GaaraMod
                                               + (p.x < .1f ? 0.035f * Mathf.Sin(arc[yi] * 14f - now * 9f + lateral * 0.25f) : 0f)) * bevelK;
 
                         // The bottom row sinks a little while the wall is still rising.
-                        float convergeY = -0.35f * (1f - belief) * (p.y <= .05f ? 1f : 0f);
+                        float convergeY = -0.35f * (1f - bottomK) * (p.y <= .05f ? 1f : 0f);
 
                         verts[xi * NP + yi] = new Vector3(lateral, gh + Ym + nrm.y * displace + convergeY, front + Z + X + nrm.x * displace);
                         // UVs run along the profile and scroll over time, so the texture flows up the face.
@@ -366,7 +366,7 @@ namespace GaaraMod
                 // cull the wall by its old extent.
                 mesh.vertices = verts; mesh.uv = uvs; mesh.RecalculateNormals(); mesh.RecalculateBounds();
             }
-            if (rend.enabled != growing) rend.enabled = growing;
+            if (rend.enabled != visible) rend.enabled = visible;
             // The wall stays opaque until endT 0.82 and reaches zero at 1. While rising, the fade
             // is full from b = 1/3.
             float liveK = endT > 0f ? 1f - Smooth((endT - .82f) / .18f) : 1f;
@@ -374,24 +374,24 @@ namespace GaaraMod
             rend.SetPropertyBlock(mpb);
             // Only rock renderers are in this list. Streaks don't fade; they are hidden once endT
             // passes 0.25.
-            foreach (Renderer r in extra) if (r) r.SetPropertyBlock(mpb);
+            foreach (Renderer r in rockRends) if (r) r.SetPropertyBlock(mpb);
 
             // ---- debris riding the wave -----------------------
             for (int i = 0; i < streaks.Count; i++)
             {
                 Transform g = streaks[i];
-                if (!growing || endT > .25f) { g.gameObject.SetActive(false); continue; }
+                if (!visible || endT > .25f) { g.gameObject.SetActive(false); continue; }
                 g.gameObject.SetActive(true);
                 float x = (i + .5f) / streaks.Count * 1.8f - .9f + (i % 2 == 0 ? .02f : -.02f), lat = x * half;
                 float u = Mathf.Repeat(now * 1.1f + i * .43f, 1f);
                 float Y = H * b * WaveActor.EdgeHeight(x);
-                float Z = -0.12f * H * WaveActor.Sq(x);
+                float Z = -WaveActor.Lag * H * WaveActor.Sq(x);
                 int xi = Mathf.Clamp(Mathf.RoundToInt((x * .5f + .5f) * NX), 0, NX);
                 // sink runs from 0.12 to 0.92 over each streak's cycle, carrying it from the back
                 // ground up toward the crest.
                 float sink = 0.12f + 0.8f * u;                    // spawned inside the sheet
                 float gh = Mathf.Lerp(gBack[xi], gFront[xi], sink);
-                float zPos = front + Z - H * .62f * b * (1f - sink) * .95f - 0.7f;
+                float zPos = front + Z - H * WaveActor.BackLen * b * (1f - sink) * .95f - 0.7f;
                 g.localPosition = new Vector3(lat, gh + Y * sink, zPos);
                 g.localRotation = Quaternion.Euler(30f + 25f * u, (i % 2 == 0 ? 180f : 0f) + (i % 3 - 1) * 10f, 0f);
                 // The scale swells and shrinks along the cycle. The 0.010 floor keeps it from
@@ -403,12 +403,12 @@ namespace GaaraMod
             for (int i = 0; i < rocks.Count; i++)
             {
                 Transform g = rocks[i];
-                if (!growing || b < .3f || endT > .3f) { g.gameObject.SetActive(false); continue; }
+                if (!visible || b < .3f || endT > .3f) { g.gameObject.SetActive(false); continue; }
                 g.gameObject.SetActive(true);
                 float x = (i + .5f) / rocks.Count * 1.6f - .8f, lat = x * half;
                 float u = Mathf.Repeat(now * .55f + i * .29f, 1f);
                 float Y = H * b * WaveActor.EdgeHeight(x);
-                float Z = -0.12f * H * WaveActor.Sq(x);
+                float Z = -WaveActor.Lag * H * WaveActor.Sq(x);
                 float phase = u * Mathf.PI * 2f;
                 // Rocks only sit within x = ±0.8, so this index stays between 13 and 117 and needs
                 // no clamp.
@@ -420,8 +420,8 @@ namespace GaaraMod
 
             // ---- foot shower: the ground ahead of the crest flung forward ------
             float dt = Time.deltaTime;
-            Vector3 A = actor.dir;
-            if (growing && endT > 0f && endT < 0.95f)
+            Vector3 fwd = actor.dir;
+            if (visible && endT > 0f && endT < 0.95f)
             {
                 // During the collapse the showers keep running and fade out towards its end.
                 float fs2 = Mathf.Max(1f, actor.width / 30f) * .8f;
@@ -438,31 +438,31 @@ namespace GaaraMod
                     float x = Random.Range(-.9f, .9f), lat = x * half;
                     int xi = Mathf.RoundToInt((x * .5f + .5f) * NX);
                     float Y = H * b * WaveActor.EdgeHeight(x);
-                    Emit(spray, W(lat, gFront[xi] + Y * Random.Range(.55f, 1f), front + H * b * Random.Range(.1f, .5f)),
-                         A * Random.Range(1f, 4f) + Vector3.up * Random.Range(-1f, 1.5f), 1, .5f, 1.6f);
+                    Emit(spray, ToWorld(lat, gFront[xi] + Y * Random.Range(.55f, 1f), front + H * b * Random.Range(.1f, .5f)),
+                         fwd * Random.Range(1f, 4f) + Vector3.up * Random.Range(-1f, 1.5f), 1, .5f, 1.6f);
                 }
                 for (int i = 0; i < nDust; i++)
                 {
                     float x = Random.Range(-.95f, .95f), lat = x * half; int xi = Mathf.RoundToInt((x * .5f + .5f) * NX);
-                    Emit(dust, W(lat, gFront[xi] + Random.Range(0.3f, 2f), front + H * b * 0.6f + Random.Range(0f, 4f)),
-                         A * Random.Range(2f, 6f) + Vector3.up * Random.Range(.3f, 1.2f), 1, 2f, 3.2f);
+                    Emit(dust, ToWorld(lat, gFront[xi] + Random.Range(0.3f, 2f), front + H * b * 0.6f + Random.Range(0f, 4f)),
+                         fwd * Random.Range(2f, 6f) + Vector3.up * Random.Range(.3f, 1.2f), 1, 2f, 3.2f);
                 }
                 for (int i = 0; i < nFoot; i++)
                 {
                     float x = Random.Range(-.9f, .9f), lat = x * half; int xi = Mathf.RoundToInt((x * .5f + .5f) * NX);
                     float Y = H * b * WaveActor.EdgeHeight(x);
-                    Emit(foot, W(lat, gBack[xi] + Y * Random.Range(.6f, 1.05f), front - Random.Range(0f, H * .4f)),
-                         Random.insideUnitSphere * 2f + Vector3.up * 1.2f + A * 1.5f, 1, .8f, 2.2f);
+                    Emit(foot, ToWorld(lat, gBack[xi] + Y * Random.Range(.6f, 1.05f), front - Random.Range(0f, H * .4f)),
+                         Random.insideUnitSphere * 2f + Vector3.up * 1.2f + fwd * 1.5f, 1, .8f, 2.2f);
                 }
                 // rock sounds at the front
                 if (now - lastRock > 0.5f && endT < 0.6f)
                 {
                     lastRock = now;
-                    SandVfx.SfxAt(Random.value < .5f ? "S_Sand4" : "S_RockDeep", W(Random.Range(-half, half) * .6f, 2f, front));
+                    SandVfx.SfxAt(Random.value < .5f ? "S_Sand4" : "S_RockDeep", ToWorld(Random.Range(-half, half) * .6f, 2f, front));
                 }
             }
             // ---- grain trails: hundreds of fast grains arcing over and down the face -------
-            if (growing && settleK < 1f && endT <= 0f)
+            if (visible && settleK < 1f && endT <= 0f)
             {
                 float fs = Mathf.Max(1f, actor.width / 30f) * .85f;
                 int nSpray = Mathf.RoundToInt(dt * 260f * b * fs);          // dust heads shed off the crest
@@ -475,46 +475,46 @@ namespace GaaraMod
                     float x = Random.Range(-.92f, .92f), lat = x * half;
                     int xi = Mathf.RoundToInt((x * .5f + .5f) * NX);
                     float Y = H * b * WaveActor.EdgeHeight(x);
-                    float Z = -0.12f * H * WaveActor.Sq(x);
-                    Emit(spray, W(lat, gFront[xi] + Y * 1.04f, front + Z + H * b * 0.3f),
-                         A * (actor.speed + Random.Range(5f, 10f)) + Vector3.up * Random.Range(5f, 11f), 1, .6f, 2f);
+                    float Z = -WaveActor.Lag * H * WaveActor.Sq(x);
+                    Emit(spray, ToWorld(lat, gFront[xi] + Y * 1.04f, front + Z + H * b * 0.3f),
+                         fwd * (actor.speed + Random.Range(5f, 10f)) + Vector3.up * Random.Range(5f, 11f), 1, .6f, 2f);
                 }
                 for (int i = 0; i < nDust; i++)
                 {
                     float x = Random.Range(-.9f, .9f), lat = x * half; int xi = Mathf.RoundToInt((x * .5f + .5f) * NX);
-                    float Y = H * b * WaveActor.EdgeHeight(x), Z = -0.12f * H * WaveActor.Sq(x);
+                    float Y = H * b * WaveActor.EdgeHeight(x), Z = -WaveActor.Lag * H * WaveActor.Sq(x);
                     // 45% of the puffs start behind the crest and rise slowly. The rest start
                     // ahead of it and are carried at 0.8 of the wave speed.
                     bool up = Random.value < .45f;
-                    Emit(dust, W(lat, gFront[xi] + Y * Random.Range(.7f, 1.1f), front + Z + H * b * (up ? Random.Range(-.7f, -.2f) : Random.Range(-.1f, .4f))),
-                         up ? A * actor.speed * .25f + Vector3.up * 3f : A * actor.speed * .8f + Vector3.up * 2.5f, 1, 1.5f, 2.5f);
+                    Emit(dust, ToWorld(lat, gFront[xi] + Y * Random.Range(.7f, 1.1f), front + Z + H * b * (up ? Random.Range(-.7f, -.2f) : Random.Range(-.1f, .4f))),
+                         up ? fwd * actor.speed * .25f + Vector3.up * 3f : fwd * actor.speed * .8f + Vector3.up * 2.5f, 1, 1.5f, 2.5f);
                 }
                 for (int i = 0; i < nFoot; i++)
                 {
                     float x = Random.Range(-.95f, .95f), lat = x * half; int xi = Mathf.RoundToInt((x * .5f + .5f) * NX);
-                    float Z = -0.12f * H * WaveActor.Sq(x);
-                    Emit(foot, W(lat, gFront[xi] + .8f, front + Z + H * b * 0.3f),
-                         A * (actor.speed + 3f) + Vector3.up * 1.5f, 1, 1f, 2.5f);
+                    float Z = -WaveActor.Lag * H * WaveActor.Sq(x);
+                    Emit(foot, ToWorld(lat, gFront[xi] + .8f, front + Z + H * b * 0.3f),
+                         fwd * (actor.speed + 3f) + Vector3.up * 1.5f, 1, 1f, 2.5f);
                 }
                 for (int i = 0; i < nTrickle; i++)
                 {
                     float x = Random.Range(-.9f, .9f), lat = x * half; int xi = Mathf.RoundToInt((x * .5f + .5f) * NX);
-                    float Y = H * b * WaveActor.EdgeHeight(x), Z = -0.12f * H * WaveActor.Sq(x);
+                    float Y = H * b * WaveActor.EdgeHeight(x), Z = -WaveActor.Lag * H * WaveActor.Sq(x);
                     float along = Random.Range(.2f, .9f);
-                    Emit(trickle, W(lat, gBack[xi] + Y * along, front + Z - H * .62f * (1f - along) * .9f - .6f),
-                         A * (actor.speed * .8f) + Vector3.up * 7f, 1, .5f, 1.2f);
+                    Emit(trickle, ToWorld(lat, gBack[xi] + Y * along, front + Z - H * WaveActor.BackLen * (1f - along) * .9f - .6f),
+                         fwd * (actor.speed * .8f) + Vector3.up * 7f, 1, .5f, 1.2f);
                 }
 
                 if (now - lastShake > 0.3f)
                 {
-                    lastShake = now; ShakeEmitter.CreateSimpleShakeEmitter(W(0f, 0f, front), new Wave { amplitude = 1.1f * b, frequency = 14f }, 0.45f, 40f, true);
+                    lastShake = now; ShakeEmitter.CreateSimpleShakeEmitter(ToWorld(0f, 0f, front), new Wave { amplitude = 1.1f * b, frequency = 14f }, 0.45f, 40f, true);
                 }
                 // No rock sounds play in the first 0.55 s of the wave's age.
                 if (now - lastRock > 0.45f && t > .55f)
                 {
-                    lastRock = now; SandVfx.SfxAt(Random.value < .5f ? "S_RockBig" : "S_RockDeep", W(Random.Range(-half, half) * .6f, 2f, front));
+                    lastRock = now; SandVfx.SfxAt(Random.value < .5f ? "S_RockBig" : "S_RockDeep", ToWorld(Random.Range(-half, half) * .6f, 2f, front));
                     // the dune ripping open at the feet ahead of the front
-                    if (Random.value < 0.5f) SandVfx.SfxAt("S_Reppu", W(0f, 4f, front));
+                    if (Random.value < 0.5f) SandVfx.SfxAt("S_Reppu", ToWorld(0f, 4f, front));
                 }
             }
 
@@ -522,13 +522,13 @@ namespace GaaraMod
             if (settleK > 0f && !settledFx)
             {
                 settledFx = true;
-                for (int i = 0; i < 6; i++) { float x = (i / 5f * 2f - 1f) * half * .85f; SandVfx.Puff(W(x, 1.5f, front + 2f), 2.6f, actor.dir + Vector3.up * .4f, 4, 8, 1.2f); }
-                SandVfx.SfxAt("S_Sand4", W(0f, 2f, front));
-                SandVfx.SfxAt("S_GroundHit", W(0f, 1f, front));
+                for (int i = 0; i < 6; i++) { float x = (i / 5f * 2f - 1f) * half * .85f; SandVfx.Puff(ToWorld(x, 1.5f, front + 2f), 2.6f, actor.dir + Vector3.up * .4f, 4, 8, 1.2f); }
+                SandVfx.SfxAt("S_Sand4", ToWorld(0f, 2f, front));
+                SandVfx.SfxAt("S_GroundHit", ToWorld(0f, 1f, front));
             }
 
             // ---- the quicksand field ------------------------
-            UpdateField(t, front, puffK);
+            UpdateField(t, front, fieldFadeK);
         }
 
         private void BuildField()
@@ -553,7 +553,7 @@ namespace GaaraMod
                 for (int j = 0; j <= FZ; j++)
                 {
                     float x = (i / (float)FX * 2f - 1f), lat = x * half * WaveActor.EdgeHeight(x) * 1.05f;
-                    float z = from + depthC * j / FZ - 0.12f * actor.height * WaveActor.Sq(x);
+                    float z = from + depthC * j / FZ - WaveActor.Lag * actor.height * WaveActor.Sq(x);
                     bool hit = Ground(lat, z, prevY, out float y);
                     if (hit) prevY = y;
                     // Indices are row-major by z (j * (FX + 1) + i), even though the loop walks
@@ -609,7 +609,7 @@ namespace GaaraMod
             {
                 // a bubble rising through the sand
                 Vector3 a = fieldBase[Random.Range(0, fieldBase.Length)];
-                if (front - a.z > 4f) SandVfx.Puff(W(a.x, a.y + .2f, a.z), .8f, Vector3.up, 1, 4, 1f);
+                if (front - a.z > 4f) SandVfx.Puff(ToWorld(a.x, a.y + .2f, a.z), .8f, Vector3.up, 1, 4, 1f);
             }
         }
 
