@@ -221,8 +221,8 @@ namespace GaaraMod
                 // The tip ring has radius 0, so its six vertices meet at a point at z 0.62. Each
                 // ring holds seg + 1 vertices, with the last one repeating the first angle for the
                 // UV seam.
-                float[] base0 = { 0.62f, 0.18f, -0.12f, -0.38f }, rad = { 0f, 1f, 0.78f, 0.32f };
-                for (int ring = 0; ring < base0.Length; ring++)
+                float[] ringZ = { 0.62f, 0.18f, -0.12f, -0.38f }, rad = { 0f, 1f, 0.78f, 0.32f };
+                for (int ring = 0; ring < ringZ.Length; ring++)
                 {
                     for (int i = 0; i <= seg; i++)
                     {
@@ -231,11 +231,11 @@ namespace GaaraMod
                         v.Add(new Vector3(
                             Mathf.Cos(a) * rad[ring] * amp * (i % 2 == 0 ? 1f : 0.8f),
                             Mathf.Sin(a) * rad[ring] * amp,
-                            base0[ring] + (ring == 1 ? ((float)rng.NextDouble() - 0.5f) * 0.08f : 0f)));
+                            ringZ[ring] + (ring == 1 ? ((float)rng.NextDouble() - 0.5f) * 0.08f : 0f)));
                         uv.Add(new Vector2(i / (float)seg, ring / 3f));
                     }
                 }
-                for (int ring = 0; ring < base0.Length - 1; ring++)
+                for (int ring = 0; ring < ringZ.Length - 1; ring++)
                     for (int i = 0; i < seg; i++)
                     {
                         int a = ring*(seg+1)+i, b = a+seg+1;
@@ -245,7 +245,7 @@ namespace GaaraMod
                 // the last ring.
                 int cap = v.Count;                                  // blunt centre cap closes the base
                 v.Add(new Vector3(0f, 0f, -0.44f)); uv.Add(new Vector2(.5f,1f));
-                int baseRing = (base0.Length - 1) * (seg + 1);
+                int baseRing = (ringZ.Length - 1) * (seg + 1);
                 for (int i = 0; i < seg; i++) tris.AddRange(new[]{ baseRing + i, cap, baseRing + i + 1 });
                 shard.SetVertices(v); shard.SetUVs(0, uv); shard.SetTriangles(tris, 0);
                 shard.RecalculateNormals(); shard.RecalculateBounds();
@@ -306,9 +306,9 @@ namespace GaaraMod
                 var em = grainPS.emission; em.rateOverTime = 0f;
 
                 var shape = grainPS.shape; shape.enabled = false;
-                var pr2 = grainPS.GetComponent<ParticleSystemRenderer>();
-                pr2.sharedMaterial = SandVfx.Grains;
-                pr2.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                var rend = grainPS.GetComponent<ParticleSystemRenderer>();
+                rend.sharedMaterial = SandVfx.Grains;
+                rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 var ta = grainPS.textureSheetAnimation;
                 ta.enabled = true; ta.numTilesX = 5; ta.numTilesY = 4;
                 // Each grain picks a random frame and keeps it.

@@ -161,7 +161,7 @@ namespace GaaraMod
         // enemies near a point, nearest victim:
         public static List<HurtBox> Around(CharacterBody attacker, Vector3 origin, float radius, bool sight = true)
         {
-            var screen = new Dictionary<HealthComponent, HurtBox>();
+            var nearest = new Dictionary<HealthComponent, HurtBox>();
             int n = Physics.OverlapSphereNonAlloc(origin, radius, buffer, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
             for (int i = 0; i < n; i++)
             {
@@ -170,10 +170,10 @@ namespace GaaraMod
                 var p = buffer[i].ClosestPoint(origin); if (sight && (p - origin).sqrMagnitude > 0.25f && !Visible(origin, p)) continue;
                 // Keeps the hurtbox nearest the origin for each victim. On a tie the first one
                 // found stays.
-                if (screen.TryGetValue(hr.healthComponent, out var old) && (Point(hr, origin) - origin).sqrMagnitude >= (Point(old, origin) - origin).sqrMagnitude) continue;
-                screen[hr.healthComponent] = hr;
+                if (nearest.TryGetValue(hr.healthComponent, out var old) && (Point(hr, origin) - origin).sqrMagnitude >= (Point(old, origin) - origin).sqrMagnitude) continue;
+                nearest[hr.healthComponent] = hr;
             }
-            var list = new List<HurtBox>(screen.Values);
+            var list = new List<HurtBox>(nearest.Values);
             list.Sort((x, y) => { var dx = (Point(x, origin) - origin).sqrMagnitude; return dx.CompareTo((Point(y, origin) - origin).sqrMagnitude); });
             return list;
         }
@@ -387,8 +387,8 @@ namespace GaaraMod
                 var bone = bones[pt[0]]; bone.gameObject.layer = LayerIndex.debris.intVal;
                 // Torso bones weigh 8, limbs 3. They start with 60% of the body's velocity plus
                 // 1.5 up; a 10 m/s run gives 6 forward.
-                var rbs = bone.gameObject.AddComponent<Rigidbody>(); rbs.mass = pt[0] == "pelvis" || pt[0] == "spine1" ? 8f : 3f; rbs.drag = 0.2f; rbs.angularDrag = 0.8f;
-                rbs.velocity = velocity * 0.6f + Vector3.up * 1.5f;
+                var rb = bone.gameObject.AddComponent<Rigidbody>(); rb.mass = pt[0] == "pelvis" || pt[0] == "spine1" ? 8f : 3f; rb.drag = 0.2f; rb.angularDrag = 0.8f;
+                rb.velocity = velocity * 0.6f + Vector3.up * 1.5f;
                 // child joint gives limb length and direction:
                 Transform child = null; foreach (Transform c in bone) { if (c.childCount > 0 || c.name.Contains("hand") || c.name.Contains("foot")) { child = c; break; } }
                 var col = bone.gameObject.AddComponent<CapsuleCollider>();
@@ -404,7 +404,7 @@ namespace GaaraMod
                 col.direction = Mathf.Abs(dir.x) > Mathf.Abs(dir.y) ? Mathf.Abs(dir.x) > Mathf.Abs(dir.z) ? 0 : 2 : Mathf.Abs(dir.y) > Mathf.Abs(dir.z) ? 1 : 2;
                 // Centered halfway toward the child joint.
                 col.center = dir * len * .5f;
-                bodies[pt[0]] = rbs;
+                bodies[pt[0]] = rb;
                 if (pt[1] != "")
                 {
                     var cj = bone.gameObject.AddComponent<CharacterJoint>(); cj.connectedBody = bodies[pt[1]]; cj.enableProjection = true;

@@ -199,9 +199,8 @@ namespace GaaraMod
             // Distance is measured from the spawn aim point, not the followed one.
             if ((Combat.Point(trackHb, target0) - target0).magnitude >= trackR) return;
             cur = Centre(trackHb) + trackOff;
-            var dir = cur - target;
             // Moves under 1 cm skip the re-placement.
-            if (dir.sqrMagnitude < 0.0001f) return;
+            if ((cur - target).sqrMagnitude < 0.0001f) return;
             target = cur;
             Place(target, out _, out _, out _, out _, out _);
         }
@@ -253,12 +252,12 @@ namespace GaaraMod
             {
                 // Before the hit the clip is driven by the throw's progress: an
                 // optional short wind-up, then an eased run to the hit frame.
-                var rev = Mathf.Clamp01((age - formStart) / Mathf.Max(0.01f, hitAge - formStart));
+                var progress = Mathf.Clamp01((age - formStart) / Mathf.Max(0.01f, hitAge - formStart));
                 var lead = First - 0.5f;
                 var wind = spec.wind > 0f ? 0.3f : 0f;   // share of the throw spent leaning back
-                if (rev < wind)
-                    return lead - spec.wind * Mathf.Sin(rev / wind * Mathf.PI * 0.5f);
-                var p = (rev - wind) / Mathf.Max(0.01f, 1f - wind);
+                if (progress < wind)
+                    return lead - spec.wind * Mathf.Sin(progress / wind * Mathf.PI * 0.5f);
+                var p = (progress - wind) / Mathf.Max(0.01f, 1f - wind);
                 return Mathf.Lerp(lead - spec.wind, spec.sHit, Mathf.Pow(p, spec.ease));
             }
             var since = age - hitAge;
@@ -284,14 +283,14 @@ namespace GaaraMod
         /// A hurry never starts the dissolve before the hit, nor later than normal. Example: hitAge
         /// 0.4 and hold 0.4 end at 0.8. A hurry at 0.2 ends at 0.4; a hurry at 0.6 ends at 0.6.
         /// </summary>
-        private float DAt => hurryAge >= 0f
+        private float DissolveAt => hurryAge >= 0f
             ? Mathf.Min(hitAge + (spec.heavy ? HeavyHold : Hold) * Mathf.Min(1f, ts), Mathf.Max(hitAge, hurryAge))
             : hitAge + (spec.heavy ? HeavyHold : Hold) * Mathf.Min(1f, ts);
 
         /// <summary>
         /// Example: ts 0.45 gives 0.6 × 0.44 ≈ 0.26 s.
         /// </summary>
-        private float DisT => hurryAge >= 0f ? HurryT : Dissolve * Mathf.Min(1f, Mathf.Max(0.6f, ts));
+        private float DissolveDur => hurryAge >= 0f ? HurryT : Dissolve * Mathf.Min(1f, Mathf.Max(0.6f, ts));
 
         private void LateUpdate()
         {
@@ -299,37 +298,37 @@ namespace GaaraMod
             var t = Time.time - t0;
             // hidden while it is being placed and scaled, then revealed
             if (t < formStart) return;
-            var age = Frame(t);
-            var dissolve = DAt;
+            var frame = Frame(t);
+            var dissolve = DissolveAt;
             if (t >= dissolve)
             {
-                var rd = Mathf.Clamp01((t - dissolve) / DisT);
-                if (retractFrom < 0f) retractFrom = age; // pick up from wherever the strike is
+                var rd = Mathf.Clamp01((t - dissolve) / DissolveDur);
+                if (retractFrom < 0f) retractFrom = frame; // pick up from wherever the strike is
                 // First − 1.5 lies below every part's show threshold of emerge − 1.2, so the arm
                 // winds fully back.
-                age = Mathf.Lerp(retractFrom, First - 1.5f, Mathf.Pow(rd, 1.4f));
+                frame = Mathf.Lerp(retractFrom, First - 1.5f, Mathf.Pow(rd, 1.4f));
             }
             foreach (var p in parts)
             {
                 // A part not shown before the dissolve never appears.
-                if (!p.shown && age >= p.emerge - 1.2f && t < dissolve)
+                if (!p.shown && frame >= p.emerge - 1.2f && t < dissolve)
                 {
                     p.shown = true;
                     p.rig.SetActive(true);
                     // Posed before reading bone positions, so the effects spawn where the part
                     // actually is.
-                    p.clip.SampleAnimation(p.rig, Mathf.Max(0f, age) / 30f);
+                    p.clip.SampleAnimation(p.rig, Mathf.Max(0f, frame) / 30f);
                     var rp = p.bones.Length > 1 ? p.bones[1].position : p.rig.transform.position;
                     Grains.Converge(rp, 1.1f * Mathf.Clamp(scale, 0.8f, 1.6f), 16, .16f);
                     SandVfx.Puff(rp, Mathf.Clamp(scale, 0.8f, 1.8f) * 0.6f, Vector3.up, 0, 5);
                 }
                 if (!p.shown) continue;
-                p.clip.SampleAnimation(p.rig, Mathf.Max(0f, age) / 30f);
+                p.clip.SampleAnimation(p.rig, Mathf.Max(0f, frame) / 30f);
                 // Build-in runs over 3.2 frames, starting 1.2 frames before the part's emerge
                 // frame.
-                var e = Mathf.Clamp01((age - p.emerge + 1.2f) / 3.2f);
+                var e = Mathf.Clamp01((frame - p.emerge + 1.2f) / 3.2f);
                 e = e * e * (3f - 2f * e); // smoothstep
-                p.g = e;
+                p.buildIn = e;
                 p.rig.transform.localScale = Vector3.one * Mathf.Lerp(0.3f, 1f, e);
                 // grains boiling off the body while it travels
                 if (t < hitAge && Random.value < 0.7f)
@@ -361,7 +360,7 @@ namespace GaaraMod
             }
             if (t >= dissolve)
             {
-                var dsd = Mathf.Clamp01((t - dissolve) / DisT);
+                var dissolved = Mathf.Clamp01((t - dissolve) / DissolveDur);
                 if (!crumbled) // crumble once at the bone positions
                 {
                     crumbled = true;
@@ -372,9 +371,9 @@ namespace GaaraMod
                     SandVfx.Crumble(heads, Mathf.Clamp(scale, 0.8f, 1.8f));
                 }
                 // Shrinks by up to 12% over the dissolve.
-                pivot.localScale = Vector3.one * scale * (1f - 0.12f * dsd);
+                pivot.localScale = Vector3.one * scale * (1f - 0.12f * dissolved);
                 // the mesh fades over the second half of the dissolve
-                fadeK = 1f - Mathf.Clamp01((dsd - 0.45f) / 0.55f);
+                fadeK = 1f - Mathf.Clamp01((dissolved - 0.45f) / 0.55f);
                 if (Random.value < 0.8f)
                 {
                     foreach (var q in parts)
@@ -383,7 +382,7 @@ namespace GaaraMod
                                 Random.insideUnitSphere * 1.2f + Vector3.down * 2f, 0.14f, 0.6f);
                 }
                 // Returns before ApplyFade touches the destroyed renderers.
-                if (dsd >= 1f) { Destroy(gameObject); return; }
+                if (dissolved >= 1f) { Destroy(gameObject); return; }
             }
             ApplyFade();
         }
@@ -399,17 +398,17 @@ namespace GaaraMod
             {
                 if (!p.shown) continue;
                 // Full opacity is reached at 62.5% build-in.
-                var k = fadeK * Mathf.Clamp01(p.g * 1.6f); // never half-built, never half-gone
+                var k = fadeK * Mathf.Clamp01(p.buildIn * 1.6f); // never half-built, never half-gone
                 foreach (var r in p.rends)
                 {
                     if (!r) continue;
-                    var bB = r.bounds;
+                    var bounds = r.bounds;
                     // Bounds nearer than 3 give 0 and beyond 4.5 give 1; 3.75 gives 0.5.
-                    var f = Mathf.Clamp01((Mathf.Sqrt(bB.SqrDistance(c)) - CamFadeNear) / (CamFadeFar - CamFadeNear));
+                    var f = Mathf.Clamp01((Mathf.Sqrt(bounds.SqrDistance(c)) - CamFadeNear) / (CamFadeFar - CamFadeNear));
                     // A mass between the camera and the throw stays visible but faint - fading
                     // it out entirely looked as wrong as leaving it opaque.
                     var a = 1f;
-                    if (bB.IntersectRay(ray, out var h) && h < dist - 2f && !bB.Contains(target))
+                    if (bounds.IntersectRay(ray, out var h) && h < dist - 2f && !bounds.Contains(target))
                         a = Mathf.Lerp(CoverAlpha, 1f, Mathf.Clamp01(h / Mathf.Max(1f, dist) - 0.55f) * 2f);
                     mpb.SetFloat(fadeId, k * Mathf.Min(f, a));
                     r.SetPropertyBlock(mpb);
@@ -436,7 +435,7 @@ namespace GaaraMod
             public bool shown;
             public Transform[] bones;
             public Renderer[] rends;
-            public float g; // build-in progress
+            public float buildIn; // build-in progress
         }
     }
 }
