@@ -167,16 +167,15 @@ namespace GaaraMod
             if (m.isGrounded && vy <= 0f) return;
             if (m.isGrounded && vy > 0f) m.Motor.ForceUnground();
             var e = ib.moveVector; e.y = 0f;
-            var build = e * body.moveSpeed * Tuning.FlightSpeed.Value + Vector3.up * vy;
+            var wanted = e * body.moveSpeed * Tuning.FlightSpeed.Value + Vector3.up * vy;
             // Separate horizontal and vertical rates.
-            var prevH = prev;
             var h2 = Vector3.MoveTowards(
-                new Vector3(prevH.x, 0f, prevH.z),
-                new Vector3(build.x, 0f, build.z),
+                new Vector3(prev.x, 0f, prev.z),
+                new Vector3(wanted.x, 0f, wanted.z),
                 Tuning.FlightAccel.Value * dt);
             // Vertical speed eases from its pre-step value at 1.2 times the horizontal rate.
-            float vy0 = Mathf.MoveTowards(prevH.y, vy, Tuning.FlightAccel.Value * 1.2f * dt);
-            m.velocity = new Vector3(h2.x, vy0, h2.z);
+            float newVy = Mathf.MoveTowards(prev.y, vy, Tuning.FlightAccel.Value * 1.2f * dt);
+            m.velocity = new Vector3(h2.x, newVy, h2.z);
         }
 
         // True while the descend key has been held long enough and jump is not.

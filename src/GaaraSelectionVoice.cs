@@ -36,14 +36,14 @@ namespace GaaraMod
                 BodyIndex body = u.bodyIndexPreference;
                 // Non-Gaara picks, and any failed profile lookup, use Japanese and index 0.
                 VoiceLoadout.Lang lang = VoiceLoadout.Lang.Japanese;
-                int voiceIndex = 0;
+                int skinIndex = 0;
                 try
                 {
                     UserProfile p = u.localUser != null ? u.localUser.userProfile : null;
                     if (p != null && body == gaara)
                     {
                         lang = VoiceLoadout.Get(p.loadout, body);
-                        voiceIndex = (int)p.loadout.bodyLoadoutManager.GetSkinIndex(body);
+                        skinIndex = (int)p.loadout.bodyLoadoutManager.GetSkinIndex(body);
                     }
                 }
                 catch
@@ -52,7 +52,7 @@ namespace GaaraMod
 
                 int[] order = CharVisual.SkinOrder;
                 // An index outside the skin order falls back to passing 0.
-                bool kid = CharVisual.IsKid(voiceIndex >= 0 && voiceIndex < order.Length ? order[voiceIndex] : 0);
+                bool kid = CharVisual.IsKid(skinIndex >= 0 && skinIndex < order.Length ? order[skinIndex] : 0);
                 // Each doubling leaves room for one 0/1 value, so lang and kid must stay 0 or 1
                 // for keys to remain distinct.
                 int key = ((int)body * 2 + (int)lang) * 2 + (kid ? 1 : 0);

@@ -121,19 +121,19 @@ namespace GaaraMod
         {
             bool fixedMap = false;
             // Bindings returns a new list, so deleting from the map inside this loop is allowed.
-            foreach (var hard in Bindings(map, action))
+            foreach (var binding in Bindings(map, action))
             {
-                if (hard.elementType != ControllerElementType.Button || hard.keyboardKeyCode == KeyboardKeyCode.None) continue;
-                var key = Key(hard);
+                if (binding.elementType != ControllerElementType.Button || binding.keyboardKeyCode == KeyboardKeyCode.None) continue;
+                var key = Key(binding);
                 int expect = ExpectedId(map, action, key);
                 // A negative id means the probe produced no map for this key, so the binding is
                 // left as it is.
-                if (expect < 0 || expect == hard.elementIdentifierId) continue;
-                Log($"repair action {action}: shown {key} but element {hard.elementIdentifierId} ({hard.elementIdentifierName}) fired; rebound to {key}");
+                if (expect < 0 || expect == binding.elementIdentifierId) continue;
+                Log($"repair action {action}: shown {key} but element {binding.elementIdentifierId} ({binding.elementIdentifierName}) fired; rebound to {key}");
                 // Pole and modifiers are read before the delete so the rebuilt map keeps them.
-                var pole = hard.axisContribution;
-                var mods = Modifiers(hard);
-                map.DeleteElementMap(hard.id);
+                var pole = binding.axisContribution;
+                var mods = Modifiers(binding);
+                map.DeleteElementMap(binding.id);
                 map.CreateElementMap(action, pole, key, mods);
                 fixedMap = true;
             }
@@ -241,8 +241,7 @@ namespace GaaraMod
             var kb = profile.keyboardMap;
             var slots = Slots;
             // Non-short-circuit | so both slots are always repaired.
-            bool fixedView = Repair(kb, slots[0]) | Repair(kb, slots[1]);
-            if (fixedView) profile.RequestEventualSave();
+            if (Repair(kb, slots[0]) | Repair(kb, slots[1])) profile.RequestEventualSave();
             var entry = Entry(profile);
             var now = Describe(kb, slots[0]) + "," + Describe(kb, slots[1]);
             // The config is written only when the description actually differs.

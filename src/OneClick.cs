@@ -41,12 +41,12 @@ namespace GaaraMod
         public float readyAt;
         public static void Set(CharacterBody b, float fixedTime)
         {
-            if (!(bool)b) return;
+            if (!b) return;
             (b.GetComponent<M1Gate>() ?? b.gameObject.AddComponent<M1Gate>()).readyAt = fixedTime;
         }
         public static bool Open(CharacterBody b)
         {
-            var g = (bool)b ? b.GetComponent<M1Gate>() : null;
+            var g = b ? b.GetComponent<M1Gate>() : null;
             // A body with no gate, or no body, is always open.
             return !g || Time.fixedTime >= g.readyAt;
         }

@@ -77,8 +77,8 @@ namespace GaaraMod {
         /// </summary>
         public static float GateSeconds = 15f;
 
-        private sealed class W { public string ev; public uint id; public float postT; }
-        private readonly List<W> watch = new List<W>();
+        private sealed class Watched { public string ev; public uint id; public float postT; }
+        private readonly List<Watched> watch = new List<Watched>();
 
         public static VoiceProbe For(CharacterBody b) {
             if (!b) return null;
@@ -86,7 +86,7 @@ namespace GaaraMod {
             return p ? p : b.gameObject.AddComponent<VoiceProbe>();
         }
         public static void Watch(CharacterBody b, string ev, uint id) {
-            var p = For(b); if (p && id != 0) p.watch.Add(new W { ev = ev, id = id, postT = Time.time });
+            var p = For(b); if (p && id != 0) p.watch.Add(new Watched { ev = ev, id = id, postT = Time.time });
         }
 
         public float ShowerReadyAt;
@@ -133,12 +133,12 @@ namespace GaaraMod {
         /// <summary>
         /// last = -999 keeps the first line off cooldown.
         /// </summary>
-        private sealed class St { public float last = -999f; public int target = -1; }
-        private static readonly Dictionary<int, St> state = new Dictionary<int, St>();
+        private sealed class BodyState { public float last = -999f; public int target = -1; }
+        private static readonly Dictionary<int, BodyState> state = new Dictionary<int, BodyState>();
         public static void Swing(CharacterBody body, int stage, int finisher, string key, float length) {
             if (!body) return;
             int id = body.GetInstanceID();
-            if (!state.TryGetValue(id, out var s)) state[id] = s = new St();
+            if (!state.TryGetValue(id, out var s)) state[id] = s = new BodyState();
             if (stage == 0) {
                 // The plan is rolled only at stage 0. With the configured chance it is an even
                 // pick between stage 0 and the finisher; -1 means no line this string. If finisher
