@@ -145,20 +145,20 @@ namespace GaaraMod
             ComboSlow.Set( characterBody, duration );
 
             var visual = CharVisual.Find( characterBody );
-            if ( visual && visual.Anim && (bool)visual.Anim[spec.body] )
+            if ( visual && visual.Anim && visual.Anim[spec.body] )
             {
                 // First form at s = 1: hit at 0.42, play 0.82, hold 0.38, tail (31 − 20) / 30 /
                 // 1.5 ≈ 0.24. That gives a gesture duration ≈ 1.54 and hitFrac ≈ 0.51.
-                float playF = Mathf.Min( duration, hitAge + spec.follow * s );
-                float holdS = Mathf.Max( 0f, duration - playF );
+                float playS = Mathf.Min( duration, hitAge + spec.follow * s );
+                float holdS = Mathf.Max( 0f, duration - playS );
                 float tailS = ( spec.bTail - spec.bEnd ) / 30f / 1.5f * s;
                 gest = new Gesture
                 {
                     commit = false, fullBodyWhenStill = true,
                     clip = spec.body, startF = spec.bStart, endF = spec.bEnd, hitF = spec.bHit,
-                    hitFrac = hitAge / playF,
+                    hitFrac = hitAge / playS,
                     preEase = spec.preEase, tailF = spec.bTail, tailSeconds = tailS, holdSeconds = holdS,
-                    playSeconds = playF, duration = playF + holdS + tailS + 0.1f,
+                    playSeconds = playS, duration = playS + holdS + tailS + 0.1f,
                     fadeIn = stage == 0 ? 0.05f : 0.03f, fadeOut = 0.14f,
                 };
                 visual.PlayGesture( gest, stage == 0 ? 0.1f : 0.05f );
@@ -181,7 +181,7 @@ namespace GaaraMod
             float bestScore = float.MaxValue;
             Vector3 from = b.corePosition;
             float tanHalf = Mathf.Tan( ConeDeg * Mathf.Deg2Rad );
-            Vector3 aiming = Vector3.zero;
+            Vector3 bestPoint = Vector3.zero;
             foreach ( var hb in Combat.Around( b, from, MaxRange + 2f, false ) )
             {
                 var c = hb.collider ? hb.collider.bounds.center : hb.transform.position;
@@ -201,14 +201,14 @@ namespace GaaraMod
                 // Offset over distance approximates the angle; the distance term only breaks
                 // near-ties.
                 float score = off / along + ( c - from ).magnitude * 0.002f;
-                if ( score < bestScore ) { bestScore = score; best = hb; aiming = c; }
+                if ( score < bestScore ) { bestScore = score; best = hb; bestPoint = c; }
             }
-            if ( best ) return aiming;
+            if ( best ) return bestPoint;
             //  A ground hit within range is where the strike is placed, never the
             //  camera's clip plane.
-            if ( Combat.AimHit( aim, b, MaxRange + 20f, out var pierce, false )
-                 && ( pierce.point - from ).magnitude <= MaxRange )
-                return pierce.point + pierce.normal * 0.2f;
+            if ( Combat.AimHit( aim, b, MaxRange + 20f, out var groundHit, false )
+                 && ( groundHit.point - from ).magnitude <= MaxRange )
+                return groundHit.point + groundHit.normal * 0.2f;
             // With nothing hit, the point lies DefaultRange past the body's projection onto the
             // aim, so a camera held behind the body does not shorten the reach.
             return aim.origin + aim.direction * ( Vector3.Dot( from - aim.origin, aim.direction ) + DefaultRange );
@@ -319,10 +319,10 @@ namespace GaaraMod
                 }
             }
             //  Stage, candidates and the lock together say why a strike found no victim.
-            var lockBody = lockOn && lockOn.healthComponent && lockOn.healthComponent.body
+            var lockName = lockOn && lockOn.healthComponent && lockOn.healthComponent.body
                 ? lockOn.healthComponent.body.name : "none";
             Combat.Trace?.Invoke( "M1_HIT stage=" + ( stage + 1 ) + " victims=" + struck
-                + " candidates=" + hits.Count + " lock=" + lockBody
+                + " candidates=" + hits.Count + " lock=" + lockName
                 + " dist=" + ( target - origin ).magnitude.ToString( "0.0" )
                 + " air=" + air + " t=" + fixedAge.ToString( "0.000" ) );
             // A short hit pause, only when something was struck and this machine plays a gesture.

@@ -163,11 +163,11 @@ namespace GaaraMod
         private void LateUpdate()
         {
             if (!mesh) return;
-            float t = Age; float tau = Time.time;
+            float t = Age; float now = Time.time;
             // If the owner is gone, the panel stays at the core position it started from.
             Vector3 corePos = owner ? owner.corePosition : core0;
             // The panel rides its owner: the side of the hit moves with the core.
-            Vector3 open = data.origin + (corePos - core0);
+            Vector3 hitPoint = data.origin + (corePos - core0);
             float formT = Mathf.Clamp01((t - formDelay) / Form);
             // This eases the growth out quadratically, so half the forming time gives 0.75.
             formT = 1f - (1f - formT) * (1f - formT);
@@ -187,7 +187,7 @@ namespace GaaraMod
             // object lives on until life ends.
             mr.enabled = t >= formDelay && emptyT < 1f;
             if (!mr.enabled) return;
-            Vector3 toCore = open - corePos;
+            Vector3 toCore = hitPoint - corePos;
             // The floor of 0.55 keeps halfW finite and keeps the panel from sitting inside the
             // core.
             float hDist = Mathf.Max(0.55f, new Vector2(toCore.x, toCore.z).magnitude);
@@ -201,7 +201,7 @@ namespace GaaraMod
             float halfW = Width * 0.5f * size * scale / hDist;
             float halfH = Height * 0.5f * size * scale;
             // While pouring, the panel is drawn toward the gourd, quadratically in emptyT.
-            Vector3 liftT = Vector3.Lerp(Vector3.zero, (gourd ? gourd.position : corePos) - open, emptyT * emptyT);
+            Vector3 pourOffset = Vector3.Lerp(Vector3.zero, (gourd ? gourd.position : corePos) - hitPoint, emptyT * emptyT);
             int back = (GU + 1) * (GV + 1);
             for (int row = 0; row <= GV; row++)
                 for (int c = 0; c <= GU; c++)
@@ -213,10 +213,10 @@ namespace GaaraMod
                     float x = uu * Mathf.Sqrt(Mathf.Max(0f, 1f - 0.92f * vv * vv));
                     float radial = Mathf.Clamp01(Mathf.Sqrt(uu * uu * 0.6f + vv * vv * 0.6f) * 1.15f);
                     // Ragged edge: noise eats into the outline only near the rim.
-                    float edge = 1f - 0.16f * Mathf.PerlinNoise(x * 3f + seed, vv * 3f + tau * 2f) * Mathf.SmoothStep(0.6f, 1f, radial);
+                    float edge = 1f - 0.16f * Mathf.PerlinNoise(x * 3f + seed, vv * 3f + now * 2f) * Mathf.SmoothStep(0.6f, 1f, radial);
                     float ang = centerAngle + x * halfW * edge;
                     float y = centerY + vv * halfH * edge * (1f - 0.12f * x * x);
-                    float ripple = 0.05f * (Mathf.PerlinNoise(x * 2.6f + seed + tau * 1.5f, vv * 2.6f - tau) - 0.5f) * 2f * size;
+                    float ripple = 0.05f * (Mathf.PerlinNoise(x * 2.6f + seed + now * 1.5f, vv * 2.6f - now) - 0.5f) * 2f * size;
                     // Thickness tapers to 12% at the rim and starts at 40% while forming.
                     float thick = Thick * size * Mathf.Lerp(1f, 0.12f, radial * radial) * Mathf.Lerp(0.4f, 1f, formT);
                     Vector3 outDir = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));
@@ -224,16 +224,16 @@ namespace GaaraMod
                     int vi = row * (GU + 1) + c;
                     // The outer and inner faces sit thick / 2 either side of the radius, and the
                     // bulge applies to the outer face only.
-                    v[vi] = corePos + outDir * (hDist + thick * 0.5f + ripple + bulge) + Vector3.up * y + liftT;
-                    v[back + vi] = corePos + outDir * (hDist - thick * 0.5f + ripple * 0.5f) + Vector3.up * y + liftT;
-                    uv[vi] = new Vector2(x * 1.6f + tau * 0.4f, vv * 1.8f - tau * 0.6f);
+                    v[vi] = corePos + outDir * (hDist + thick * 0.5f + ripple + bulge) + Vector3.up * y + pourOffset;
+                    v[back + vi] = corePos + outDir * (hDist - thick * 0.5f + ripple * 0.5f) + Vector3.up * y + pourOffset;
+                    uv[vi] = new Vector2(x * 1.6f + now * 0.4f, vv * 1.8f - now * 0.6f);
                     uv[back + vi] = uv[vi];
                 }
 
             mesh.vertices = v; mesh.uv = uv;
             // The bounds must be recalculated before the camera ray test below uses them.
             mesh.RecalculateNormals(); mesh.RecalculateBounds();
-            float hidden = 1f;
+            float camFade = 1f;
             var cam = Fx.Cam();
             if (cam != null && owner)
             {
@@ -242,14 +242,14 @@ namespace GaaraMod
                 // The test uses the axis-aligned bounds, so dimming is approximate.
                 if (mesh.bounds.IntersectRay(new Ray(camPos, toCenter.normalized), out float entry) &&
                     entry < toCenter.magnitude)
-                    hidden = 0.35f;
+                    camFade = 0.35f;
             }
             // Dimmed while the panel sits between the camera and its owner; fades as it pours away.
-            mpb.SetFloat(fadeId, hidden * (1f - emptyT * 0.5f));
+            mpb.SetFloat(fadeId, camFade * (1f - emptyT * 0.5f));
             mr.SetPropertyBlock(mpb);
             // Grains are emitted only during forming, on about 90% of frames.
             if (t - formDelay < Form + 0.02f && Random.value < 0.9f)
-                Grains.Emit(open + Random.insideUnitSphere * 0.3f * size,
+                Grains.Emit(hitPoint + Random.insideUnitSphere * 0.3f * size,
                     -dir * Random.Range(1f, 3f) + Random.insideUnitSphere, 0.12f, 0.35f);
         }
 

@@ -199,12 +199,12 @@ namespace GaaraMod
             main.startRotationY = new ParticleSystem.MinMaxCurve(0f, 6.28f);
             main.startRotationZ = new ParticleSystem.MinMaxCurve(0f, 6.28f);
 
-            var smin = main.startSize;
+            var startSize = main.startSize;
             // Other size modes are left unscaled. A second Apply on the same system multiplies the
             // size again.
-            if (smin.mode == ParticleSystemCurveMode.TwoConstants)
-                main.startSize = new ParticleSystem.MinMaxCurve(smin.constantMin * sizeScale,
-                    smin.constantMax * sizeScale);
+            if (startSize.mode == ParticleSystemCurveMode.TwoConstants)
+                main.startSize = new ParticleSystem.MinMaxCurve(startSize.constantMin * sizeScale,
+                    startSize.constantMax * sizeScale);
 
             var sol = ps.sizeOverLifetime;
             if (!sol.enabled)   // don't stomp the caller's own size-over-life

@@ -38,7 +38,7 @@ namespace GaaraMod
         Quaternion tilt = Quaternion.identity;
         Vector3 velS;
         Mesh curt;
-        Vector3[] cv3;
+        Vector3[] curtV;
         Vector2[] cuv;
 
         static readonly int fadeId = Shader.PropertyToID("_Fade");
@@ -100,11 +100,11 @@ namespace GaaraMod
             cgo.transform.SetParent(root, false);
             curt = new Mesh { name = "GaaraPlatformCurtains" }; curt.MarkDynamic();
             // CU*(CN+1) rows of two vertices each: 154 in all.
-            cv3 = new Vector3[(7 * 11) * 2]; cuv = new Vector2[cv3.Length];
+            curtV = new Vector3[(CU * (CN + 1)) * 2]; cuv = new Vector2[curtV.Length];
             var ctris = new List<int>();
             for (int c = 0; c < CU; c++) for (int i = 0; i < CN; i++)
-            { int a0 = (c * 11 + i) * 2; ctris.AddRange(new[] { a0, a0 + 2, a0 + 1, a0 + 1, a0 + 2, a0 + 3 }); }
-            curt.vertices = cv3; curt.SetTriangles(ctris, 0);
+            { int a0 = (c * (CN + 1) + i) * 2; ctris.AddRange(new[] { a0, a0 + 2, a0 + 1, a0 + 1, a0 + 2, a0 + 3 }); }
+            curt.vertices = curtV; curt.SetTriangles(ctris, 0);
             curtR = cgo.AddComponent<MeshRenderer>();
             cgo.AddComponent<MeshFilter>().sharedMesh = curt;
             curtR.sharedMaterial = CoffinLook.StreamMat;
@@ -228,16 +228,16 @@ namespace GaaraMod
                     // Perpendicular to up and to the view line, so the ribbon faces the camera.
                     // Its width tapers to zero at the bottom.
                     Vector3 side = Vector3.Cross(Vector3.up, to).normalized * w * Mathf.Pow(1 - t, 1.6f) * .5f;
-                    int a0 = (cu * 11 + i) * 2;
+                    int a0 = (cu * (CN + 1) + i) * 2;
                     // Built in world space and stored in root's local space, so ribbons hang
                     // straight down whatever the disc's tilt, spin and scale.
-                    cv3[a0] = root.InverseTransformPoint(P - side);
-                    cv3[a0 + 1] = root.InverseTransformPoint(P + side);
+                    curtV[a0] = root.InverseTransformPoint(P - side);
+                    curtV[a0 + 1] = root.InverseTransformPoint(P + side);
                     float vv = t * 1.4f - time * 2.2f - cu * .37f;
                     cuv[a0] = new Vector2(0, vv); cuv[a0 + 1] = new Vector2(1, vv);
                 }
             }
-            curt.vertices = cv3; curt.uv = cuv;
+            curt.vertices = curtV; curt.uv = cuv;
             // The vertices move every frame, and stale bounds would cull the ribbons.
             curt.RecalculateBounds();
         }
@@ -265,12 +265,12 @@ namespace GaaraMod
                     // The voice line plays at most once every 25 seconds.
                     if (Time.time - lastVoice > 25f) { lastVoice = Time.time; Snd.Voice(body, "Fly", 1.6f, false, -1, false); }
                     // Sand gathers at the feet and streams from the gourd mouth down to them.
-                    Vector3 feet2 = body.footPosition;
-                    for (int kk = 0; kk < 3; kk++) Grains.Converge(feet2 + Vector3.up * .05f, 1.3f, 14, .16f);
+                    Vector3 feet = body.footPosition;
+                    for (int kk = 0; kk < 3; kk++) Grains.Converge(feet + Vector3.up * .05f, 1.3f, 14, .16f);
                     var gm = cv ? cv.GourdMouth : null;
                     // The lambdas read the endpoints each time. If the gourd mouth or the body is
                     // gone, they fall back to the feet captured at the toggle.
-                    if (gm) SandTube.Make(SandTube.Arc(() => gm ? gm.position : feet2, () => body ? body.footPosition : feet2, .25f, default), .13f, .10f, 0f, .7f, .04f, .14f);
+                    if (gm) SandTube.Make(SandTube.Arc(() => gm ? gm.position : feet, () => body ? body.footPosition : feet, .25f, default), .13f, .10f, 0f, .7f, .04f, .14f);
                     Snd.Sfx("S_SandTrap", body.gameObject);
                     Combat.Trace?.Invoke("PLATFORM on t=" + Time.time.ToString("0.000") + " grounded=" + (body.characterMotor && body.characterMotor.isGrounded));
                 }
@@ -281,8 +281,8 @@ namespace GaaraMod
                     Vector3 c0 = root.position;
                     SandVfx.Return(c0, body.gameObject);
                     // The sand streams back from the disc into the gourd mouth.
-                    var gm2 = cv ? cv.GourdMouth : null;
-                    if (gm2) SandTube.Make(SandTube.Arc(() => c0, () => gm2 ? gm2.position : c0, .4f, default), .2f, .10f, 0f, .7f, .02f, .16f);
+                    var gm = cv ? cv.GourdMouth : null;
+                    if (gm) SandTube.Make(SandTube.Arc(() => c0, () => gm ? gm.position : c0, .4f, default), .2f, .10f, 0f, .7f, .02f, .16f);
                     var ring = new List<Vector3>();
                     for (int i = 0; i < 10; i++) { float ang = i * .628f; ring.Add(root.position + new Vector3(Mathf.Cos(ang), -.2f, Mathf.Sin(ang)) * Radius * .8f); }
                     SandVfx.Crumble(ring, .8f, true);
@@ -301,13 +301,13 @@ namespace GaaraMod
             velS = Vector3.Lerp(velS, vel, 1f - Mathf.Exp(-Time.deltaTime * 6f));
             Vector3 hv = new Vector3(velS.x, 0f, velS.z);
             // Yaw from the body's facing, which every client agrees on.
-            var dir = body.characterDirection ? Quaternion.LookRotation(Aim.Flat(body.characterDirection.forward)) : Quaternion.identity;
+            var facing = body.characterDirection ? Quaternion.LookRotation(Aim.Flat(body.characterDirection.forward)) : Quaternion.identity;
             // Rotating about this axis dips the leading edge toward the motion.
             Vector3 axis = Vector3.Cross(Vector3.up, hv.sqrMagnitude > .01f ? hv.normalized : Vector3.forward);
             // The full Lean of 11° is reached at 5 units per second. At 2.5 units per second it is
             // 5.5°.
-            float hope = Mathf.Clamp01(hv.magnitude / 5f) * Lean;
-            tilt = Quaternion.Slerp(tilt, Quaternion.AngleAxis(hope, axis), 1f - Mathf.Exp(-Time.deltaTime * 5f));
+            float leanDeg = Mathf.Clamp01(hv.magnitude / 5f) * Lean;
+            tilt = Quaternion.Slerp(tilt, Quaternion.AngleAxis(leanDeg, axis), 1f - Mathf.Exp(-Time.deltaTime * 5f));
             float k = formK * formK * (3 - 2 * formK);
             spin += Time.deltaTime * 12f;
             // While forming, the height stays at 0.1 until k=0.15. While fading, it only shrinks
@@ -316,7 +316,7 @@ namespace GaaraMod
             float hScale = flying ? Mathf.Lerp(.55f, 1f, Mathf.Clamp01(k / .6f)) : Mathf.Lerp(.4f, 1f, k);
             // Just under his feet, growing as it forms and shrinking as it goes.
             root.position = body.footPosition - Vector3.up * (.085f * vScale + .015f);
-            root.rotation = tilt * dir * Quaternion.Euler(0, spin, 0);
+            root.rotation = tilt * facing * Quaternion.Euler(0, spin, 0);
             root.localScale = new Vector3(hScale, vScale, hScale);
             // Profile conditioned in the disc's own space.
             Vector3 vLocal = Quaternion.Inverse(root.rotation) * velS;
@@ -329,7 +329,7 @@ namespace GaaraMod
             mpb.SetFloat(fadeId, Mathf.Clamp01(k * 1.5f));
             bodyR.SetPropertyBlock(mpb); curtR.SetPropertyBlock(mpb);
             // 50 grains a second at rest, rising to 80 at 5 units per second.
-            var e2 = spill.emission; e2.rateOverTime = 50f + hv.magnitude * 6f;
+            var em = spill.emission; em.rateOverTime = 50f + hv.magnitude * 6f;
         }
 
         void OnDestroy()

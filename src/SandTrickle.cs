@@ -303,11 +303,10 @@ namespace GaaraMod
                 // The taper reaches 0 at the bottom; halfway down it is about 0.38.
                 float falloff = Mathf.Pow(1f - v, 1.4f);
                 float camMin = minPerM > 0f ? Vector3.Distance(camPos, p) * minPerM * (1f - 0.5f * v) : 0f;
-                float half = Mathf.Max(ribW * falloff, camMin);
+                float width = Mathf.Max(ribW * falloff, camMin);
                 // Crossing world up with the direction to the camera turns the ribbon toward the
-                // camera around the vertical axis. The edges sit half×0.5 either side, so the full
-                // width equals half.
-                Vector3 side = Vector3.Cross(Vector3.up, camPos - p).normalized * half * 0.5f;
+                // camera around the vertical axis. The edges sit width×0.5 either side.
+                Vector3 side = Vector3.Cross(Vector3.up, camPos - p).normalized * width * 0.5f;
                 // The ribbon object has an identity local transform, so mesh vertices are in this
                 // transform's space.
                 rv[i * 2] = transform.InverseTransformPoint(p - side);

@@ -72,13 +72,13 @@ namespace GaaraMod
             // quintic has flat ends; mix with a quadratic ease-out
             float u = Mathf.Lerp(startU, 1f,
                 (raw * raw * raw * (raw * (raw * 6f - 15f) + 10f)) * 0.7f + (1f - (1f - raw) * (1f - raw)) * 0.3f);
-            float c0 = Mathf.Max(0f, u - len);
+            float tail = Mathf.Max(0f, u - len);
             // Drain: the tail runs up to the head.
             float deplete = Mathf.Clamp01((el - travel - drainAfter) / drainT);
             // Squared so the drain starts slowly and speeds up.
-            if (deplete > 0f) c0 = Mathf.Lerp(c0, 1f, deplete * deplete);
+            if (deplete > 0f) tail = Mathf.Lerp(tail, 1f, deplete * deplete);
             // A span under 0.004 of the path is hidden, and the mesh is not updated.
-            if (u - c0 < 0.004f) { mr.enabled = false; return; }
+            if (u - tail < 0.004f) { mr.enabled = false; return; }
             mr.enabled = true;
             float tm = Time.time;
             // Vertices are in world space, so the object itself sits at the origin.
@@ -87,7 +87,7 @@ namespace GaaraMod
             for (int i = 0; i <= N; i++)
             {
                 float f = i / (float)N;
-                float w = Mathf.Lerp(c0, u, f);
+                float w = Mathf.Lerp(tail, u, f);
                 Vector3 p = Path(w);
                 // Central difference of ±0.01, clamped at the path ends.
                 Vector3 t = (Path(Mathf.Min(1f, w + 0.01f)) - Path(Mathf.Max(0f, w - 0.01f)));
@@ -125,7 +125,7 @@ namespace GaaraMod
             if (grainRate > 0f && deplete < 1f)
                 for (int s = Mathf.Max(1, Mathf.RoundToInt(Time.deltaTime * 60f * grainRate)), k = 0; k < s; k++)
                 {
-                    float w = UnityEngine.Random.Range(c0, u);
+                    float w = UnityEngine.Random.Range(tail, u);
                     Vector3 p = Path(w);
                     // At w = 1 both samples coincide and dir is zero, so the grain gets only the
                     // random and downward velocity.

@@ -221,9 +221,9 @@ namespace GaaraMod
 			for (int n = 0; n < amt; n++)
 			{
 				float th = Random.value * 6.2832f;
-				var d2 = rot * new Vector3(Mathf.Cos(th), Mathf.Sin(th), Random.Range(-0.4f, 0.2f));
-				var sp = pos + d2 * R * scale * 1.15f;
-				var tangent = Vector3.Cross(rot * Vector3.forward, d2);
+				var radial = rot * new Vector3(Mathf.Cos(th), Mathf.Sin(th), Random.Range(-0.4f, 0.2f));
+				var sp = pos + radial * R * scale * 1.15f;
+				var tangent = Vector3.Cross(rot * Vector3.forward, radial);
 				var vel = tangent.normalized * 3.2f + Vector3.down * 0.3f;
 				Grains.Emit(sp, vel, Random.Range(0.07f, 0.16f), 0.3f);
 			}
